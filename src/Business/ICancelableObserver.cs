@@ -1,0 +1,7 @@
+namespace Elvidor.Business
+{
+    public interface ICancelableObserver
+    {
+        void CancelSubscribes();
+    }
+}

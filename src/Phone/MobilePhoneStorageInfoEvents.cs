@@ -1,0 +1,6 @@
+using Elvidor.Device;
+
+namespace Elvidor.Phone
+{
+    public delegate void InstalledApplicationEventHandler(InstalledApplication application);
+}

@@ -1,0 +1,9 @@
+namespace Elvidor.Phone
+{
+    public enum PackageType
+    {
+        Unknown = 0,
+        System = 1,
+        User = 2,
+    }
+}

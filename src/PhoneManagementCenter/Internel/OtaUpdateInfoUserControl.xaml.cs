@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Controls;
+using Elvidor.Common;
+using Elvidor.Manager;
+
+namespace Elvidor.PhoneManagementCenter.Internel
+{
+    /// <summary>
+    /// OtaUpdateInfoUserControl.xaml 的交互逻辑
+    /// </summary>
+    public partial class OtaUpdateInfoUserControl : UserControl
+    {
+        public OtaUpdateInfoUserControl()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Elvidor.PhoneManagementCenter
+{
+    public enum JsChangeFlag
+    {
+        Reshow = 0,
+        PartDelete = 1,
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace SHDocVw
+{
+	[TypeIdentifier("eab22ac0-30c1-11cf-a7eb-0000c05bae0b", "SHDocVw.DWebBrowserEvents_ProgressChangeEventHandler")]
+	public delegate void DWebBrowserEvents_ProgressChangeEventHandler([In] int Progress, [In] int ProgressMax);
+}
