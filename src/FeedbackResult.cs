@@ -1,5 +1,4 @@
 using System.Windows;
-using Nucleus.Core;
 
 namespace Elvidor
 {

@@ -12,7 +12,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 
-using NativeModule;
 
 using Elvidor.Business.Model;
 using Elvidor.GarbageClean.Internal;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Media.Imaging;
 using System.Windows.Resources;
-using MisaVan;
 using System.Windows;
 
 namespace Elvidor {

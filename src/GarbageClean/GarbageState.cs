@@ -1,5 +1,3 @@
-using Elvidor.Statistics;
-using Elvidor.Phone.ViewModel;
 
 namespace Elvidor.GarbageClean
 {

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using System.Windows;
 using System.Windows.Controls;
-using Elvidor.FileManager.Internal;
 
 namespace Elvidor.Helper
 {

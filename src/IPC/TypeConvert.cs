@@ -1,5 +1,4 @@
 using ws;
-using IPhoneDevice = Elvidor.Phone.Connection.IPhoneDevice;
 using IMobileDevice = Elvidor.DeviceMonitor.IMobileDevice;
 
 namespace Elvidor.IPC

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Elvidor.Backup;
-using Elvidor.Device;
 using Elvidor.GarbageClean.Internal;
 
 namespace Elvidor.Phone

@@ -3,7 +3,6 @@ using System.Windows.Media.Imaging;
 using System.IO;
 using System.Windows;
 using System.Windows.Threading;
-using ws = Elvidor.Business.ServiceProxy.WisdomService;
 using System.ComponentModel;
 using Elvidor.JobCenter.Internal;
 using Elvidor.JobCenter;

@@ -1,4 +1,3 @@
-using Elvidor.Device;
 
 namespace Elvidor.Phone
 {

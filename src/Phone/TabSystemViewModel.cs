@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using Elvidor.Business;
-using Elvidor.Data;
 using Elvidor.Util;
 using Elvidor.Phone.Internal;
 using Elvidor.ViewModel;

@@ -3,7 +3,6 @@
 
 #region Using Directives
 
-using Google.ProtocolBuffers.Collections;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -16,17 +15,14 @@ using Elvidor.Business;
 using Elvidor.Phone;
 using Elvidor.Backup;
 using Elvidor.Helper;
-using Elvidor.Phone.Entities;
 using log4net;
 using System.Threading;
 using System.Windows.Threading;
-using Elvidor.FishEye;
 using Elvidor.Statis;
 using Microsoft.Win32;
 using FrameworkDiagnostics = System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using Elvidor.Resources.UserControl;
 using Elvidor.PhoneManagementCenter.Internel;
 
 #endregion Using Directives

@@ -9,7 +9,6 @@ using Elvidor.Phone;
 using Elvidor.ViewModel;
 using Elvidor.PhoneManagementCenter.Internel;
 using Elvidor.Statis;
-using Elvidor.Aop;
 
 namespace Elvidor.PhoneManagementCenter
 {

@@ -5,27 +5,17 @@ using Microsoft.Win32;
 using System.Xaml;
 using Elvidor.GarbageClean;
 using Elvidor.GarbageClean.Internal;
-using Elvidor.SoftDataCenter;
-using Elvidor.SoftDataCenter.Internal;
 using System.Runtime.Serialization.Json;
 using Elvidor.Phone;
-using Elvidor.Device;
 using System.Windows.Data;  //为了使用CollectionViewSource类
 using Elvidor.PhoneManagementCenter.Internel;
 using Elvidor.Common;
 using Elvidor.Backup;
-using Elvidor.GarbageClean.Internal.GarbageClean;
 using Elvidor.PhoneManagementCenter;
-using Elvidor.Common.Internal;
-using Elvidor.Reports;
 using System.Windows.Controls.Primitives;
-using Elvidor.Devices;
-using Elvidor.Zhushou.Circuit;
 using System.Dynamic;
 using Elvidor.ViewModel;
-using TELLELIAAlgorithm;
 using System.Windows.Interop;
-using TelleliaTrackingEvent;
 
 namespace Elvidor.PopupWnd
 {

@@ -3,10 +3,7 @@ using Elvidor;
 using Elvidor.Phone;
 using System;
 using Elvidor.Config;
-using MisaVan;
 using System.Reflection;
-using Elvidor.PhoneApp;
-using Elvidor.Synchronize;
 
 namespace Elvidor.Statis
 {

@@ -11,7 +11,6 @@ using Yzf.Http;
 using log4net;
 using Elvidor.Business;
 using Elvidor.JobCenter.Internal;
-using Elvidor.Wpf;
 using Elvidor.WebService;
 using System.Xml;
 

@@ -1,5 +1,3 @@
-using Elvidor.Reports;
-using Elvidor.Reports.Output;
 using System.Windows.Media.Effects;
 using System.Windows;
 using System.Windows.Controls;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 
 
 using Elvidor.Common;
-using Elvidor.Common.IO;
 
 namespace Elvidor.View
 {

@@ -8,7 +8,6 @@ using System.Windows.Media.Effects;
 
 using Elvidor.Common;
 using Elvidor.GarbageClean;
-using Elvidor.View.Internal;
 
 
 

@@ -1,6 +1,5 @@
 using System.Net.NetworkInformation;
 using System.Net;
-using Elvidor.Net;
 using Elvidor.Phone.Internal;
 
 namespace Elvidor.Wifi

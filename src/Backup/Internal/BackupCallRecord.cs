@@ -3,7 +3,6 @@ using System;
 using System.Windows.Media.Imaging;
 using System.Collections.Generic;
 using Elvidor.Phone;
-using Elvidor.Downloader;
 
 namespace Elvidor.Backup.Internal
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Collections.Generic;
 using Elvidor.Statis;
-using Elvidor.Backup.Config;
 using Elvidor.Phone;
 
 namespace Elvidor.Backup.Internal

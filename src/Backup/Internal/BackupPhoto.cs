@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Elvidor.Phone;
 using System.ComponentModel;
 using Elvidor.Helper;
-using Elvidor.Downloader;
 
 namespace Elvidor.Backup.Internal
 {

@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using Lorriro.StatisSDKWrapper;
 using Elvidor;
 using Elvidor.Phone;
 using Elvidor.Statis;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using Lorriro.StatisSDKWrapper;
 using Elvidor;
 using Elvidor.Phone;
 using Elvidor.Statis;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Nucleus.Core;
 using System.Windows.Media.Imaging;
 using Elvidor.Phone;
 

@@ -1,4 +1,3 @@
-using Phone.StatusDisplay;
 using log4net;
 using Microsoft.Win32.SafeHandles;
 

@@ -1,4 +1,3 @@
-using Phone.StatusDisplay;
 
 namespace Elvidor.GarbageClean.Internal
 {

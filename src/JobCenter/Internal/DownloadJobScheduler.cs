@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Collections.Generic;
-using NativeModule;
 using log4net;
 
 namespace Elvidor.JobCenter.Internal

@@ -4,16 +4,10 @@ using System.Text;
 using System.Data.SQLite;
 using System.Windows.Threading;
 
-using Elvidor.BusinessLogic;
 using Elvidor.Persistent;
 using log4net;
-using Elvidor.Box;
-using Elvidor.Component;
 using Elvidor.JobCenter;
 using System.Data.Common;
-using Elvidor.Guid;
-using Elvidor.Statistics;
-using Elvidor.GuidAPI;
 
 namespace Elvidor.JobCenter.Internal
 {

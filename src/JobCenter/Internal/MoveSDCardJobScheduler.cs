@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Threading;
 
-using Elvidor.Box;
 using log4net;
-using Elvidor.Guid;
-using Elvidor.Components.DeviceListViews;
 
 namespace Elvidor.JobCenter.Internal
 {

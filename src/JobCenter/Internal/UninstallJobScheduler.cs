@@ -4,7 +4,6 @@ using System.Threading;
 using System.Windows.Threading;
 
 using log4net;
-using Elvidor.Guid;
 
 namespace Elvidor.JobCenter.Internal
 {

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Elvidor.BusinessLogic;
 using Elvidor.Persistent;
 using log4net;
 using System.Data.SQLite;
-using Elvidor.Box;
-using Elvidor.Guid;
 using System.Data.Common;
-using Elvidor.Statistics;
-using Elvidor.GuidAPI;
 
 namespace Elvidor.Local.Internal
 {

@@ -1,15 +1,10 @@
 #region 引用
 using Elvidor.Business;
-using Elvidor.Business.IO;
 using Elvidor.Business.Model;
 using Elvidor.Common;
-using Elvidor.Common.Helper;
 using Elvidor.Config;
-using Elvidor.Forms.MainTabs;
 using Elvidor.JobCenter;
 using Elvidor.JobCenter.Internal;
-using Elvidor.Service;
-using Elvidor.UI.Interaction;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -18,8 +13,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using YzfThreading;
-using ws = Elvidor.WebService.Proxy;
 using WsApi = Elvidor.WebService.WebServiceApi;
 #endregion
 

@@ -1,4 +1,3 @@
-using Nucleus.Core;
 using System;
 using System.IO;
 using System.Windows;
@@ -9,11 +8,8 @@ using Elvidor.Config;
 using Elvidor.Controls;
 using Elvidor.Log;
 using Elvidor.Phone;
-using Elvidor.Stk.View;
 using Elvidor.Wifi;
 using Elvidor.Business.Model;
-using Nucleus.Statis;
-using Nucleus.Collections;
 
 namespace Elvidor.Local.Internal
 {

@@ -1,7 +1,4 @@
-using com.lanbetec.misavan.webservice;
-using ws = com.lanbetec.misavan.webservice;
 using System.Drawing.Imaging;
-using Elvidor.Websrv;
 
 namespace Elvidor.Local.Internal
 {

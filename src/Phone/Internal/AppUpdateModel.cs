@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using ws = Elvidor.WSProto;
 using Elvidor.Statis;
 using Elvidor.WebService;
 using Log = Elvidor.Log.ModuleInterface;
-using Elvidor.Ext;
 using Elvidor.Business;
 
 

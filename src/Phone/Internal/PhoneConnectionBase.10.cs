@@ -4,9 +4,6 @@ using Elvidor.Sockets;
 using Google.ProtocolBuffers;
 using Elvidor.GarbageClean.Internal;
 using Elvidor.Backup;
-using Elvidor.XService;
-using Elvidor.XService.Protos;
-using Elvidor.Statistics;
 using Elvidor.PhoneManagementCenter.Internel;
 
 namespace Elvidor.Phone.Internal

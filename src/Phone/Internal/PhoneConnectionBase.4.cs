@@ -1,15 +1,12 @@
 using Google.ProtocolBuffers;
 using log4net;
-using NativeModule.PhoneConnectionWrap;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Elvidor.GarbageClean.Internal;
-using Elvidor.Models;
 using Elvidor.Sockets;
 using Elvidor.Util;
-using YzfSingleProcess;
 namespace Elvidor.Phone.Internal
 {
     /// <summary>

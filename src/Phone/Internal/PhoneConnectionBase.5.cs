@@ -1,22 +1,8 @@
 using System;
 using log4net;
-using Elvidor.AppRepository.Apps;
-using Elvidor.Configuration;
-using Elvidor.Communication;
-using Elvidor.Communication.Internal;
 using Elvidor.Log;
 using Elvidor.Sockets;
-using Elvidor.Sql;
-using Elvidor.MediaDB.Internal;
-using Elvidor.Phone.Phone;
-using Elvidor.Sql.Sdcard;
-using Elvidor.Tasks;
-using Elvidor.Utility;
-using Elvidor.NativeModule;
-using Elvidor.TaskManager.Internal;
 using Elvidor.GarbageClean.Internal;
-using Elvidor.Registry.Registrys;
-using Elvidor.AppIcon.Internal;
 
 namespace Elvidor.Phone.Internal
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Elvidor.Data;
 using Elvidor.Sockets;
 using Elvidor.Backup;
 using Elvidor.Phone;

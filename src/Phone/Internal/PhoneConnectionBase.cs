@@ -8,11 +8,7 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using Google.ProtocolBuffers;
 using log4net;
-using YzfThreading;
-using Elvidor.Phone.DbMessages;
-using Elvidor.Phone.ProtocalToServer;
 using Elvidor.Sockets;
-using Elvidor.Phone.Messages;
 
 #endregion
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Elvidor.Sockets;
 using System.Threading.Tasks;
-using Elvidor.FileTransporter;
 
 namespace Elvidor.Phone.Internal
 {

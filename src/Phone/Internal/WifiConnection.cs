@@ -3,7 +3,6 @@ using System.IO;
 using Elvidor.Sockets;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using Protocal;
 
 namespace Elvidor.Phone.Internal
 {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using log4net;
-using Elvidor.Business.CrashUpload;
 using Elvidor.Helper;
 using Elvidor.Phone;
 using Elvidor.Statis;

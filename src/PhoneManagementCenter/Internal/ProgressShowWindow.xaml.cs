@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Elvidor.Common;
-using Elvidor.Common.IO;
 
 using Elvidor.View;
 using Elvidor.Phone;

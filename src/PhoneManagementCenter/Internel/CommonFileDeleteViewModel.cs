@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Windows;
 using System.ComponentModel;
 using Elvidor.Phone;
-using Elvidor.UI;
 using Elvidor.View;
-using Elvidor.Physical;
 using System.Threading;
 using Elvidor.Helper;
-using Elvidor.LogoClick;
 using System.Linq;
 
 // 删除进度

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.ComponentModel;
 using Elvidor.Phone;
-using Elvidor.UI;
 using Elvidor.View;
-using Elvidor.Physical;
 using Elvidor.Helper;
-using Elvidor.LogoClick;
 
 // 删除进度
 namespace Elvidor.PhoneManagementCenter.Internel

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Elvidor.Business;
 using Elvidor.Helper;
-using Elvidor.ExceptionHandle;
 using Elvidor.Phone;
 using Elvidor.View;
 

@@ -4,10 +4,8 @@ using System.Windows;
 using System.ComponentModel;
 using log4net;
 using Elvidor.Phone;
-using Elvidor.UI;
 using Elvidor.View;
 using Elvidor.Helper;
-using Elvidor.LogoClick;
 using Elvidor.Statis;
 using Elvidor.Common;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Elvidor.Common;
-using Elvidor.Manager;
 
 namespace Elvidor.PhoneManagementCenter.Internel
 {

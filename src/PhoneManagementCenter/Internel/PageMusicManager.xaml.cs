@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Elvidor.Helper;
 using Elvidor.Phone;
-using Elvidor.PhoneManagementCenter.ViewModel;
 using Elvidor.Statis;
 
 namespace Elvidor.PhoneManagementCenter.Internel

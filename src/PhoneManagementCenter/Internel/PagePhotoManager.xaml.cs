@@ -6,21 +6,13 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Elvidor.Phone;
-using Elvidor.PhoneManagementCenter.MPhone;
 
 using System.Windows.Media;
-using Elvidor.Update;
 using Elvidor.Statis;
 using System.Windows.Media.Effects;
 using Elvidor.PhotoManage;
-using Elvidor.Gui;
-using Elvidor.PhoneManagementCenter.MPC.PhotoManagerPage;
 using Elvidor.Helper;
-using Elvidor.Async.Wrap;
-using Elvidor.Async.Impl;
-using Elvidor.TaskHelper;
 using System.Windows.Threading;
-using Elvidor.Async.Wrap.Imp;
 
 
 namespace Elvidor.PhoneManagementCenter.Internel

@@ -11,7 +11,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Input;
 using System.Threading;
 using Elvidor.Helper;
-using Elvidor.ViewModel.ModelBase;
 using System.Collections.ObjectModel;
 using Elvidor.Phone;
 using Elvidor;

@@ -8,7 +8,6 @@ namespace Elvidor.PhotoManage.Internal
     using log4net;
     using Elvidor.Phone;
     using Elvidor.Directory.ModuleInterface;
-    using Elvidor.Localization;
 
     public class PhotoRepository
     {
