@@ -1,5 +1,5 @@
 using Elvidor.Config;
-using Elvidor.Directory.ModuleInterface;
+using static Elvidor.Directory.ModuleInterface;
 using Elvidor.Phone;
 using Elvidor.Statis;
 using Elvidor.Util;

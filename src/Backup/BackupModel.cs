@@ -11,6 +11,7 @@ using Elvidor.Local;
 
 namespace Elvidor.Backup
 {
+    using Directory = System.IO.Directory;
     /// <summary>
     /// PC端备份数据的Model
     /// </summary>

@@ -5,7 +5,7 @@ using Elvidor.Util;
 using System.IO;
 using System.Windows.Media.Animation;
 using Elvidor.GarbageClean.Internal;
-using Elvidor.Directory.ModuleInterface;
+using static Elvidor.Directory.ModuleInterface;
 namespace Elvidor.Config
 {
     internal class UserProfile : IniReadWrite

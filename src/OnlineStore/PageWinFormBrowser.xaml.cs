@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 using SHDocVw;
 using log4net;
 using Elvidor.JobCenter;
-using Elvidor.Directory.ModuleInterface;
+using static Elvidor.Directory.ModuleInterface;
 using Elvidor.Statis;
 using Elvidor.Phone;
 using System.Windows.Input;

@@ -405,7 +405,7 @@ namespace Elvidor.PhoneManagementCenter
 
             if (otaJob.RunningState == OtaJobRunningState.DownloadCompleted)
             {
-                if (otaJob.LastError == OtaErrorType.ErrorNone)
+                if (otaJob.LastError == OtaJobError.Succeed)
                 {
                     var patch = _otaModel.Patchs.Find(t => t.Name == otaJob.PatchName);
                     patch.Path = otaJob.LocalFile;
@@ -440,7 +440,7 @@ namespace Elvidor.PhoneManagementCenter
             }
             else if (otaJob.RunningState == OtaJobRunningState.UploadCompleted)
             {
-                if (otaJob.LastError == OtaErrorType.ErrorNone)
+                if (otaJob.LastError == OtaJobError.Succeed)
                 {
                     ModuleInterface.Action((int)StatFuncID.SucceedUploadOta, 1, 0);
                     if (string.Compare(otaJob.PatchName, _otaModel.Patchs[_otaModel.Patchs.Count - 1].Name, true) == 0)

@@ -7,7 +7,7 @@ namespace Elvidor.SystemUpdate
     using Yzf.Threading;
     using Yzf.Http;
     using Elvidor.Business;
-    using Elvidor.Directory.ModuleInterface;
+    using static Elvidor.Directory.ModuleInterface;
     using Elvidor.Local;
     using Elvidor.Phone;
 

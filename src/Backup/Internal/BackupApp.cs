@@ -14,6 +14,7 @@ using log4net;
 
 namespace Elvidor.Backup.Internal
 {
+    using Directory = System.IO.Directory;
     class BackupApp : BackupModuleItem
     {
         private List<Elvidor.Phone.InstalledApplication> _appList;

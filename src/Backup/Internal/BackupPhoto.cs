@@ -8,6 +8,7 @@ using Elvidor.Helper;
 
 namespace Elvidor.Backup.Internal
 {
+    using Directory = System.IO.Directory;
     /// <summary>
     /// 备份照片
     /// </summary>

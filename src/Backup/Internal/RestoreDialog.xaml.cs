@@ -10,6 +10,7 @@ using Elvidor.Backup;
 
 namespace Elvidor.Backup.Internal
 {
+    using Directory = System.IO.Directory;
     /// <summary>
     /// RestoreDialog.xaml 的交互逻辑
     /// </summary>

@@ -11,6 +11,7 @@ using Elvidor.Business;
 
 namespace Elvidor.Backup.Internal
 {
+    using Directory = System.IO.Directory;
 	class RestoreViewModel : ModelBase
 	{
 		RestoreContact _contactModule;

@@ -5,12 +5,6 @@ using System.Collections;
 
 namespace Elvidor.Backup.Internal
 {
-    public struct ReverserInfo
-    {
-        public enum Direction { Positive, Negative };
-        public string name;
-        public Direction direction;
-    }
     public class Reverser<T> : IComparer<T>
     {
         private Type type;
@@ -21,7 +15,7 @@ namespace Elvidor.Backup.Internal
             this.type = type;
             this.info.name = name;
 
-            if (direction != ReverserInfo.Direction.Positive)
+            if (direction != ReverserInfo.Direction.ASC)
                 this.info.direction = direction;
         }
 
@@ -53,7 +47,7 @@ namespace Elvidor.Backup.Internal
             Object x = type.InvokeMember(info.name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, t1, null);
             Object y = type.InvokeMember(info.name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, t2, null);
 
-            if (info.direction != ReverserInfo.Direction.Positive)
+            if (info.direction != ReverserInfo.Direction.ASC)
                 Swap(ref x, ref y);
 
             return new CaseInsensitiveComparer().Compare(x, y);

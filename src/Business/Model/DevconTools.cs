@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Elvidor.Directory.ModuleInterface;
+using static Elvidor.Directory.ModuleInterface;
 
 namespace Elvidor.Business.Model
 {

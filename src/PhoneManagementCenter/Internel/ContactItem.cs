@@ -26,7 +26,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
             {
                 if (index == 0)
                 {
-                    _contactName = Elvidor.Helper.SmsHelper.GetFullName(contact);
+                    _contactName = SmsHelper.GetFullName(contact);
                 }
             }
             for (int index = 0; index < contact.Phones.Count(); ++index)

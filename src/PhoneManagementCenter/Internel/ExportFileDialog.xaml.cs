@@ -98,7 +98,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
             }
             else
             {
-                Elvidor.Presentation.MessageBoxUI.Show("PC磁盘空间不足，请清理后在操作。", "提示",
+                MessageBoxUI.Show("PC磁盘空间不足，请清理后在操作。", "提示",
                     MessageBoxButton.OK);
                 DialogResult = false;
             }

@@ -12,6 +12,7 @@ using System.IO;
 
 namespace Elvidor.PhoneManagementCenter.Internel
 {
+    using Directory = System.IO.Directory;
     /// <summary>
     /// 预加载需要导出的文件所占空间
     /// </summary>

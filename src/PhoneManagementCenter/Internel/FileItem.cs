@@ -55,7 +55,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 {
                     return _fileImageSource;
                 }
-                return Elvidor.PhoneManagementCenter.ResourceConsts.DefaultTaskIcon;
+                return Elvidor.ResourceConsts.DefaultTaskIcon;
                 
             }
             set
@@ -80,7 +80,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 {
                     return _fileSmallImageSource;
                 }
-                return Elvidor.PhoneManagementCenter.ResourceConsts.DefaultTaskIcon;
+                return Elvidor.ResourceConsts.DefaultTaskIcon;
 
             }
             set

@@ -17,7 +17,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
         {
             InitializeComponent();
 
-            DataContext = ModuleInterface.GetSmsManagerViewModelUniqueInstance();
+            DataContext = PhoneManagementCenter.ModuleInterface.GetSmsManagerViewModelUniqueInstance();
 
             Elvidor.Statis.ModuleInterface.Action(25001, 1, 0, "", "");
         }

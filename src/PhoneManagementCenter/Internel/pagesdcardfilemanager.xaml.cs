@@ -17,6 +17,7 @@ using Elvidor;
 
 namespace Elvidor.PhoneManagementCenter.Internel
 {
+    using Directory = System.IO.Directory;
     public partial class PageSDCardFileManager : Page
     {
         SdCardFileMgrViewModel _treeViewModel;

@@ -7,7 +7,7 @@ namespace Elvidor.PhotoManage.Internal
     using System.Windows;
     using log4net;
     using Elvidor.Phone;
-    using Elvidor.Directory.ModuleInterface;
+    using static Elvidor.Directory.ModuleInterface;
 
     public class PhotoRepository
     {
