@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Pabo.Win32;
 using System.Text;
 using Elvidor.Backup;
 using Elvidor.Backup.Internal;
@@ -86,7 +85,7 @@ namespace Elvidor
             {
                 if (!string.IsNullOrEmpty(_viweModel.BackupLocation))
                 {
-                    Pabo.Win32.NativeMethods.OpenFolderAndSelectFile(_viweModel.BackupLocation);
+                    NativeMethods.OpenFolderAndSelectFile(_viweModel.BackupLocation);
                 }
                 else
                 {

@@ -8,6 +8,7 @@ namespace Elvidor.Config
         None,
         Prompt,
         StartProcess,
-        PromptAfter7Days
+        PromptAfter7Days,
+        NotPrompt = None
     }
 }

@@ -45,7 +45,10 @@ namespace Elvidor.JobCenter
         Install_NoConnection,       //USB连接不好
         Install_UploadFail,         //推送安装文件到手机失败
         Install_InstallFail,        //安装到手机失败
-        Upgrade_UninstallFail       //在PC上卸载的应用
+        Upgrade_UninstallFail,      //在PC上卸载的应用
+        NoError = Succeed,          //同 Succeed（调用方的别名）
+        Success = Succeed,
+        Undefined = Succeed
     }
 
     public enum AppJobQueryResult
@@ -57,6 +60,7 @@ namespace Elvidor.JobCenter
         AJQR_Installing,            //正在安装
         AJQR_InstallSucceed,    //已经安装成功
         AJQR_InstallFailed,     //安装失败
+        AJQR_Undefined = AJQR_NotExists //同 AJQR_NotExists
     }
 
     public interface IAppJob

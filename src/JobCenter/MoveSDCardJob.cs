@@ -13,7 +13,8 @@ namespace Elvidor.JobCenter
     {
         Pending,     //等待中        
         Moving,      //执行中
-        MoveCompleted   //移动完成
+        MoveCompleted,  //移动完成
+        NotScheduled = Pending  //同 Pending：尚未开始执行
     }
 
     public interface IMoveSDCardAppJob

@@ -167,6 +167,7 @@ namespace Elvidor.OnlineStore
                 if (String.Compare(_lastUrl, url, true) != 0 || url.Contains("keyword"))
                 {
                     _lastUrl = url;
+                    OnlineStoreStaticModel.SetLastOpenedUrl(GetHashCode(), url);
 
                     _logger.ErrorFormat("Navigate url is {0} _lastUrl is {1} {2}", url, winfrmWebBrowser.Source.AbsoluteUri, GetHashCode());
 

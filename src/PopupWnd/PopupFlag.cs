@@ -25,6 +25,7 @@ namespace Elvidor.PopupWnd
     public enum PopupFlag
     {
         PF_NONE = 0,                                //没有任何弹出窗口
+        None = PF_NONE,
         PF_NDAY_NO_SCAN = 10,                       //超过N天未扫描                                   
         PF_MANAGE_PHOTOS = 11,                      //图片超过20M            SELF+OUTER
         PF_FIRST_SETUP_CLEAN_GARBAGE = 12,          //首次扫描垃圾文件        SELF+OUTER

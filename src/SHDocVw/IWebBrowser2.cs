@@ -17,6 +17,7 @@ namespace SHDocVw
 	[TypeIdentifier]
 	[DefaultMember("Name")]
 	[Guid("D30C1661-CDAF-11D0-8A3E-00C04FC9E26E")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 	[ComImport]
 	public interface IWebBrowser2 : IWebBrowserApp, IWebBrowser
 	{

@@ -54,6 +54,8 @@ namespace Elvidor.SystemUpdate
         Upload_BadPatchFile,//下载固件出错
         Upload_NoConnection,
         Upload_UploadFail,//固件上传失败
+
+        NONE = Succeed,
     }
 
     public interface IOtaJob

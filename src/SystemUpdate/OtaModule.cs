@@ -540,7 +540,7 @@ namespace Elvidor.SystemUpdate
             postData = postData.Replace("$MODE", _mode);
             postData = postData.Replace("$BETA", _betaV2);
 
-                string url = "http://ota-json.example/getapi/Query_Update";
+                string url = WebServiceApi.OtaJsonQueryUrl;
                 byte[] requestEncoding = ASCIIEncoding.ASCII.GetBytes(postData);
                 var input = new MemoryStream();
                 IHttpService httpService = Configurator.GetManager().CreateWebService("WebServiceStrategy");
@@ -641,7 +641,7 @@ namespace Elvidor.SystemUpdate
                 content.Append("</request>");
 
 
-            string url = "http://ota-xml.example/getapi/Query_Update";
+            string url = WebServiceApi.OtaXmlQueryUrl;
             byte[] requestEncoding = ASCIIEncoding.ASCII.GetBytes(content.ToString());
             var input = new MemoryStream();
             IHttpService httpService = Configurator.GetManager().CreateWebService("WebServiceStrategy");

@@ -2,6 +2,7 @@ namespace Elvidor.Backup.Internal
 {
     public enum BackupState
     {
+        BS_Init,//初始状态
         BS_DataLoading,
         BS_DataLoadSucceed,
         BS_DoingBackup,

@@ -8,6 +8,7 @@ namespace Elvidor.Business.Model
         installing,
         install_failed,
         install_succeed,
-        ReadyToInstall
+        ReadyToInstall,
+        ReadyToDownload = downloading   //尚未下载完成（初始状态或正在下载）
     }
 }

@@ -14,7 +14,8 @@ namespace Elvidor.GarbageClean.Internal
         AutorunAppInfo = 10,//开启启动应用
         RecommendAppInfo = 11, //推荐应用
         UselessAPKs = 12, //已安装冗余安装包
-        BigFileInfo = 13//大文件
+        BigFileInfo = 13,//大文件
+        DuplicateFiles = 14//重复文件
     }
 
     public enum GarbageType

@@ -7,7 +7,8 @@ namespace Elvidor.GarbageClean.Internal
     {
         IsScanning = 1,
         ReturnResult,
-        Done
+        Done,
+        Finished = Done
     }
 
     public enum ScanType

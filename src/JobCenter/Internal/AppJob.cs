@@ -15,6 +15,7 @@ using Elvidor.Directory;
 
 namespace Elvidor.JobCenter.Internal
 {
+    using PerformanceCounter = Elvidor.Statis.PerformanceCounter;
     public class AppJob : EntityModelBase, IAppJob
     {
         public static readonly AppJob Empty = new AppJob() { AppPackageName = ".." };

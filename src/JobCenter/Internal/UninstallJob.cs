@@ -5,6 +5,7 @@ using Yzf.Threading;
 
 namespace Elvidor.JobCenter.Internal
 {
+    using PerformanceCounter = Elvidor.Statis.PerformanceCounter;
     class UninstallJob : IUninstallAppJob
     {
         public ScheduleFromType ScheduleFrom { get; set; }

@@ -1,7 +1,6 @@
 #region 引用
 using Elvidor.Business;
 using Elvidor.Business.Model;
-using Elvidor.Common;
 using Elvidor.Config;
 using Elvidor.JobCenter;
 using Elvidor.JobCenter.Internal;
@@ -398,7 +397,7 @@ namespace Elvidor.Local.Internal
             }
 
             var recommendDBAccess = new RecommendDbAccess();
-            var remoteAppRecords = recommendDBAccess.SelectAll(hasIconData:true);
+            var remoteAppRecords = recommendDBAccess.SelectAll(true);
             if (remoteAppRecords != null)
             {
                 foreach (var item in remoteAppRecords)

@@ -187,14 +187,14 @@ namespace Elvidor.Phone.Internal
 			ConnectionDeviceAbstract connectionDeviceAbstract;
 			lock (this)
 			{
-				connectionDeviceAbstract = this._cachedDeviceList.Find((ConnectionDeviceAbstract it) => it.DeviceState == ConnDeviceState.WifiRecognized && (it.ConnectionState == ConnectionState.NoneConnect || it.ConnectionState == ConnectionState.ConnectFailed));
+				connectionDeviceAbstract = this._cachedDeviceList.Find((ConnectionDeviceAbstract it) => it.DeviceState == ConnDeviceState.WifiRecognized && (it.ConnectionState == ConnectionState.Ready || it.ConnectionState == ConnectionState.ConnectFailed));
 				if (connectionDeviceAbstract == null)
 				{
-					connectionDeviceAbstract = this._cachedDeviceList.Find((ConnectionDeviceAbstract it) => it.DeviceState == ConnDeviceState.OdbOnline && (it.ConnectionState == ConnectionState.NoneConnect || it.ConnectionState == ConnectionState.SoketBroken));
+					connectionDeviceAbstract = this._cachedDeviceList.Find((ConnectionDeviceAbstract it) => it.DeviceState == ConnDeviceState.OdbOnline && (it.ConnectionState == ConnectionState.Ready || it.ConnectionState == ConnectionState.SoketBroken));
 				}
 				if (connectionDeviceAbstract == null)
 				{
-					connectionDeviceAbstract = this._cachedDeviceList.Find((ConnectionDeviceAbstract it) => (it.DeviceState == ConnDeviceState.AdbOnline || it.DeviceState == ConnDeviceState.AdbAuthRequest) && (it.ConnectionState == ConnectionState.NoneConnect || it.ConnectionState == ConnectionState.SoketBroken));
+					connectionDeviceAbstract = this._cachedDeviceList.Find((ConnectionDeviceAbstract it) => (it.DeviceState == ConnDeviceState.AdbOnline || it.DeviceState == ConnDeviceState.AdbAuthRequest) && (it.ConnectionState == ConnectionState.Ready || it.ConnectionState == ConnectionState.SoketBroken));
 				}
 			}
 			return connectionDeviceAbstract;

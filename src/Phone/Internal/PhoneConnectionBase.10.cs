@@ -57,7 +57,7 @@ namespace Elvidor.Phone.Internal
 
                 byte[] buffer = stream.ReadRaw();
 
-                ret = eventsocket.Send2(buffer, 0, buffer.Length, DefaultTimeout, out sendBytes);
+                ret = eventsocket.Send2(buffer, 0, buffer.Length, DefaultTimeout, ref sendBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(QueryAllStorage)EventSocket Send2 failed. " + ret);
@@ -69,7 +69,7 @@ namespace Elvidor.Phone.Internal
 
             {
                 byte[] buffer = new byte[ProtocalStream.HEADERSIZE];
-                ret = eventsocket.Receive2(buffer, 0, buffer.Length, DefaultTimeout, out recvBytes);
+                ret = eventsocket.Receive2(buffer, 0, buffer.Length, DefaultTimeout, ref recvBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(QueryAllStorage)EventSocket Receive2 failed. " + ret);
@@ -114,7 +114,7 @@ namespace Elvidor.Phone.Internal
                 }
 
                 byte[] recvdata = new byte[recvheader.PayloadLength];
-                ret = eventsocket.Receive2(recvdata, 0, recvdata.Length, DefaultTimeout, out recvBytes);
+                ret = eventsocket.Receive2(recvdata, 0, recvdata.Length, DefaultTimeout, ref recvBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(QueryAllStorage)EventSocket Receive2 failed. " + ret);
@@ -164,7 +164,7 @@ namespace Elvidor.Phone.Internal
 
                 byte[] buffer = stream.ReadRaw();
 
-                ret = eventsocket.Send2(buffer, 0, buffer.Length, DefaultTimeout, out sendBytes);
+                ret = eventsocket.Send2(buffer, 0, buffer.Length, DefaultTimeout, ref sendBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(QueryAllMemory)EventSocket Send2 failed. " + ret);
@@ -176,7 +176,7 @@ namespace Elvidor.Phone.Internal
 
             {
                 byte[] buffer = new byte[ProtocalStream.HEADERSIZE];
-                ret = eventsocket.Receive2(buffer, 0, buffer.Length, DefaultTimeout, out recvBytes);
+                ret = eventsocket.Receive2(buffer, 0, buffer.Length, DefaultTimeout, ref recvBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(QueryAllMemory)EventSocket Receive2 failed. " + ret);
@@ -221,7 +221,7 @@ namespace Elvidor.Phone.Internal
                 }
 
                 byte[] recvdata = new byte[recvheader.PayloadLength];
-                ret = eventsocket.Receive2(recvdata, 0, recvdata.Length, DefaultTimeout, out recvBytes);
+                ret = eventsocket.Receive2(recvdata, 0, recvdata.Length, DefaultTimeout, ref recvBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(QueryAllMemory)EventSocket Receive2 failed. " + ret);
@@ -278,7 +278,7 @@ namespace Elvidor.Phone.Internal
 
                 byte[] buffer = stream.ReadRaw();
 
-                ret = eventsocket.Send2(buffer, 0, buffer.Length, InfiniteTimeout, out sendBytes);
+                ret = eventsocket.Send2(buffer, 0, buffer.Length, InfiniteTimeout, ref sendBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(MovePackage)EventSocket Send2 failed. " + ret);
@@ -290,7 +290,7 @@ namespace Elvidor.Phone.Internal
 
             {
                 byte[] buffer = new byte[ProtocalStream.HEADERSIZE];
-                ret = eventsocket.Receive2(buffer, 0, buffer.Length, InfiniteTimeout, out recvBytes);
+                ret = eventsocket.Receive2(buffer, 0, buffer.Length, InfiniteTimeout, ref recvBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(MovePackage)EventSocket Receive2 failed. " + ret);
@@ -337,7 +337,7 @@ namespace Elvidor.Phone.Internal
                 }
 
                 byte[] recvdata = new byte[recvheader.PayloadLength];
-                ret = eventsocket.Receive2(recvdata, 0, recvdata.Length, InfiniteTimeout, out recvBytes);
+                ret = eventsocket.Receive2(recvdata, 0, recvdata.Length, InfiniteTimeout, ref recvBytes);
                 if (ret != (int)SocketError.SUCCESS)
                 {
                     _logger.Error("(MovePackage)EventSocket Receive2 failed. " + ret);

@@ -44,8 +44,8 @@ namespace Elvidor.Phone.Internal
             using (ProtocalStream ps = new ProtocalStream())
             {
                 ProtocalHeader header = new ProtocalHeader();
-                header.ModuleId = (uint)ModuleEnum.ModCleanTrash;
-                header.CommandId = (uint)CleanCommandEnum.CmdUpdateGarbage;
+                header.ModuleId = (byte)ModuleEnum.ModCleanTrash;
+                header.CommandId = (byte)CleanCommandEnum.CmdUpdateGarbage;
                 header.RecordCount = 1;
 
                 header.WriteToProtocalStream(ps);
@@ -54,7 +54,7 @@ namespace Elvidor.Phone.Internal
                 ps.RewritePayloadLength();
 
                 data = ps.ReadRaw();
-                errNo = eventSocket.Send2(data, 0, data.Length, LongTimeout, out sendTotal);
+                errNo = eventSocket.Send2(data, 0, data.Length, LongTimeout, ref sendTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(ImportGarbageScanConfigFile)EventSocket frist Send2 failed. " + errNo);
@@ -67,7 +67,7 @@ namespace Elvidor.Phone.Internal
 
             //step2
             byte[] buffer = new byte[15];
-            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
             if (errNo != 0)
             {
                 _logger.Error("(ImportGarbageScanConfigFile)EventSocket frist Receive2 failed. " + errNo);
@@ -91,11 +91,11 @@ namespace Elvidor.Phone.Internal
 
 
 
-            if (!header1.CheckModule((uint)ModuleEnum.ModCleanTrash, _logger)) { 
+            if (!header1.CheckModule((byte)ModuleEnum.ModCleanTrash, _logger)) { 
                 eventSocket.Dispose();
                 return false; 
             }
-            if (!header1.CheckCommand((uint)CleanCommandEnum.CmdUpdateGarbage, _logger)) { 
+            if (!header1.CheckCommand((byte)CleanCommandEnum.CmdUpdateGarbage, _logger)) { 
                 eventSocket.Dispose();
                 return false; 
             }
@@ -118,7 +118,7 @@ namespace Elvidor.Phone.Internal
 
             //step3
             buffer = new byte[header1.PayloadLength];
-            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
             if (errNo != 0)
             {
                 _logger.Error("(ImportGarbageScanConfigFile)EventSocket First Receive2 failed. " + errNo);
@@ -164,8 +164,8 @@ namespace Elvidor.Phone.Internal
                 using (ProtocalStream ps = new ProtocalStream())
                 {
                     ProtocalHeader header = new ProtocalHeader();
-                    header.ModuleId = (uint)ModuleEnum.ModCleanTrash;
-                    header.CommandId = (uint)CleanCommandEnum.CmdUpdateGarbage;
+                    header.ModuleId = (byte)ModuleEnum.ModCleanTrash;
+                    header.CommandId = (byte)CleanCommandEnum.CmdUpdateGarbage;
                     header.RecordCount = 1;
 
                     header.WriteToProtocalStream(ps);
@@ -174,7 +174,7 @@ namespace Elvidor.Phone.Internal
                     ps.RewritePayloadLength();
 
                     data1 = ps.ReadRaw();
-                    errNo = eventSocket.Send2(data1, 0, data1.Length, LongTimeout, out sendTotal);
+                    errNo = eventSocket.Send2(data1, 0, data1.Length, LongTimeout, ref sendTotal);
                     if (errNo != 0)
                     {
                         _logger.Error("(ImportGarbageScanConfigFile) 2 EventSocket first Send2 failed. " + errNo);
@@ -186,7 +186,7 @@ namespace Elvidor.Phone.Internal
 
                 // step5
                 buffer = new byte[15];
-                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(ImportGarbageScanConfigFile)EventSocket first Receive2 failed. " + errNo);
@@ -208,11 +208,11 @@ namespace Elvidor.Phone.Internal
                     return false;
                 }
 
-                if (!header5.CheckModule((uint)ModuleEnum.ModCleanTrash, _logger)) { 
+                if (!header5.CheckModule((byte)ModuleEnum.ModCleanTrash, _logger)) { 
                     eventSocket.Dispose();
                     return false; 
                 }
-                if (!header5.CheckCommand((uint)CleanCommandEnum.CmdUpdateGarbage, _logger)) { 
+                if (!header5.CheckCommand((byte)CleanCommandEnum.CmdUpdateGarbage, _logger)) { 
                     eventSocket.Dispose();
                     return false; 
                 }
@@ -235,7 +235,7 @@ namespace Elvidor.Phone.Internal
 
                 //step6
                 buffer = new byte[header5.PayloadLength];
-                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(ImportGarbageScanConfigFile)EventSocket First Receive2 failed. " + errNo);
@@ -308,8 +308,8 @@ namespace Elvidor.Phone.Internal
             using (ProtocalStream ps = new ProtocalStream())
             {
                 ProtocalHeader header = new ProtocalHeader();
-                header.ModuleId = (uint)ModuleEnum.ModCleanTrash;
-                header.CommandId = (uint)CleanCommandEnum.CmdUpdateMemory;
+                header.ModuleId = (byte)ModuleEnum.ModCleanTrash;
+                header.CommandId = (byte)CleanCommandEnum.CmdUpdateMemory;
                 header.RecordCount = 1;
 
                 header.WriteToProtocalStream(ps);
@@ -318,7 +318,7 @@ namespace Elvidor.Phone.Internal
                 ps.RewritePayloadLength();
 
                 data = ps.ReadRaw();
-                errNo = eventSocket.Send2(data, 0, data.Length, LongTimeout, out sendTotal);
+                errNo = eventSocket.Send2(data, 0, data.Length, LongTimeout, ref sendTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(SecureImportMemoryCleanConfigFile)EventSocket frist Send2 failed. " + errNo);
@@ -330,7 +330,7 @@ namespace Elvidor.Phone.Internal
 
             // step2
             byte[] buffer = new byte[15];
-            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
             if (errNo != 0)
             {
                 _logger.Error("(SecureImportMemoryCleanConfigFile)EventSocket frist Receive2 failed. " + errNo);
@@ -354,11 +354,11 @@ namespace Elvidor.Phone.Internal
 
             
 
-            if (!header1.CheckModule((uint)ModuleEnum.ModCleanTrash, _logger)) { 
+            if (!header1.CheckModule((byte)ModuleEnum.ModCleanTrash, _logger)) { 
                 eventSocket.Dispose();
                 return false; 
             }
-            if (!header1.CheckCommand((uint)CleanCommandEnum.CmdUpdateMemory, _logger)) { 
+            if (!header1.CheckCommand((byte)CleanCommandEnum.CmdUpdateMemory, _logger)) { 
                 eventSocket.Dispose();
                 return false; 
             }
@@ -381,7 +381,7 @@ namespace Elvidor.Phone.Internal
 
             // step3
             buffer = new byte[header1.PayloadLength];
-            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
             if (errNo != 0)
             {
                 _logger.Error("(SecureImportMemoryCleanConfigFile)EventSocket First Receive2 failed. " + errNo);
@@ -425,9 +425,9 @@ namespace Elvidor.Phone.Internal
                 using (ProtocalStream ps = new ProtocalStream())
                 {
                     ProtocalHeader header = new ProtocalHeader();
-                    header.ModuleId = (uint)ModuleEnum.ModCleanTrash;
-                    header.CommandId = (uint)CleanCommandEnum.CmdUpdateMemory;
-                    header.RecordCount = (uint)appCleanInfoList.Count;
+                    header.ModuleId = (byte)ModuleEnum.ModCleanTrash;
+                    header.CommandId = (byte)CleanCommandEnum.CmdUpdateMemory;
+                    header.RecordCount = (int)appCleanInfoList.Count;
 
                     header.WriteToProtocalStream(ps);
                     ps.WriteBool(false);
@@ -438,7 +438,7 @@ namespace Elvidor.Phone.Internal
 
                     ps.RewritePayloadLength();
                     data1 = ps.ReadRaw();
-                    errNo = eventSocket.Send2(data1, 0, data1.Length, LongTimeout, out sendTotal);
+                    errNo = eventSocket.Send2(data1, 0, data1.Length, LongTimeout, ref sendTotal);
                     if (errNo != 0)
                     {
                         _logger.Error("(SecureImportMemoryCleanConfigFile) 2 EventSocket frist Send2 failed. " + errNo);
@@ -450,7 +450,7 @@ namespace Elvidor.Phone.Internal
 
                 // step5
                 buffer = new byte[15];
-                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(SecureImportMemoryCleanConfigFile)EventSocket frist Receive2 failed. " + errNo);
@@ -472,11 +472,11 @@ namespace Elvidor.Phone.Internal
                     return false;
                 }
 
-                if (!header5.CheckModule((uint)ModuleEnum.ModCleanTrash, _logger)) { 
+                if (!header5.CheckModule((byte)ModuleEnum.ModCleanTrash, _logger)) { 
                     eventSocket.Dispose();
                     return false; 
                 }
-                if (!header5.CheckCommand((uint)CleanCommandEnum.CmdUpdateMemory, _logger)) { 
+                if (!header5.CheckCommand((byte)CleanCommandEnum.CmdUpdateMemory, _logger)) { 
                     eventSocket.Dispose();
                     return false; 
                 }
@@ -499,7 +499,7 @@ namespace Elvidor.Phone.Internal
 
                 //step6
                 buffer = new byte[header5.PayloadLength];
-                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(SecureImportMemoryCleanConfigFile)EventSocket First Receive2 failed. " + errNo);
@@ -554,8 +554,8 @@ namespace Elvidor.Phone.Internal
             using (ProtocalStream ps = new ProtocalStream())
             {
                 ProtocalHeader header = new ProtocalHeader();
-                header.ModuleId = (uint)ModuleEnum.ModCleanTrash;
-                header.CommandId = (uint)CleanCommandEnum.CmdUpdateAutorunApp;
+                header.ModuleId = (byte)ModuleEnum.ModCleanTrash;
+                header.CommandId = (byte)CleanCommandEnum.CmdUpdateAutorunApp;
                 header.RecordCount = 1;
 
                 header.WriteToProtocalStream(ps);
@@ -564,7 +564,7 @@ namespace Elvidor.Phone.Internal
                 ps.RewritePayloadLength();
 
                 data = ps.ReadRaw();
-                errNo = eventSocket.Send2(data, 0, data.Length, LongTimeout, out sendTotal);
+                errNo = eventSocket.Send2(data, 0, data.Length, LongTimeout, ref sendTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(SecureImportAutorunAppCleanConfigFile)EventSocket frist Send2 failed. " + errNo);
@@ -576,7 +576,7 @@ namespace Elvidor.Phone.Internal
 
             // step2
             byte[] buffer = new byte[15];
-            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
             if (errNo != 0)
             {
                 _logger.Error("(SecureImportAutorunAppCleanConfigFile)EventSocket frist Receive2 failed. " + errNo);
@@ -600,11 +600,11 @@ namespace Elvidor.Phone.Internal
 
           
 
-            if (!header1.CheckModule((uint)ModuleEnum.ModCleanTrash, _logger)) { 
+            if (!header1.CheckModule((byte)ModuleEnum.ModCleanTrash, _logger)) { 
                 eventSocket.Dispose();
                 return false; 
             }
-            if (!header1.CheckCommand((uint)CleanCommandEnum.CmdUpdateAutorunApp, _logger)) { 
+            if (!header1.CheckCommand((byte)CleanCommandEnum.CmdUpdateAutorunApp, _logger)) { 
                 eventSocket.Dispose();
                 return false; 
             }
@@ -627,7 +627,7 @@ namespace Elvidor.Phone.Internal
 
             // step3
             buffer = new byte[header1.PayloadLength];
-            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+            errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
             if (errNo != 0)
             {
                 _logger.Error("(SecureImportAutorunAppCleanConfigFile)EventSocket First Receive2 failed. " + errNo);
@@ -671,9 +671,9 @@ namespace Elvidor.Phone.Internal
                 using (ProtocalStream ps = new ProtocalStream())
                 {
                     ProtocalHeader header = new ProtocalHeader();
-                    header.ModuleId = (uint)ModuleEnum.ModCleanTrash;
-                    header.CommandId = (uint)CleanCommandEnum.CmdUpdateAutorunApp;
-                    header.RecordCount = (uint)appCleanInfoList.Count;
+                    header.ModuleId = (byte)ModuleEnum.ModCleanTrash;
+                    header.CommandId = (byte)CleanCommandEnum.CmdUpdateAutorunApp;
+                    header.RecordCount = (int)appCleanInfoList.Count;
 
                     header.WriteToProtocalStream(ps);
                     ps.WriteBool(false);
@@ -683,7 +683,7 @@ namespace Elvidor.Phone.Internal
 
                     ps.RewritePayloadLength();
                     data1 = ps.ReadRaw();
-                    errNo = eventSocket.Send2(data1, 0, data1.Length, LongTimeout, out sendTotal);
+                    errNo = eventSocket.Send2(data1, 0, data1.Length, LongTimeout, ref sendTotal);
                     if (errNo != 0)
                     {
                         _logger.Error("(SecureImportAutorunAppCleanConfigFile) 2 EventSocket frist Send2 failed. " + errNo);
@@ -695,7 +695,7 @@ namespace Elvidor.Phone.Internal
 
                 // step5
                 buffer = new byte[15];
-                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(SecureImportAutorunAppCleanConfigFile)EventSocket frist Receive2 failed. " + errNo);
@@ -717,11 +717,11 @@ namespace Elvidor.Phone.Internal
                     return false;
                 }
 
-                if (!header5.CheckModule((uint)ModuleEnum.ModCleanTrash, _logger)) { 
+                if (!header5.CheckModule((byte)ModuleEnum.ModCleanTrash, _logger)) { 
                     eventSocket.Dispose();
                     return false; 
                 }
-                if (!header5.CheckCommand((uint)CleanCommandEnum.CmdUpdateAutorunApp, _logger)) { 
+                if (!header5.CheckCommand((byte)CleanCommandEnum.CmdUpdateAutorunApp, _logger)) { 
                     eventSocket.Dispose();
                     return false; 
                 }
@@ -744,7 +744,7 @@ namespace Elvidor.Phone.Internal
 
                 //step6
                 buffer = new byte[header5.PayloadLength];
-                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, out recvTotal);
+                errNo = eventSocket.Receive2(buffer, 0, buffer.Length, LongTimeout, ref recvTotal);
                 if (errNo != 0)
                 {
                     _logger.Error("(SecureImportAutorunAppCleanConfigFile)EventSocket First Receive2 failed. " + errNo);

@@ -55,8 +55,8 @@ namespace Elvidor.Phone.Internal
             {
                 ProtocalHeader header = new ProtocalHeader()
                 {
-                    ModuleId = (uint)ZjbModuleType.GarbageCleanModule,
-                    CommandId = (uint)GarbageCleanCommandId.QueryGarbageInfoReq,
+                    ModuleId = (byte)ZjbModuleType.GarbageCleanModule,
+                    CommandId = (byte)GarbageCleanCommandId.QueryGarbageInfoReq,
                     RecordCount = 1
                 };
                 header.WriteToProtocalStream(request);
@@ -98,13 +98,13 @@ namespace Elvidor.Phone.Internal
                 return false;
             }
 
-            if (resph.CheckModule((uint)ZjbModuleType.GarbageCleanModule, _logger) == false)
+            if (resph.CheckModule((byte)ZjbModuleType.GarbageCleanModule, _logger) == false)
             {
                 esock.Dispose();
                 return false;
             }
 
-            if (resph.CheckCommand((uint)GarbageCleanCommandId.QueryGarbageInfoReq, _logger) == false)
+            if (resph.CheckCommand((byte)GarbageCleanCommandId.QueryGarbageInfoReq, _logger) == false)
             {
                 esock.Dispose();
                 return false;
@@ -177,13 +177,13 @@ namespace Elvidor.Phone.Internal
                     return false;
                 }
 
-                if (resp.CheckModule((uint)ZjbModuleType.GarbageCleanModule, _logger) == false)
+                if (resp.CheckModule((byte)ZjbModuleType.GarbageCleanModule, _logger) == false)
                 {
                     esock.Dispose();
                     return false;
                 }
 
-                if (resp.CheckCommand((uint)GarbageCleanCommandId.QueryGarbageInfoReq, _logger) == false)
+                if (resp.CheckCommand((byte)GarbageCleanCommandId.QueryGarbageInfoReq, _logger) == false)
                 {
                     esock.Dispose();
                     return false;
@@ -515,8 +515,8 @@ namespace Elvidor.Phone.Internal
             {
                 ProtocalHeader header = new ProtocalHeader()
                 {
-                    ModuleId = (uint)ZjbModuleType.GarbageCleanModule,
-                    CommandId = (uint)GarbageCleanCommandId.CleanGarbageInfoReq,
+                    ModuleId = (byte)ZjbModuleType.GarbageCleanModule,
+                    CommandId = (byte)GarbageCleanCommandId.CleanGarbageInfoReq,
                     RecordCount = 1
                 };
                 header.WriteToProtocalStream(request);
@@ -558,13 +558,13 @@ namespace Elvidor.Phone.Internal
                 return false;
             }
 
-            if (resph.CheckModule((uint)ZjbModuleType.GarbageCleanModule, _logger) == false)
+            if (resph.CheckModule((byte)ZjbModuleType.GarbageCleanModule, _logger) == false)
             {
                 esock.Dispose();
                 return false;
             }
 
-            if (resph.CheckCommand((uint)GarbageCleanCommandId.CleanGarbageInfoReq, _logger) == false)
+            if (resph.CheckCommand((byte)GarbageCleanCommandId.CleanGarbageInfoReq, _logger) == false)
             {
                 esock.Dispose();
                 return false;
@@ -655,13 +655,13 @@ namespace Elvidor.Phone.Internal
                     return false;
                 }
 
-                if (resp.CheckModule((uint)ZjbModuleType.GarbageCleanModule, _logger) == false)
+                if (resp.CheckModule((byte)ZjbModuleType.GarbageCleanModule, _logger) == false)
                 {
                     esock.Dispose();
                     return false;
                 }
 
-                if (resp.CheckCommand((uint)GarbageCleanCommandId.CleanGarbageInfoReq, _logger) == false)
+                if (resp.CheckCommand((byte)GarbageCleanCommandId.CleanGarbageInfoReq, _logger) == false)
                 {
                     esock.Dispose();
                     return false;

@@ -49,7 +49,7 @@ namespace Elvidor.Phone.Internal
                 stream.RewritePayloadLength();
 
                 byte[] buff = stream.ReadRaw();
-                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, out sendlen);
+                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, ref sendlen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(CreateContactGroup)EventSocket Send2 failed. " + iRet);
@@ -59,7 +59,7 @@ namespace Elvidor.Phone.Internal
             }
             // wait for result
             byte[] headerBuff = new byte[15];
-            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(CreateContactGroup)EventSocket Receive2 failed. " + iRet);
@@ -99,7 +99,7 @@ namespace Elvidor.Phone.Internal
             }
 
             byte[] buffer = new byte[recvHeader.PayloadLength];
-            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(CreateContactGroup)EventSocket Receive2 failed. " + iRet);
@@ -151,7 +151,7 @@ namespace Elvidor.Phone.Internal
                 hdr.WriteToProtocalStream(stream);
 
                 byte[] buff = stream.ReadRaw();
-                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, out sendlen);
+                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, ref sendlen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(LoadContactList)EventSocket Send2 failed. " + iRet);
@@ -161,7 +161,7 @@ namespace Elvidor.Phone.Internal
             }
             // wait for result
             byte[] headerBuff = new byte[15];
-            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(LoadContactList)EventSocket Receive2 failed. " + iRet);
@@ -201,7 +201,7 @@ namespace Elvidor.Phone.Internal
             }
 
             byte[] buffer = new byte[recvHeader.PayloadLength];
-            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(LoadContactList)EventSocket Receive2 failed. " + iRet);
@@ -251,7 +251,7 @@ namespace Elvidor.Phone.Internal
                 };
                 hdr.WriteToProtocalStream(stream);
                 byte[] buff = stream.ReadRaw();
-                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, out sendlen);
+                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, ref sendlen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(LoadContactList)EventSocket Send2 failed. " + iRet);
@@ -262,7 +262,7 @@ namespace Elvidor.Phone.Internal
             // wait for result
             {
                 byte[] headerBuff = new byte[15];
-                iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+                iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(LoadContactList)EventSocket Receive2 failed. " + iRet);
@@ -295,7 +295,7 @@ namespace Elvidor.Phone.Internal
             {
                 Statis.PerformanceCounter.Set3();
                 byte[] headerBuff = new byte[15];
-                iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+                iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(LoadContactList)EventSocket Receive2 failed. " + iRet);
@@ -334,7 +334,7 @@ namespace Elvidor.Phone.Internal
                 }
 
                 byte[] buffer = new byte[recvHeader.PayloadLength];
-                iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, out reclen);
+                iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, ref reclen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(LoadContactList)EventSocket Receive2 failed. " + iRet);
@@ -435,7 +435,7 @@ namespace Elvidor.Phone.Internal
 
                 stream.RewritePayloadLength();
                 byte[] buff = stream.ReadRaw();
-                iRet = sock.Send2(buff, 0, buff.Length, this.DefaultTimeout, out sendlen);
+                iRet = sock.Send2(buff, 0, buff.Length, this.DefaultTimeout, ref sendlen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(LoadContactDetail)EventSocket Send2 failed. " + iRet);
@@ -445,7 +445,7 @@ namespace Elvidor.Phone.Internal
             }
             // wait for result
             byte[] headerBuff = new byte[15];
-            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(LoadContactDetail)EventSocket Receive2 failed. " + iRet);
@@ -485,7 +485,7 @@ namespace Elvidor.Phone.Internal
             }
 
             byte[] buffer = new byte[recvHeader.PayloadLength];
-            iRet = sock.Receive2(buffer, 0, buffer.Length, this.DefaultTimeout, out reclen);
+            iRet = sock.Receive2(buffer, 0, buffer.Length, this.DefaultTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(LoadContactDetail)EventSocket Receive2 failed. " + iRet);
@@ -540,7 +540,7 @@ namespace Elvidor.Phone.Internal
                 stream.RewritePayloadLength();
                 byte[] buff = stream.ReadRaw();
 
-                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, out sendlen);
+                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, ref sendlen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(CreateMultiContact)EventSocket Send2 failed. " + iRet);
@@ -550,7 +550,7 @@ namespace Elvidor.Phone.Internal
             }
             // wait for result
             byte[] headerBuff = new byte[15];
-            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(CreateMultiContact)EventSocket Receive2 failed. " + iRet);
@@ -590,7 +590,7 @@ namespace Elvidor.Phone.Internal
             }
 
             byte[] buffer = new byte[recvHeader.PayloadLength];
-            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(CreateMultiContact)EventSocket Receive2 failed. " + iRet);
@@ -654,7 +654,7 @@ namespace Elvidor.Phone.Internal
                 stream.RewritePayloadLength();
                 byte[] buff = stream.ReadRaw();
 
-                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, out sendlen);
+                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, ref sendlen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(PimDelectContact)EventSocket Send2 failed. " + iRet);
@@ -664,7 +664,7 @@ namespace Elvidor.Phone.Internal
             }
             // wait for result
             byte[] headerBuff = new byte[15];
-            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(PimDelectContact)EventSocket Receive2 failed. " + iRet);
@@ -704,7 +704,7 @@ namespace Elvidor.Phone.Internal
             }
 
             byte[] buffer = new byte[recvHeader.PayloadLength];
-            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(PimDelectContact)EventSocket Receive2 failed. " + iRet);
@@ -768,7 +768,7 @@ namespace Elvidor.Phone.Internal
                 stream.RewritePayloadLength();
                 byte[] buff = stream.ReadRaw();
 
-                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, out sendlen);
+                iRet = sock.Send2(buff, 0, buff.Length, this.LongTimeout, ref sendlen);
                 if (iRet != 0)
                 {
                     this._logger.Error("(PimUptateContact)EventSocket Send2 failed. " + iRet);
@@ -778,7 +778,7 @@ namespace Elvidor.Phone.Internal
             }
             // wait for result
             byte[] headerBuff = new byte[15];
-            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(headerBuff, 0, headerBuff.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(PimUptateContact)EventSocket Receive2 failed. " + iRet);
@@ -818,7 +818,7 @@ namespace Elvidor.Phone.Internal
             }
 
             byte[] buffer = new byte[recvHeader.PayloadLength];
-            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, out reclen);
+            iRet = sock.Receive2(buffer, 0, buffer.Length, this.LongTimeout, ref reclen);
             if (iRet != 0)
             {
                 this._logger.Error("(PimUptateContact)EventSocket Receive2 failed. " + iRet);

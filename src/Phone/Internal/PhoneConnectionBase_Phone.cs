@@ -5,6 +5,7 @@ using Elvidor.Backup;
 using Elvidor.Sockets;
 using Elvidor.Statis;
 using System.Diagnostics;
+using ModuleInterface = Elvidor.Statis.ModuleInterface;
 
 namespace Elvidor.Phone.Internal
 {
@@ -34,7 +35,7 @@ namespace Elvidor.Phone.Internal
 
                 // 发送命令
                 var reqBuffer = ps.ReadRaw();
-                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, DefaultTimeout, out inBytes);
+                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, DefaultTimeout, ref inBytes);
                 if (0 != errorCode)
                 {
                     _logger.Error("(LoadPhotoList)EventSocket Send2 failed. " + errorCode);
@@ -46,7 +47,7 @@ namespace Elvidor.Phone.Internal
 
             // 接收响应的头部数据
             var respHeaderBuffer = new byte[15];
-            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(LoadPhotoList)EventSocket Receive2 failed. " + errorCode);
@@ -98,7 +99,7 @@ namespace Elvidor.Phone.Internal
 
             // 接收响应的数据
             var respBuffer = new byte[respHeader.PayloadLength];
-            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, DefaultTimeout, out outBytes);
+            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, DefaultTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(LoadPhotoList)EventSocket Receive2 failed. " + errorCode);
@@ -210,7 +211,7 @@ namespace Elvidor.Phone.Internal
                 ps.RewritePayloadLength();
                 // 发送命令
                 var reqBuffer = ps.ReadRaw();
-                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, MiddleTimeout, out inBytes);
+                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, MiddleTimeout, ref inBytes);
                 if (0 != errorCode)
                 {
                     _logger.Error("(LoadPhotoThumb 1)EventSocket Send2 failed. " + errorCode);
@@ -222,7 +223,7 @@ namespace Elvidor.Phone.Internal
 
             // 接收响应的头部数据
             var respHeaderBuffer = new byte[15];
-            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, MiddleTimeout, out outBytes);
+            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, MiddleTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(LoadPhotoThumb 2)EventSocket Receive2 failed. " + errorCode);
@@ -273,7 +274,7 @@ namespace Elvidor.Phone.Internal
             }
             // 接收响应的数据
             var respBuffer = new byte[respHeader.PayloadLength];
-            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, MiddleTimeout, out outBytes);
+            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, MiddleTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(LoadPhotoThumb 6)EventSocket Receive2 failed. " + errorCode);
@@ -342,7 +343,7 @@ namespace Elvidor.Phone.Internal
                 ps.RewritePayloadLength();
                 // 发送命令
                 var reqBuffer = ps.ReadRaw();
-                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, out inBytes);
+                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, ref inBytes);
                 if (0 != errorCode)
                 {
                     _logger.Error("(DeletePhoto)EventSocket Send2 failed. " + errorCode);
@@ -354,7 +355,7 @@ namespace Elvidor.Phone.Internal
 
             // 接收响应的头部数据
             var respHeaderBuffer = new byte[15];
-            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(DeletePhoto)EventSocket Receive2 failed. " + errorCode);
@@ -395,7 +396,7 @@ namespace Elvidor.Phone.Internal
             }
             // 接收响应的数据
             var respBuffer = new byte[respHeader.PayloadLength];
-            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(DeletePhoto)EventSocket Receive2 failed. " + errorCode);
@@ -461,7 +462,7 @@ namespace Elvidor.Phone.Internal
                 ps.RewritePayloadLength();
                 // 发送命令
                 var reqBuffer = ps.ReadRaw();
-                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, out inBytes);
+                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, ref inBytes);
                 if (0 != errorCode)
                 {
                     _logger.Error("(ImportPhoto)EventSocket Send2 failed. " + errorCode);
@@ -472,7 +473,7 @@ namespace Elvidor.Phone.Internal
 
             // 接收响应的头部数据
             var respHeaderBuffer = new byte[15];
-            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(ImportPhoto)EventSocket Receive2 failed. " + errorCode);
@@ -509,7 +510,7 @@ namespace Elvidor.Phone.Internal
             }
             // 接收响应的数据
             var respBuffer = new byte[respHeader.PayloadLength];
-            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(ImportPhoto)EventSocket Receive2 failed. " + errorCode);
@@ -578,7 +579,7 @@ namespace Elvidor.Phone.Internal
                 ps.RewritePayloadLength();
                 // 发送命令
                 var reqBuffer = ps.ReadRaw();
-                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, out inBytes);
+                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, ref inBytes);
                 if (0 != errorCode)
                 {
                     _logger.Error("(UpdatePhoto)EventSocket Send2 failed. " + errorCode);
@@ -589,7 +590,7 @@ namespace Elvidor.Phone.Internal
 
             // 接收响应的头部数据
             var respHeaderBuffer = new byte[15];
-            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(UpdatePhoto)EventSocket Receive2 failed. " + errorCode);
@@ -626,7 +627,7 @@ namespace Elvidor.Phone.Internal
             }
             // 接收响应的数据
             var respBuffer = new byte[respHeader.PayloadLength];
-            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(UpdatePhoto)EventSocket Receive2 failed. " + errorCode);
@@ -690,7 +691,7 @@ namespace Elvidor.Phone.Internal
                 new ProtocalHeader { ModuleId = 4, CommandId = 1 }.WriteToProtocalStream(ps);
                 // 发送命令
                 var reqBuffer = ps.ReadRaw();
-                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, out inBytes);
+                errorCode = socket.Send2(reqBuffer, 0, reqBuffer.Length, LongTimeout, ref inBytes);
                 if (0 != errorCode)
                 {
                     _logger.Error("(LoadContactGroupList)EventSocket Send2 failed. " + errorCode);
@@ -701,7 +702,7 @@ namespace Elvidor.Phone.Internal
 
             // 接收响应的头部数据
             var respHeaderBuffer = new byte[15];
-            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respHeaderBuffer, 0, respHeaderBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(LoadContactGroupList)EventSocket Receive2 failed. " + errorCode);
@@ -746,7 +747,7 @@ namespace Elvidor.Phone.Internal
             }
             // 接收响应的数据
             var respBuffer = new byte[respHeader.PayloadLength];
-            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, out outBytes);
+            errorCode = socket.Receive2(respBuffer, 0, respBuffer.Length, LongTimeout, ref outBytes);
             if (0 != errorCode)
             {
                 _logger.Error("(LoadContactGroupList)EventSocket Receive2 failed. " + errorCode);

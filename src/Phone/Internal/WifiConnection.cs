@@ -154,6 +154,69 @@ namespace Elvidor.Phone.Internal
             return base.PmUninstallPackage(packageName);
         }
 
+        // As over USB: the first of "name.ext", "name(1).ext" ... "name(19).ext" that does not exist.
+        public override bool FsGenerateUniqueFileName(string inputPath, out string outputPath)
+        {
+            outputPath = null;
+            int slash = inputPath.LastIndexOf('/');
+            if (slash == -1 || slash == inputPath.Length - 1)
+                return false;
+            int dot = inputPath.LastIndexOf('.');
+            bool hasExt = dot > slash && dot < inputPath.Length - 1;
+            string stem = hasExt ? inputPath.Substring(0, dot) : inputPath;
+            string ext = hasExt ? inputPath.Substring(dot) : string.Empty;
+            string candidate = inputPath;
+            for (int i = 1; i < 20; i++)
+            {
+                bool exists;
+                int length;
+                if (!FsGetFileState(candidate, out exists, out length))
+                    return false;
+                if (!exists)
+                {
+                    outputPath = candidate;
+                    return true;
+                }
+                candidate = string.Format("{0}({1}){2}", stem, i, ext);
+            }
+            return false;
+        }
+
+        // Runs screencap through the shell module (59/0), which answers with the command's output.
+        public override bool SysMakeScreenShot(string targetFileOnMobile)
+        {
+            int count = 0;
+            using (var transaction = new EventSocket())
+            using (var writer = new ProtocalStream())
+            {
+                if (!transaction.Connect(IP, LocalPort))
+                    return false;
+                new ProtocalHeader { ModuleId = (byte)Module.MODULE_SHELL, CommandId = 0, RecordCount = 1 }.WriteToProtocalStream(writer);
+                writer.WriteString("/system/bin/screencap -p '" + targetFileOnMobile.Replace("'", "'\\''") + "'");
+                writer.RewritePayloadLength();
+                byte[] request = writer.ReadRaw();
+                byte[] headerBuffer = new byte[ProtocalStream.HEADERSIZE];
+                if (transaction.Send2(request, 0, request.Length, DefaultTimeout, ref count) != 0
+                    || transaction.Receive2(headerBuffer, 0, headerBuffer.Length, LongTimeout, ref count) != 0)
+                    return false;
+                var header = new ProtocalHeader(headerBuffer);
+                if (!header.CheckModule((byte)Module.MODULE_SHELL, _logger) || !header.CheckCommand(0, _logger)
+                    || header.PayloadLength <= 0 || header.PayloadLength > kMaxPayloadSize)
+                    return false;
+                byte[] payload = new byte[header.PayloadLength];
+                if (transaction.Receive2(payload, 0, payload.Length, LongTimeout, ref count) != 0)
+                    return false;
+                using (var reader = new ProtocalStream())
+                {
+                    reader.WriteRaw(payload, 0, payload.Length);
+                    string output = reader.ReadString();
+                    if (!string.IsNullOrEmpty(output))
+                        _logger.Error("(ScreenShot)" + output);
+                    return string.IsNullOrEmpty(output);  // screencap prints nothing on success
+                }
+            }
+        }
+
         public override bool SysQueryOtaVersion(out string otaVersion)
         {
             ConnectionManager cm = PhoneModuleInterface.ConnectionManager as ConnectionManager;

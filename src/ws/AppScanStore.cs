@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using Google.ProtocolBuffers;
+
+namespace ws
+{
+    /// <summary>
+    /// The app scan store config (AppScanStore.proto, see ws.Proto.AppScanStore): 1 int32 total, 2 updateTime,
+    /// 3 int32 version, 4 repeated AppCache body.
+    /// </summary>
+    public sealed class AppScanStore : GeneratedMessage<AppScanStore, AppScanStore.Builder>
+    {
+        private static readonly MessageField[] fields =
+        {
+            MessageField.Int32(1), MessageField.String(2), MessageField.Int32(3), MessageField.Messages<AppCache>(4),
+        };
+
+        protected override MessageField[] Fields { get { return fields; } }
+
+        public int Total { get { return Get<int>(0); } }
+
+        public string UpdateTime { get { return Get<string>(1); } }
+
+        public int Version { get { return Get<int>(2); } }
+
+        public IList<AppCache> BodyList { get { return GetList<AppCache>(3); } }
+
+        public sealed class Builder : GeneratedBuilder<AppScanStore, Builder>
+        {
+        }
+    }
+}

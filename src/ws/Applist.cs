@@ -1,0 +1,30 @@
+using Google.ProtocolBuffers;
+
+namespace ws
+{
+    /// <summary>
+    /// One folder of an app in the app scan store (AppScanStore.proto): 1 shortdesc, 2 folder, 3 bool isDelete,
+    /// 4 detaildesc.
+    /// </summary>
+    public sealed class Applist : GeneratedMessage<Applist, Applist.Builder>
+    {
+        private static readonly MessageField[] fields =
+        {
+            MessageField.String(1), MessageField.String(2), MessageField.Bool(3), MessageField.String(4),
+        };
+
+        protected override MessageField[] Fields { get { return fields; } }
+
+        public string Shortdesc { get { return Get<string>(0); } }
+
+        public string Folder { get { return Get<string>(1); } }
+
+        public bool IsDelete { get { return Get<bool>(2); } }
+
+        public string Detaildesc { get { return Get<string>(3); } }
+
+        public sealed class Builder : GeneratedBuilder<Applist, Builder>
+        {
+        }
+    }
+}
