@@ -105,7 +105,7 @@ namespace Elvidor.IPC
                             string response = Encoding.Default.GetString(buffer, 0, recvCount) ?? string.Empty;
                             if (response.StartsWith("MisaVanAppInstaller "))
                             {
-                                string val = response.Substring(26);
+                                string val = response.Substring(20);
                                 if (this.IPCApkUtilEvent != null)
                                 {
                                     this.IPCApkUtilEvent(this, new IPCApkUtilEventArgs(val));
@@ -113,7 +113,7 @@ namespace Elvidor.IPC
                             }
                             else if (response.StartsWith("MisaVan.exe "))
                             {
-                                string val = response.Substring(18);
+                                string val = response.Substring(12);
                                 if (this.IPCOpenProcessEvent != null)
                                 {
                                     this.IPCOpenProcessEvent(this, new IPCOpenSameProcessEventArgs(val));

@@ -4,18 +4,18 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Windows;
 using System.Windows.Interop;
 using log4net;
 
 namespace Elvidor.DeviceMonitor.Internal
 {
     /// <summary>
-    /// 设备监控：在后台线程枚举 USB 设备，识别手机（复合设备及其 ADB/ODB/MTP/PTP 子设备）、检测驱动，
-    /// 为驱动异常的 ADB/ODB 接口更新驱动，并通知手机的插入与拔出
+    /// 设备监控：主窗口收到 WM_DEVICECHANGE 时及定时在后台线程枚举 USB 设备，识别手机（复合设备及其
+    /// ADB/ODB/MTP/PTP 子设备）、检测驱动，为驱动异常的 ADB/ODB 接口更新驱动，并通知手机的插入与拔出
     /// </summary>
     class DeviceMonitorModel : IDeviceMonitorModel, IDisposable
     {
-        private const int WM_DEVICECHANGE = 0x0219;
         private const int DBT_DEVICEARRIVAL = 0x8000;
         private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
         private const uint DIGCF_PRESENT = 0x00000002;
@@ -39,7 +39,6 @@ namespace Elvidor.DeviceMonitor.Internal
         private readonly HashSet<string> _driverUpdateTried = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private List<MobileDevice> _devices = new List<MobileDevice>();
         private volatile AnalyseSource _changeSource = AnalyseSource.AnalyseSourceUnknow;
-        private HwndSource _messageWindow;
         private Thread _thread;
 
         public event Action DetectingDevice;
@@ -47,19 +46,12 @@ namespace Elvidor.DeviceMonitor.Internal
         public event Action<int, IMobileDevice> DeviceMonitorChanged;
 
         /// <summary>
-        /// 建立接收 WM_DEVICECHANGE 的隐藏窗口（须在界面线程调用）并启动监控线程
+        /// 订阅主窗口转来的设备变化消息并启动监控线程
         /// </summary>
         public void SetupEvent()
         {
-            var parameters = new HwndSourceParameters("MisaVanDeviceMonitor")
-            {
-                Width = 0,
-                Height = 0,
-                WindowStyle = 0
-            };
-            _messageWindow = new HwndSource(parameters);
-            _messageWindow.AddHook(WndProc);
-            Win32DeviceMessage.Register(_messageWindow.Handle);
+            Program.Instance.MainWindowLoaded += OnMainWindowLoaded;
+            Program.Instance.Win32DeviceChanged += OnWin32DeviceChanged;
 
             _thread = new Thread(Run);
             _thread.IsBackground = true;
@@ -69,34 +61,32 @@ namespace Elvidor.DeviceMonitor.Internal
 
         public void Dispose()
         {
+            Program.Instance.MainWindowLoaded -= OnMainWindowLoaded;
+            Program.Instance.Win32DeviceChanged -= OnWin32DeviceChanged;
             _exitEvent.Set();
             if (_thread != null)
             {
                 _thread.Join();
                 _thread = null;
             }
-            if (_messageWindow != null)
-            {
-                _messageWindow.RemoveHook(WndProc);
-                _messageWindow.Dispose();
-                _messageWindow = null;
-            }
             StaticFunctionTools.FreeMobileDeviceList(_devices);
             _exitEvent.Dispose();
             _deviceChangedEvent.Dispose();
         }
 
-        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        private void OnMainWindowLoaded(object sender, EventArgs e)
         {
-            if (msg == WM_DEVICECHANGE)
-            {
-                int change = wParam.ToInt32();
-                _changeSource = change == DBT_DEVICEARRIVAL ? AnalyseSource.AnalyseSourceDeviceArrived
-                    : change == DBT_DEVICEREMOVECOMPLETE ? AnalyseSource.AnalyseSourceDeviceRemove
-                    : AnalyseSource.AnalyseSourceUnknow;
-                _deviceChangedEvent.Set();
-            }
-            return IntPtr.Zero;
+            // 主窗口登记设备接口通知
+            Win32DeviceMessage.Register(new WindowInteropHelper((Window)sender).Handle);
+        }
+
+        private void OnWin32DeviceChanged(object sender, IntPtr wParam, IntPtr lParam)
+        {
+            int change = wParam.ToInt32();
+            _changeSource = change == DBT_DEVICEARRIVAL ? AnalyseSource.AnalyseSourceDeviceArrived
+                : change == DBT_DEVICEREMOVECOMPLETE ? AnalyseSource.AnalyseSourceDeviceRemove
+                : AnalyseSource.AnalyseSourceUnknow;
+            _deviceChangedEvent.Set();
         }
 
         private void Run()

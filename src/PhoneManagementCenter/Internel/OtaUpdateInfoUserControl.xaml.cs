@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Elvidor.Common;
 
 namespace Elvidor.PhoneManagementCenter.Internel
 {

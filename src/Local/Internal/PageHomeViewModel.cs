@@ -1,0 +1,91 @@
+using System.Threading.Tasks;
+using Elvidor.Business;
+using Elvidor.Phone;
+
+namespace Elvidor.Local.Internal
+{
+    /// <summary>
+    /// 首页的数据模型（单例）：手机内存、存储空间的占用比例。
+    /// 垃圾清理中正在运行的程序、大文件的垃圾量变化时重新查询。
+    /// </summary>
+    public class PageHomeViewModel : ModelBase
+    {
+        private static readonly PageHomeViewModel _uniqueInstance = new PageHomeViewModel();
+
+        private int _memoryUsedPercent;
+        private int _storageUsedPercent;
+
+        private PageHomeViewModel()
+        {
+        }
+
+        public static PageHomeViewModel UniqueInstance
+        {
+            get { return _uniqueInstance; }
+        }
+
+        /// <summary>
+        /// 手机内存已用百分比
+        /// </summary>
+        public int MemoryUsedPercent
+        {
+            get { return _memoryUsedPercent; }
+            private set
+            {
+                if (_memoryUsedPercent != value)
+                {
+                    _memoryUsedPercent = value;
+                    RaisePropertyChanged("MemoryUsedPercent");
+                }
+            }
+        }
+
+        /// <summary>
+        /// 手机存储空间已用百分比
+        /// </summary>
+        public int StorageUsedPercent
+        {
+            get { return _storageUsedPercent; }
+            private set
+            {
+                if (_storageUsedPercent != value)
+                {
+                    _storageUsedPercent = value;
+                    RaisePropertyChanged("StorageUsedPercent");
+                }
+            }
+        }
+
+        /// <summary>
+        /// 在后台向手机查询内存用量
+        /// </summary>
+        public void GetMemoryGarbage()
+        {
+            Task.Factory.StartNew(() =>
+            {
+                ulong capacity, available;
+                var connection = PhoneModuleInterface.GetOpenedConnection();
+                if (connection != null && connection.SysQueryAllMemory(out capacity, out available) && capacity > 0)
+                {
+                    MemoryUsedPercent = (int)((capacity - available) * 100 / capacity);
+                }
+            });
+        }
+
+        /// <summary>
+        /// 在后台向手机查询存储空间用量
+        /// </summary>
+        public void GetStorageGarbage()
+        {
+            Task.Factory.StartNew(() =>
+            {
+                ulong capacity, available;
+                var connection = PhoneModuleInterface.GetOpenedConnection();
+                if (connection != null && connection.SysQueryAllStorage(out capacity, out available) && capacity > 0)
+                {
+                    StorageUsedPercent = (int)((capacity - available) * 100 / capacity);
+                }
+            });
+        }
+    }
+}

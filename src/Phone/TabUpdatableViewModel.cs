@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Elvidor.Business;
+using Elvidor.JobCenter;
+using Elvidor.Phone.Internal;
+using Elvidor.Statis;
+
+namespace Elvidor.Phone
+{
+    public class TabUpdatableViewModel : ModelBase
+    {
+        public TabUpdatableViewModel(MobileModel mm)
+        {
+            _updatableApplicationList = new ObservableCollection<InstalledApplication>();
+
+            IList<InstalledApplication> apps = mm.TakeInstalledUpdatableApplications();
+            if (null != apps)
+            {
+                foreach (InstalledApplication app in apps)
+                {
+                    _updatableApplicationList.Add(app);
+                }
+            }
+
+            mm.UpdateSummaryLoaded += this.OnUpdateSummaryLoaded;
+            mm.AppSummaryRequesting += this.OnLoadAppBegin;
+
+            PhoneModuleInterface.ConnectionManager.ConnectionLosed += this.OnConnectionLosed;
+        }
+
+        /// <summary>
+        /// 最近一次刷新的待升级应用数，用于桌面图标上的角标
+        /// </summary>
+        public static int CounterToUpdateDesktopIcon
+        {
+            get { return s_counterToUpdateDesktopIcon; }
+        }
+
+        /// <summary>
+        /// 尚未升级完成的应用数
+        /// </summary>
+        public int UpdatableCounter
+        {
+            get { return _updatableApplicationList.Count(app => app.OperationState != InstalledPackageState.UJ_Installed); }
+        }
+
+        public ObservableCollection<InstalledApplication> UpdatableApplicationList
+        {
+            get { return _updatableApplicationList; }
+        }
+
+        public void FlushViewUpdatableCounter()
+        {
+            s_counterToUpdateDesktopIcon = UpdatableCounter;
+            RaisePropertyChanged("UpdatableCounter");
+        }
+
+        /// <summary>
+        /// 下载新版本并安装到手机
+        /// </summary>
+        public void CommandUpdate(InstalledApplication app)
+        {
+            IJobModel jobModel = JobModuleInterface.JobSubject;
+            if (null == jobModel || null == app)
+            {
+                return;
+            }
+
+            jobModel.ScheduleAppJob(StatisSource.MobileAppUpgrade, app.UpdateAppUrl, null, app.PackageName,
+                app.UpdateAppVersionCode, app.DisplayName, app.Icon, app.UpdateAppFileSize);
+
+            IAppJob job = jobModel.FindAppJobByPackageName(app.PackageName);
+            if (null != job)
+            {
+                app.AttachMobileJob(job);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (_disposed)
+            {
+                return;
+            }
+
+            CancelSubscribes();
+
+            _disposed = true;
+        }
+
+        public override void CancelSubscribes()
+        {
+            IPhoneModel pm = PhoneModuleInterface.PhoneModel;
+            if (null != pm)
+            {
+                pm.UpdateSummaryLoaded -= this.OnUpdateSummaryLoaded;
+                pm.AppSummaryRequesting -= this.OnLoadAppBegin;
+            }
+
+            IConnectionManager connMgr = PhoneModuleInterface.ConnectionManager;
+            if (null != connMgr)
+            {
+                connMgr.ConnectionLosed -= this.OnConnectionLosed;
+            }
+        }
+
+        private void OnConnectionLosed(ConnectionDeviceAbstract device)
+        {
+            ClearList();
+        }
+
+        private void OnLoadAppBegin(object sender, EventArgs e)
+        {
+            ClearList();
+        }
+
+        private void ClearList()
+        {
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(
+                new Action(() =>
+                    {
+                        _updatableApplicationList.Clear();
+                        RaisePropertyChanged("UpdatableCounter");
+                    }),
+                null
+                );
+        }
+
+        private void OnUpdateSummaryLoaded(object sender, EventArgs e)
+        {
+            IList<InstalledApplication> apps = ((IPhoneModel)sender).TakeInstalledUpdatableApplications();
+            if (null == apps)
+            {
+                return;
+            }
+
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(
+                new Action(() =>
+                    {
+                        _updatableApplicationList.Clear();
+                        foreach (InstalledApplication app in apps)
+                        {
+                            _updatableApplicationList.Add(app);
+                        }
+                        FlushViewUpdatableCounter();
+                    }),
+                null
+                );
+        }
+
+        private static int s_counterToUpdateDesktopIcon = 0;
+
+        private ObservableCollection<InstalledApplication> _updatableApplicationList;
+        private bool _disposed = false;
+    }
+}
