@@ -421,6 +421,7 @@ namespace Elvidor
                 if (PopupModuleInterface.MobileIdDrivedLastPopupWnd == null)
                 {
                     PopupModuleInterface.SetMobileIdDrivedLastPopupWnd();
+                    this.Dispatcher.BeginInvoke(new System.Action(() => WhenPhoneModelStorageSummaryLoadedInRegularModeInGUI(e)));
                 }                
             }
         }

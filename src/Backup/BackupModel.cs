@@ -517,12 +517,11 @@ namespace Elvidor.Backup
 
             CurrentBackupState = BackupState.BS_DoingBackup;
 
+            CheckContactDetailInfoLoaded();
             Execute(backupItems, bkgFileFullPath);
             //如果取消备份成功发送系统关闭则要考虑是否要马上关闭系统(自动备份前)
             if ((Interlocked.Read(ref this._cancelFlag) == LC_True) && (Interlocked.Read(ref this._isManualBackup) == LC_False))
                 autoBackupResult = false;
-
-            CheckContactDetailInfoLoaded();
 
             if (CurrentBackupState != BackupState.BS_BackupSucceed)
                 CommandDeleteTempFileDirectiry();

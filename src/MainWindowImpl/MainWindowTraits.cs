@@ -315,13 +315,13 @@ namespace Elvidor.MainWindowImpl
                     }
 
                     directlyClose = up.GetDirectlyClose();
-                    if (directlyClose)
+                    if (!directlyClose)
                     {
                         this.HideToNotification();
                         return false;
                     }
                 }
-                else if (directlyClose)
+                else if (!directlyClose)
                 {
                     this.HideToNotification();
                     return false;

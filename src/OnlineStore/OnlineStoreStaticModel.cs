@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using Elvidor.Config;
 
 namespace Elvidor.OnlineStore
@@ -10,8 +11,8 @@ namespace Elvidor.OnlineStore
     /// </summary>
     static class OnlineStoreStaticModel
     {
-        private const string StoreUrl = "http://i.assistant.example/store/page/";
-        private const string StoreUrlDebug = "http://i.assistant-test.example/store/page/";
+        private static readonly string StoreUrl = ConfigurationManager.AppSettings["StoreUrl"];
+        private static readonly string StoreUrlDebug = ConfigurationManager.AppSettings["StoreUrlDebug"];
 
         private static readonly Dictionary<int, string> _lastOpenedUrls = new Dictionary<int, string>();
 

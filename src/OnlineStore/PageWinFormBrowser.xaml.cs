@@ -195,6 +195,9 @@ namespace Elvidor.OnlineStore
         {
             // Install com object
             this.winfrmWebBrowser.ObjectForScripting = _scriptHostObject;
+            // 先载入空白页，载入完成后才能取得浏览器的COM对象
+            if (null == _comObjectIWebBrowser2)
+                winfrmWebBrowser.Navigate(new Uri(_lastUrl));
             // 监听安装列表的变化
             IJobModel jm = JobModuleInterface.JobSubject;
             if (null != jm)
@@ -325,6 +328,17 @@ namespace Elvidor.OnlineStore
 
         void winfrmWebBrowser_LoadCompleted(object sender, NavigationEventArgs e)
         {
+            if (null == _comObjectIWebBrowser2)
+            {
+                // 经文档的IServiceProvider取得承载它的浏览器，挂上导航出错（DWebBrowserEvents2）和进度（DWebBrowserEvents）事件
+                Guid sid = SID_SWebBrowserApp;
+                Guid iid = typeof(IWebBrowser2).GUID;
+                _comObjectIWebBrowser2 = (IWebBrowser2)((IServiceProvider)winfrmWebBrowser.Document).QueryService(ref sid, ref iid);
+                _comObjectIWebBrowser2.Silent = true;
+                ComEventsHelper.Combine(_comObjectIWebBrowser2, new Guid("34A715A0-6587-11D0-924A-0020AFC7AC4D"), 271, new DWebBrowserEvents2_NavigateErrorEventHandler(wb2Events_NavigateError));
+                ComEventsHelper.Combine(_comObjectIWebBrowser2, new Guid("EAB22AC2-30C1-11CF-A7EB-0000C05BAE0B"), 108, new DWebBrowserEvents_ProgressChangeEventHandler(wbEvents_ProgressChange));
+            }
+
             if (e.Uri.ToString().Contains(NAVIGATE_ERROR_HEML.Replace('\\', '/')) && e.Uri.ToString().Contains("file:///"))
             {
                 _progressBarViewModel.WebControlVisible = false;

@@ -123,10 +123,10 @@ namespace Elvidor.Statis
         /// </summary>
         public static void StartupStatisServices()
         {
-            string url = "http://stats.example:10012/StatisticsSvr/service/assistant";
+            string url = System.Configuration.ConfigurationManager.AppSettings["StatisticsUrl"];
             if (ConfigService.SysProfile.IsDebugWebServer())
             {
-                url = "http://203.0.113.10:10012/StatisticsSvr/service/assistant";
+                url = System.Configuration.ConfigurationManager.AppSettings["StatisticsUrlDebug"];
             }
             Assembly assembly = Assembly.GetExecutingAssembly();
             AssemblyName assemblyName = assembly.GetName();

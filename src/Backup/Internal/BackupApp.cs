@@ -115,6 +115,7 @@ namespace Elvidor.Backup.Internal
 
                 lock (_appList)
                 {
+                    _appList.Clear();
                     _appList.AddRange(apps);
                 }
 

@@ -53,7 +53,7 @@ namespace Elvidor.Backup.Internal
                 ErrorMessage = "通话记录读取失败，可能没有权限或者没有数据";
                 CurrentState = BackupItemState.BIS_LoadFailed;
             }
-            else if (model.IsContactInfoLoaded())
+            else if (model.IsCallRecordInfoLoaded())
             {
                 //将数据传递到备份界面
                 IList<CallRecord> callRecords = model.TakeCallRecords();
@@ -87,6 +87,7 @@ namespace Elvidor.Backup.Internal
             if (e != null)
             {
                 IList<CallRecord> records = e.CallRecords;
+                _callRecList.Clear();
                 _callRecList.AddRange(records);
                 EntitiesCount = _callRecList.Count;
                 ProceedCount = 0;

@@ -304,11 +304,11 @@ namespace Elvidor.Business.Model
                 //下载文件url
                 if (Elvidor.Config.ConfigService.SysProfile.IsDebugWebServer())
                 {
-                    url = "http://test.driver-files.example/clientfile/ODB_Driver.exe";
+                    url = System.Configuration.ConfigurationManager.AppSettings["DriverDownloadUrlDebug"];
                 }
                 else
                 {
-                    url = "http://files.driver-files.example/binary/ODB_Driver.exe";
+                    url = System.Configuration.ConfigurationManager.AppSettings["DriverDownloadUrl"];
                 }
 
                 //得到驱动缓存路径
@@ -595,6 +595,7 @@ namespace Elvidor.Business.Model
                 catch (Exception ex)
                 {
                     _logger.Error("process instll drievr execute failed. Error: " + ex.Message);
+                    return false;
                 }
                 processInstall_isExist.Close();
                 return true;

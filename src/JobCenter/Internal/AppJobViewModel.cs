@@ -146,6 +146,7 @@ namespace Elvidor.JobCenter.Internal
             if (conn != null)
             {
                 conn.ConnectionLosed += new Action<ConnectionDeviceAbstract>(OnConnectionLosed);
+                conn.ConnectionEstablished += new Action<ConnectionDeviceAbstract>(pb_ConnectionEstablished);
             }
         }
 

@@ -1008,7 +1008,7 @@ namespace Elvidor.JobCenter.Internal
 			if (flag)
 			{
 				string text = Elvidor.Directory.ModuleInterface.DirectoryService.CopyApplicationFileToManagedDir(filePath, iParseResult.DisplayName);
-				appPackage = localModel.CreateAppPackage(iParseResult.PackageName, iParseResult.DisplayName, iParseResult.VersionCode, iParseResult.FileSizeInKb, null, iParseResult.IconData, null, text);
+				appPackage = localModel.CreateAppPackage(iParseResult.PackageName, iParseResult.DisplayName, iParseResult.VersionCode, iParseResult.FileSizeInKb * 1024, null, iParseResult.IconData, null, text);
 				localModel.UpdateAppPackageIcon(appPackage, iParseResult.IconData);
 			}
 			if (appPackage != null)

@@ -473,7 +473,7 @@ namespace Elvidor.Phone.Internal
                 }
                 eventSocket.Dispose();
                 string ret = Encoding.ASCII.GetString(recvBuffer.GetBuffer(), 0, (int)readCount);
-                installed = (0 < ret.IndexOf("package:com.lanbetec.pcassistant\r\n"));
+                installed = (0 <= ret.IndexOf("package:com.lanbetec.pcassistant\r\n"));
                 return true;
             }
         }
@@ -2159,7 +2159,7 @@ namespace Elvidor.Phone.Internal
                 {
                     eventSocket.Dispose();
                     string ret = Encoding.ASCII.GetString(recvBuffer.GetBuffer(), 0, (int)readCount);
-                    if (ret.IndexOf("Success") > 0)
+                    if (ret.IndexOf("Success") >= 0)
                         return true;
                     else
                     {
@@ -2252,7 +2252,7 @@ namespace Elvidor.Phone.Internal
                 {
                     string ret = Encoding.ASCII.GetString(recvBuffer.GetBuffer(), 0, (int)readCount);
                     eventSocket.Dispose();
-                    if (ret.IndexOf("Success") > 0)
+                    if (ret.IndexOf("Success") >= 0)
                     {
                         errorCode = InstallError.INSTALL_SUCCEEDED;
                         return true;
@@ -2275,7 +2275,7 @@ namespace Elvidor.Phone.Internal
                                 errorCode = InstallError.INSTALL_FAILED_UNKNOWN;
                             }
                         }
-                        failMessage = "Install failed:" + result;
+                        failMessage = "Install failed:" + ret;
                         return false;
                     }
                 }

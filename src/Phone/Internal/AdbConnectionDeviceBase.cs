@@ -546,6 +546,7 @@ namespace Elvidor.Phone.Internal
                                 IMEI = devCfg.Imei,
                                 FireVersion = devCfg.FireVersion,
                                 SimStatus = devCfg.SimStatus,
+                                IsSinglePartition = devCfg.IsSinglePartition,
                                 LocalPort = assertPort,
                                 Serial = Serial,
                                 ConnType = ConnType,

@@ -846,6 +846,7 @@ namespace Elvidor.Phone.Internal
                         _logger.Debug("(CopyFile)PutFile: User canceled");
                         return false;
                     }
+                    lastFinishedSize = finishedSize;
                 }
 
                 if (copyStatus != 2 /*protocal.fs.ECopyStatus.CS_NEXTWAIT*/)//当次复制完成

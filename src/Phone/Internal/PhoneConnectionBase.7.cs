@@ -382,14 +382,17 @@ namespace Elvidor.Phone.Internal
                     {
                         summaryItem.FaceIconId = detailItem.FaceIconId;
                         summaryItem.FaceIcon = detailItem.FaceIcon;
+                        summaryItem.Names.Clear();
                         summaryItem.Names.AddRange(detailItem.Names);
                         summaryItem.Nicknames.AddRange(detailItem.Nicknames);
+                        summaryItem.Phones.Clear();
                         summaryItem.Phones.AddRange(detailItem.Phones);
                         summaryItem.Emails.AddRange(detailItem.Emails);
                         summaryItem.InstantMessags.AddRange(detailItem.InstantMessags);
                         summaryItem.Addresses.AddRange(detailItem.Addresses);
                         summaryItem.Organizations.AddRange(detailItem.Organizations);
                         summaryItem.WebPages.AddRange(detailItem.WebPages);
+                        summaryItem.Groups.Clear();
                         summaryItem.Groups.AddRange(detailItem.Groups);
 
                         summaryItem.Ring = detailItem.Ring;

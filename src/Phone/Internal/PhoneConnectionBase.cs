@@ -607,7 +607,7 @@ namespace Elvidor.Phone.Internal
                                     destFile.Close();
                                     failMessage = "导出文件失败：遇到未知错误";
                                     _logger.ErrorFormat("(FsPullFile)EventSocket Receive DATA payload failed. Expect {0} bytes, readed {1} bytes.",
-                                        count, sofar);
+                                        count, bytesReceived);
                                     return false;
                                 }
                                 try

@@ -88,7 +88,7 @@ namespace Elvidor.Phone.Internal
                 return false;
             }
 
-            string fullPath = Path.Combine(parentDirectory, dirName);
+            string fullPath = parentDirectory.TrimEnd('/') + "/" + dirName;
             string childPath = string.Empty;
             return FsCreateFile2(fullPath, true, out childPath);
         }
@@ -126,8 +126,7 @@ namespace Elvidor.Phone.Internal
                 return false;
             }
 
-            FileInfo fi = new FileInfo(originalFile);
-            return FsCopyFile2(originalFile, targetFile, fi.Length, false, out errorMessage, null);
+            return FsCopyFile2(originalFile, targetFile, 0, false, out errorMessage, null);
         }
 
         public override bool PmInstallPackage(string pathOnMobile, InstallLocation location, bool coverInstall, out InstallError errorCode, out string failMessage)
