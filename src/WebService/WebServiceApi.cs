@@ -50,6 +50,15 @@ namespace Elvidor.WebService
         }
 
         /// <summary>
+        /// 查询手机上应用的可升级版本
+        /// </summary>
+        public static ws.AppUpgradeReturn AppUpgradeReqApi(ws.AppUpgradeReq req, int timeout)
+        {
+            byte[] result = Invoke("appupgrade", req.ToByteArray(), timeout);
+            return result == null ? null : GetDataByBytes<ws.AppUpgradeReturn>(result);
+        }
+
+        /// <summary>
         /// 查询弹框配置
         /// </summary>
         public static ws.PopupConfigReturn PopupConfigApi(int timeout)

@@ -2,10 +2,10 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>An app named by its package: 1 package.</summary>
+    /// <summary>An app named by its package, with the version on the phone in the app upgrade query: 1 package, 2 int32 versionCode.</summary>
     public sealed class AppReq : GeneratedMessage<AppReq, AppReq.Builder>
     {
-        private static readonly MessageField[] fields = { MessageField.String(1) };
+        private static readonly MessageField[] fields = { MessageField.String(1), MessageField.Int32(2) };
 
         protected override MessageField[] Fields { get { return fields; } }
 
@@ -13,6 +13,9 @@ namespace ws
 
         public sealed class Builder : GeneratedBuilder<AppReq, Builder>
         {
+            public string Package { set { Set(0, value); } }
+
+            public int VersionCode { set { Set(1, value); } }
         }
     }
 }

@@ -4,14 +4,14 @@ namespace ws
 {
     /// <summary>
     /// An installed app's available update, from the app upgrade service: 1 int32 versionCode, 2 fileUrl,
-    /// 3 versionName, 4 int32 fileSize (KB), 5 appWebid.
+    /// 3 versionName, 4 int32 fileSize (KB), 5 appWebid, 6 package (the installed app it updates).
     /// </summary>
     public sealed class AppReturn : GeneratedMessage<AppReturn, AppReturn.Builder>
     {
         private static readonly MessageField[] fields =
         {
             MessageField.Int32(1), MessageField.String(2), MessageField.String(3), MessageField.Int32(4),
-            MessageField.String(5),
+            MessageField.String(5), MessageField.String(6),
         };
 
         protected override MessageField[] Fields { get { return fields; } }
@@ -35,6 +35,8 @@ namespace ws
         public bool HasAppWebid { get { return Has(4); } }
 
         public string AppWebid { get { return Get<string>(4); } }
+
+        public string Package { get { return Get<string>(5); } }
 
         public sealed class Builder : GeneratedBuilder<AppReturn, Builder>
         {

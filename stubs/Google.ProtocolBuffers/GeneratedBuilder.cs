@@ -35,5 +35,12 @@ namespace Google.ProtocolBuffers
             result.Values[slot] = value;
             return (TBuilder)this;
         }
+
+        /// <summary>Appends to a repeated field.</summary>
+        protected TBuilder Add(int slot, object value)
+        {
+            ((IList)result.Values[slot]).Add(value);
+            return (TBuilder)this;
+        }
     }
 }

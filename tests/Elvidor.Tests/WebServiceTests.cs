@@ -1,110 +1,244 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
+using System.Security.Cryptography;
 using System.Threading;
+using Elvidor.Local;
 using Elvidor.Local.Internal;
+using Elvidor.Phone;
+using Elvidor.Phone.Internal;
 using Elvidor.SystemUpdate;
 using Elvidor.WebService;
+using Google.Protobuf;
+using WebServices;
 using Xunit;
 
 namespace Elvidor.Tests
 {
     /// <summary>
-    /// WebServiceApi's addresses are static: the classes that set them share one collection and never run side by side.
+    /// The jobs that talk to the vendor's web services, against the web stand-in (stubs/WebServices). WebServiceApi's
+    /// addresses are static: the classes that set them share one collection and never run side by side.
     /// </summary>
     [Collection("WebServiceApi")]
     public class WebServiceTests
     {
-        private static readonly byte[] HtmlPage = Encoding.UTF8.GetBytes("<html>proxy error</html>");
+        private readonly WebStandIn _server = WebServer.Start();
 
         [Fact]
-        public void ReadsTheTopAppsAndTurnsServerFailuresIntoNull()
+        public void SendsFeedbackThatTheServiceStores()
         {
-            using (var server = new FakeWebServer())
-            {
-                server.Reply("/apptop", 200, ProtoWire.Encode((1, ProtoWire.Encode((1, "com.a"))), (1, ProtoWire.Encode((1, "com.b")))));
-                WebServiceApi.BaseUrl = server.Url;
+            byte[] picture = { 0x89, 0x50, 0x4E, 0x47, 0x00, 0xFF };
+            // Built as FeedbackDialog.AdviceService builds it; no phone connected, so no phone model.
+            var builder = new ws.Advice.Builder();
+            builder.SetClientVersion(typeof(WebServiceApi).Assembly.GetName().Version.ToString());
+            string content = "安装失败; 请看截图 " + Guid.NewGuid();
+            builder.SetContent(content);
+            builder.SetPhonenumber("13800138000");
+            builder.SetAdvicepicture(Google.ProtocolBuffers.ByteString.CopyFrom(picture));
+            builder.SetPictureformat("png");
+            builder.SetUserName("小王");
 
-                ws.AppTopReturn top = WebServiceApi.QueryAppTop(200, 5000);
+            ws.AdviceReturn verdict = WebServiceApi.AdviceApi(builder.Build(), 15000);
 
-                Assert.Equal("GET /apptop?count=200", server.Requests.Single());
-                Assert.Equal(new[] { "com.a", "com.b" }, top.AppsList.Select(item => item.PackageName));
-
-                server.Reply("/apptop", 500, new byte[0]);
-                Assert.Null(WebServiceApi.QueryAppTop(200, 5000));
-                server.Reply("/apptop", 200, HtmlPage);
-                Assert.Null(WebServiceApi.QueryAppTop(200, 5000));
-                server.Reply("/advice", 200, HtmlPage);
-                Assert.Null(WebServiceApi.AdviceApi(new ws.Advice.Builder().SetContent("x").Build(), 5000));
-            }
+            Assert.True(verdict.Result);
+            string stored = System.IO.Directory.GetFiles(WebServer.FeedbackFolder, "*.txt").Select(File.ReadAllText)
+                .Single(text => text.Contains("content: " + content + "\n"));
+            Assert.Contains("userName: 小王\n", stored);
+            string pictureFile = stored.Split('\n').Single(line => line.StartsWith("advicepicture: ")).Substring(15);
+            Assert.Equal(picture, File.ReadAllBytes(Path.Combine(WebServer.FeedbackFolder, pictureFile)));
         }
 
         [Fact]
-        public void KeepsTheCloudCleanConfigAndFallsBackToItsCacheWhenOffline()
+        public void ReadsTopAppsAndRecommendedAppsIntoTheLocalStore()
+        {
+            ws.AppTopReturn top = WebServiceApi.QueryAppTop(2, 5000);
+            Assert.Equal(new[] { "com.sample.weather", "com.sample.reader" }, top.AppsList.Select(item => item.PackageName));
+
+            // As LocalModuleInterface does on MainWindowLoaded: load the store, then start the recommend loader.
+            LocalModel2 local = LocalModules.Value;
+            local.SetupWebOfficialDataLoader();
+            byte[] icon = File.ReadAllBytes(Path.Combine(WebServer.DataFolder, "icons", "com.sample.notes.png"));
+            Assert.True(SpinWait.SpinUntil(() => local.FindAppPackage("com.sample.notes")?.IconData?.SequenceEqual(icon) == true, 10000));
+
+            RecommendAppDbRecord[] stored = new RecommendDbAccess().SelectAll(false).Where(r => r.PackageName.StartsWith("com.sample.")).ToArray();
+            Assert.Equal(new[] { "com.sample.reader:12:1", "com.sample.notes:7:2", "com.sample.puzzle:5:3" },
+                stored.OrderBy(r => r.DisplayOrder).Select(r => r.PackageName + ":" + r.VersionCode + ":" + r.DisplayOrder));
+            Assert.Equal(_server.BaseAddress + "files/apps/com.sample.notes.apk", local.FindAppPackage("com.sample.notes").FileUrl);
+        }
+
+        [Fact]
+        public void KeepsTheCloudCleanConfigsWithTheirUpdateTime()
         {
             string dataDir = ProgramStore.Open();
-            string memoryCache = Path.Combine(dataDir, "MemoryCleanConfig.data");
-            string autorunCache = Path.Combine(dataDir, "AutorunCleanConfig.data");
-            File.Delete(memoryCache);
-            File.Delete(autorunCache);
-            byte[] memoryConfig = ProtoWire.Encode((1, ProtoWire.Encode((1, "com.m"), (2, 1))), (2, "2015-01-01 00:00:00"));
-            using (var server = new FakeWebServer())
+            File.Delete(Path.Combine(dataDir, "MemoryCleanConfig.data"));
+            File.Delete(Path.Combine(dataDir, "AutorunCleanConfig.data"));
+            string updateTime;
+            using (LocalModel2 first = QueryCleanConfig())
             {
-                server.Reply("/memorycleanconfig", 200, memoryConfig);
-                server.Reply("/autoruncleanconfig", 500, new byte[0]);
-                WebServiceApi.BaseUrl = server.Url;
-
-                string updateTime;
-                using (LocalModel2 online = QueryCleanConfig())
-                {
-                    Assert.Equal("com.m", online.TakeMemoryAppsconfig(out updateTime).Single().PackageName);
-                    Assert.Equal("2015-01-01 00:00:00", updateTime);
-                    Assert.Equal(memoryConfig, File.ReadAllBytes(memoryCache));
-                    Assert.Empty(online.TakeAutorunAppsConfig(out updateTime));
-                    Assert.False(File.Exists(autorunCache));
-                    Assert.Contains("GET /memorycleanconfig?updateTime=2014-12-31 00:00:00", server.Requests);
-                }
-
-                server.Reply("/memorycleanconfig", 500, new byte[0]);
-                File.WriteAllBytes(autorunCache, HtmlPage);
-                using (LocalModel2 offline = QueryCleanConfig())
-                {
-                    Assert.Equal("com.m", offline.TakeMemoryAppsconfig(out updateTime).Single().PackageName);
-                    Assert.Contains("GET /memorycleanconfig?updateTime=2015-01-01 00:00:00", server.Requests);
-                    Assert.False(File.Exists(autorunCache));
-                }
+                Assert.Equal(new[] { "com.sample.notes:1", "com.sample.weather:2" },
+                    first.TakeMemoryAppsconfig(out updateTime).Select(app => app.PackageName + ":" + app.OperationType));
+                Assert.Equal("2015-06-01 10:00:00", updateTime);
+                Assert.Equal("com.sample.puzzle", first.TakeAutorunAppsConfig(out updateTime).Single().PackageName);
+                Assert.Equal("2015-05-20 08:30:00", updateTime);
             }
+
+            // The next start asks from the kept update time: the service has nothing newer, so the kept files stay.
+            byte[] kept = File.ReadAllBytes(Path.Combine(dataDir, "MemoryCleanConfig.data"));
+            using (LocalModel2 next = QueryCleanConfig())
+            {
+                Assert.Equal(2, next.TakeMemoryAppsconfig(out updateTime).Count);
+                Assert.Equal("2015-06-01 10:00:00", updateTime);
+                Assert.Equal(kept, File.ReadAllBytes(Path.Combine(dataDir, "MemoryCleanConfig.data")));
+            }
+        }
+
+        /// <summary>MobileModel owns the AppUpdateModel (it holds WPF-typed lists, so it cannot be built under Mono).</summary>
+        [Fact]
+        public void AnswersTheAppUpdateQueryWithTheNewerApps()
+        {
+            var apps = new List<InstalledApplication>
+            {
+                new InstalledApplication { PackageName = "com.sample.reader", VersionCode = 10 },
+                new InstalledApplication { PackageName = "com.sample.notes", VersionCode = 7 },
+                new InstalledApplication { PackageName = "com.sample.puzzle", VersionCode = 9 },
+                new InstalledApplication { PackageName = "com.sample.weather", VersionCode = 1, IsBuildIn = true },
+            };
+            IAppUpdateModel updates = new AppUpdateModel();
+            var loaded = new ManualResetEventSlim();
+            updates.UpdateSummaryLoaded += (sender, e) => loaded.Set();
+
+            updates.RefershUpdatableApplicationsAsync(apps); // MobileModel.LoadInstalledApps, with the list the phone gave
+            Assert.True(loaded.Wait(10000));
+            ws.AppReturn newer = updates.TakeUpdatableApplications().Single();
+            InstalledApplication reader = apps.Single(app => app.PackageName == newer.Package);
+            reader.SetUpdateInfo(newer); // MobileModel.OnUpdatableApplicationsLoaded
+
+            long size = new FileInfo(Path.Combine(WebServer.DataFolder, "apps", "com.sample.reader.apk")).Length;
+            Assert.Equal(new object[] { "com.sample.reader", 12, "1.2.0", _server.BaseAddress + "files/apps/com.sample.reader.apk", (int)((size + 1023) / 1024 * 1024) },
+                new object[] { reader.PackageName, reader.UpdateAppVersionCode, reader.UpdateAppVersionName, reader.UpdateAppUrl, reader.UpdateAppFileSize });
+            Assert.Equal(InstalledPackageState.UJ_Ready, reader.OperationState);
         }
 
         /// <summary>The xml query (version 1); its json fallback needs the WPF App for the user agent.</summary>
         [Fact]
-        public void QueriesOtaAndReadsTheNewVersionItsPatchesAndDescription()
+        public void QueriesOtaAndDownloadsTheNewerPackageWithProgress()
         {
-            using (var server = new FakeWebServer())
+            _ = LocalModules.Value;
+            var ota = new OtaModule();
+            GC.SuppressFinalize(ota); // never set up: its finalizer would unsubscribe from Program.Instance, null here
+
+            OtaModel model = ota.QueryOTAApi("860000000000001", "X9_11_A.01", "LANBETEC", "X9", 7);
+
+            Assert.Equal(new[] { "X9_11_A.02", "修复Wi-Fi断连，优化耗电" }, new[] { model.NewVersion, model.Description });
+            PatchModel patch = model.Patchs.Single();
+            byte[] package = File.ReadAllBytes(Path.Combine(WebServer.DataFolder, "ota", "X9_11_A.01-A.02.zip"));
+            Assert.Equal(new object[] { "X9_11_A.01-A.02", package.LongLength, package.LongLength.ToString() }, new object[] { patch.Name, patch.Size, model.Size });
+
+            // OtaManagerViewModel.OnekeyUpdate keeps the patch, OtaModule.ScheduleOtaJob builds the job, OtaDownloadScheduler's thread runs its download.
+            OtaJob job = OtaJobFor(patch);
+            var percents = new List<int>();
+            job.PropertyChanged += (sender, e) => { if (e.PropertyName == "ProgressPercent") percents.Add(job.ProgressPercent); };
+            job.DoDownloadWork();
+
+            Assert.Equal(OtaJobRunningState.DownloadCompleted, job.RunningState);
+            Assert.True(percents.Count > 3 && percents.Last() == 100, string.Join(",", percents));
+            Assert.Equal(percents.OrderBy(p => p), percents);
+            Assert.Equal(job.LocalFile, LocalModuleInterface.OtaLocalModel.FindPatch(patch.Name).Path); // kept in the managed rom folder
+            byte[] downloaded = File.ReadAllBytes(job.LocalFile);
+            Assert.Equal(package, downloaded);
+            Assert.Equal(patch.Md5, BitConverter.ToString(MD5.Create().ComputeHash(downloaded)).Replace("-", "").ToLowerInvariant());
+        }
+
+        [Fact]
+        public void ResumesAStoppedDownloadWhereItStopped()
+        {
+            _ = LocalModules.Value;
+            byte[] package = File.ReadAllBytes(Path.Combine(WebServer.DataFolder, "ota", "X9_11_A.02-A.03.zip"));
+            OtaJob job = OtaJobFor(new PatchModel { Name = "X9_11_A.02-A.03", Url = _server.BaseAddress + "files/ota/X9_11_A.02-A.03.zip", Size = package.Length });
+            var percents = new List<int>();
+            job.PropertyChanged += (sender, e) =>
             {
-                server.Reply("/desc", 200, Encoding.UTF8.GetBytes("<html><textarea id=\"json\" rows=\"3\">{\"title1\":\"\",\"recommend\":\"\"," +
-                    "\"content1\":\"\",\"title2\":\"\",\"content2\":\"Fixes wifi\",\"more_word\":\"\",\"more_url\":\"\"}</textarea></html>"));
-                server.Reply("/query", 200, Encoding.UTF8.GetBytes("<root><new_version>V2.0</new_version><package_size>2048</package_size>" +
-                    "<description>" + server.Url + "desc</description><patchs><patch patch_name=\"p1.zip\" down_url=\"" + server.Url +
-                    "p1.zip\" patch_md5=\"abc\" patch_size=\"2048\"/></patchs></root>"));
-                WebServiceApi.OtaXmlQueryUrl = server.Url + "query";
-                var ota = new OtaModule();
-                GC.SuppressFinalize(ota); // never set up: its finalizer would unsubscribe from Program.Instance, null here
+                if (e.PropertyName != "ProgressPercent") return;
+                percents.Add(job.ProgressPercent);
+                if (percents.Count == 1) job.PauseAsync(); // the user pauses after the first part arrived
+            };
 
-                OtaModel model = ota.QueryOTAApi("860000000000001", "V1.0", "lanbetec", "X9", 7);
+            job.DoDownloadWork();
+            Assert.Equal(OtaJobRunningState.DownloadPaused, job.RunningState);
+            int pausedAt = percents.Single();
+            Assert.InRange(pausedAt, 1, 99);
 
-                Assert.Contains("<request version=\"4\"><identity>ODYwMDAwMDAwMDAwMDAx</identity><mobileVersion>V1.0</mobileVersion>",
-                    Encoding.ASCII.GetString(server.LastBody));
-                Assert.Equal("V2.0", model.NewVersion);
-                Assert.Equal("Fixes wifi", model.Description);
-                PatchModel patch = model.Patchs.Single();
-                Assert.Equal(new object[] { "p1", server.Url + "p1.zip", 2048L }, new object[] { patch.Name, patch.Url, patch.Size });
+            job.DoDownloadWork(); // OtaModule.ResumeJobs hands the paused job to the scheduler again
+            Assert.Equal(OtaJobRunningState.DownloadCompleted, job.RunningState);
+            Assert.True(percents[1] > pausedAt, string.Join(",", percents)); // went on from the kept part, not from 0
+            Assert.Equal(package, File.ReadAllBytes(job.LocalFile));
+        }
+
+        [Fact]
+        public void AnswersNullWhenTheServiceIsUnreachableUnreadableOrAnswersSomethingElse()
+        {
+            string dataDir = ProgramStore.Open();
+            string memoryCache = Path.Combine(dataDir, "MemoryCleanConfig.data");
+            using (QueryCleanConfig())
+            {
             }
+            byte[] cached = File.ReadAllBytes(memoryCache);
+            try
+            {
+                // Nothing listens there.
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                WebServiceApi.BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/ws/";
+                probe.Stop();
+                Assert.Null(WebServiceApi.QueryAppTop(200, 2000));
+                Assert.Null(WebServiceApi.AdviceApi(new ws.Advice.Builder().SetContent("x").Build(), 2000));
+                using (LocalModel2 offline = QueryCleanConfig())
+                {
+                    string updateTime;
+                    Assert.Equal(2, offline.TakeMemoryAppsconfig(out updateTime).Count); // from the kept file
+                    Assert.Equal(cached, File.ReadAllBytes(memoryCache));
+                }
+
+                // An HTML page where protobuf is expected (the store pages' host).
+                WebServiceApi.BaseUrl = _server.BaseAddress + "store/";
+                Assert.Null(WebServiceApi.QueryAppTop(200, 5000));
+                Assert.Null(WebServiceApi.QueryRecommendApps(5000));
+            }
+            finally
+            {
+                WebServer.Start();
+            }
+            // A request the service cannot read gets 400.
+            Assert.Null(WebServiceApi.QueryMemoryCleanConfigApi("yesterday", 5000));
+        }
+
+        /// <summary>
+        /// The local module as Program starts it and its MainWindowLoaded loads it, over the program's store; downloads go to
+        /// the storage folder chosen in the settings.
+        /// </summary>
+        private static readonly Lazy<LocalModel2> LocalModules = new Lazy<LocalModel2>(() =>
+        {
+            Directory.ModuleInterface.DirectoryService.ChangeManagedRootPath(Path.Combine(ProgramStore.Open(), "managed"));
+            if (LocalModuleInterface.LocalModel == null)
+                LocalModuleInterface.Intialize();
+            var local = (LocalModel2)LocalModuleInterface.LocalModel;
+            local.LoadDatabase();
+            ((OtaLocalModel)LocalModuleInterface.OtaLocalModel).LoadDatabase();
+            return local;
+        });
+
+        private static OtaJob OtaJobFor(PatchModel patch)
+        {
+            IOtaLocalModel patches = LocalModuleInterface.OtaLocalModel;
+            if (patches.FindPatch(patch.Name) == null)
+                patches.CreatePatch(patch.Name, patch.Url, (int)patch.Size, patch.Md5, null);
+            return OtaJob.BuildJob(patch.Url, null, patch.Name, patch.Size);
         }
 
         /// <summary>What LocalModel2.LoadDatabase starts on a Task once the store is loaded.</summary>
@@ -116,79 +250,63 @@ namespace Elvidor.Tests
         }
     }
 
-    /// <summary>A web server on 127.0.0.1 (free port) that answers fixed replies by path and records the requests.</summary>
-    internal sealed class FakeWebServer : IDisposable
+    /// <summary>
+    /// The web stand-in, started once, with the program's settings pointed at it: WebServiceApi's addresses and the
+    /// appSettings that the store pages and the driver download read.
+    /// </summary>
+    internal static class WebServer
     {
-        private readonly HttpListener _listener = new HttpListener();
-        private readonly Dictionary<string, Tuple<int, byte[]>> _replies = new Dictionary<string, Tuple<int, byte[]>>();
-        private readonly Thread _thread;
+        public static readonly string DataFolder = Path.Combine(
+            Path.GetDirectoryName(new Uri(typeof(WebServer).Assembly.CodeBase).LocalPath), "WebServicesData");
 
-        public FakeWebServer()
+        public static readonly string FeedbackFolder = Path.Combine(Path.GetTempPath(), "elvidor-feedback-" + Guid.NewGuid().ToString("N"));
+
+        private static readonly Lazy<WebStandIn> Server = new Lazy<WebStandIn>(() =>
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _thread = new Thread(Serve) { IsBackground = true };
-            _thread.Start();
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => { if (System.IO.Directory.Exists(FeedbackFolder)) System.IO.Directory.Delete(FeedbackFolder, true); };
+            WebStandIn server = WebStandIn.Start(DataFolder, FeedbackFolder);
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+            foreach (string key in new[] { "StoreUrl", "StoreUrlDebug" })
+                settings[key] = server.BaseAddress + "store/";
+            foreach (string key in new[] { "DriverDownloadUrl", "DriverDownloadUrlDebug" })
+                settings[key] = server.BaseAddress + "files/binary/ODB_Driver.exe";
+            return server;
+        });
+
+        public static WebStandIn Start()
+        {
+            WebStandIn server = Server.Value;
+            WebServiceApi.BaseUrl = server.BaseAddress + "ws/";
+            WebServiceApi.OtaXmlQueryUrl = server.BaseAddress + "ota-xml/getapi/Query_Update";
+            WebServiceApi.OtaJsonQueryUrl = server.BaseAddress + "ota-json/getapi/Query_Update";
+            return server;
         }
+    }
 
-        public string Url { get; private set; }
-
-        /// <summary>"METHOD /path?query" of each request, unescaped.</summary>
-        public List<string> Requests { get; } = new List<string>();
-
-        /// <summary>Body of the last request that had one.</summary>
-        public byte[] LastBody { get; private set; }
-
-        public void Reply(string path, int status, byte[] body)
+    /// <summary>Protobuf wire bytes written with Google.Protobuf's coded streams, independent of the ws.* messages.</summary>
+    internal static class ProtoWire
+    {
+        public static byte[] Encode(params (int Field, object Value)[] fields)
         {
-            lock (_replies)
+            using (var stream = new MemoryStream())
             {
-                _replies[path] = Tuple.Create(status, body);
-            }
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
-            _thread.Join(1000);
-        }
-
-        private void Serve()
-        {
-            try
-            {
-                while (true)
+                var output = new CodedOutputStream(stream);
+                foreach (var (field, value) in fields)
                 {
-                    HttpListenerContext context = _listener.GetContext();
-                    if (context.Request.HasEntityBody)
+                    if (value is int number)
                     {
-                        using (var body = new MemoryStream())
-                        {
-                            context.Request.InputStream.CopyTo(body);
-                            LastBody = body.ToArray();
-                        }
+                        output.WriteTag(field, WireFormat.WireType.Varint);
+                        output.WriteInt32(number);
                     }
-                    Tuple<int, byte[]> reply;
-                    lock (_replies)
+                    else
                     {
-                        Requests.Add(context.Request.HttpMethod + " " + Uri.UnescapeDataString(context.Request.RawUrl));
-                        if (!_replies.TryGetValue(context.Request.Url.AbsolutePath, out reply))
-                        {
-                            reply = Tuple.Create(404, new byte[0]);
-                        }
+                        output.WriteTag(field, WireFormat.WireType.LengthDelimited);
+                        output.WriteString((string)value);
                     }
-                    context.Response.StatusCode = reply.Item1;
-                    context.Response.ContentLength64 = reply.Item2.Length;
-                    context.Response.OutputStream.Write(reply.Item2, 0, reply.Item2.Length);
-                    context.Response.Close();
                 }
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
+                output.Flush();
+                return stream.ToArray();
             }
         }
     }

@@ -10,25 +10,6 @@ using Elvidor.Business;
 
 namespace Elvidor.Phone.Internal
 {
-    public interface IAppUpdateModel
-    {
-        /// <summary>
-        /// 后台从因特网获取可升级应用列表
-        /// </summary>
-        event EventHandler UpdateSummaryRequesting;
-        event EventHandler UpdateSummaryLoaded;
-
-        bool IsUpdatableRequesting();
-
-        bool IsUpdatableLoaded();
-
-        bool IsUpdatableLoadFailed();
-
-        IList<ws.AppReturn> TakeUpdatableApplications();
-
-        void RefershUpdatableApplicationsAsync(IList<InstalledApplication> installedList);
-    }
-
     internal class AppUpdateModel : ManagerModelBase, IAppUpdateModel
     {
         const Int32 LS_None = 0;

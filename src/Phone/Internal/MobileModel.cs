@@ -64,6 +64,12 @@ namespace Elvidor.Phone.Internal
         private List<Photo> _photos = new List<Photo>();
         private volatile byte[] _screenData;
         private volatile byte[] _screenThumbData;
+        private readonly AppUpdateModel _appUpdateModel = new AppUpdateModel();
+
+        public MobileModel()
+        {
+            _appUpdateModel.UpdateSummaryLoaded += this.OnUpdatableApplicationsLoaded;
+        }
 
         #region 连接
 
@@ -497,8 +503,31 @@ namespace Elvidor.Phone.Internal
                 apps.FindAll(app => !app.IsBuildIn), apps.FindAll(app => app.IsBuildIn)) : null);
             if (ok)
             {
-                Raise(UpdateSummaryLoaded);
+                // 向web服务查询可升级的新版本，应答到达后发出UpdateSummaryLoaded
+                _appUpdateModel.RefershUpdatableApplicationsAsync(apps);
             }
+        }
+
+        private void OnUpdatableApplicationsLoaded(object sender, EventArgs e)
+        {
+            IList<ws.AppReturn> updatables = _appUpdateModel.TakeUpdatableApplications();
+            if (null != updatables)
+            {
+                List<InstalledApplication> apps;
+                lock (_lock)
+                {
+                    apps = _apps;
+                }
+                foreach (ws.AppReturn info in updatables)
+                {
+                    InstalledApplication app = apps.Find(a => a.PackageName == info.Package);
+                    if (null != app)
+                    {
+                        app.SetUpdateInfo(info);
+                    }
+                }
+            }
+            Raise(UpdateSummaryLoaded);
         }
 
         #endregion

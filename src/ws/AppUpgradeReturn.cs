@@ -1,0 +1,22 @@
+using Google.ProtocolBuffers;
+
+namespace ws
+{
+    /// <summary>The app upgrade service's answer: 1 bool result, 2 repeated AppReturn updatables (the apps with a newer version).</summary>
+    public sealed class AppUpgradeReturn : GeneratedMessage<AppUpgradeReturn, AppUpgradeReturn.Builder>
+    {
+        private static readonly MessageField[] fields = { MessageField.Bool(1), MessageField.Messages<AppReturn>(2) };
+
+        protected override MessageField[] Fields { get { return fields; } }
+
+        public bool Result { get { return Get<bool>(0); } }
+
+        public int UpdatablesCount { get { return GetList<AppReturn>(1).Count; } }
+
+        public AppReturn GetUpdatables(int index) { return GetList<AppReturn>(1)[index]; }
+
+        public sealed class Builder : GeneratedBuilder<AppUpgradeReturn, Builder>
+        {
+        }
+    }
+}
