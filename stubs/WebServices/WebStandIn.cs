@@ -48,7 +48,7 @@ namespace WebServices
         public string BaseAddress { get; private set; }
 
         /// <summary>文件每发送1KB后停顿的毫秒数</summary>
-        public int ChunkDelayMs { get; set; } = 5;
+        public int ChunkDelayMs { get; set; } = 20;
 
         /// <summary>在127.0.0.1的空闲端口上启动，返回服务根地址。反馈存放在 feedbackFolder（默认为数据目录下的feedback）</summary>
         public static WebStandIn Start(string dataFolder, string feedbackFolder = null, int port = 0)
@@ -71,7 +71,11 @@ namespace WebServices
                     "ota-xml/getapi/Query_Update  OtaJsonQueryUrl=" + standIn.BaseAddress + "ota-json/getapi/Query_Update  StoreUrl=" +
                     standIn.BaseAddress + "store/  DriverDownloadUrl=" + standIn.BaseAddress + "files/binary/ODB_Driver.exe");
                 Console.WriteLine("Press Enter to stop.");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                {
+                    // 没有标准输入（在后台运行）：一直运行到进程被结束
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
         }
 
@@ -440,6 +444,8 @@ namespace WebServices
             string type = request.QueryString["type"] ?? "app";
             string category = request.QueryString["category"];
             string keyword = request.QueryString["keyword"];
+            // 页面来源号（程序记为统计来源 "1001_" + 来源号）：应用首页01，游戏首页02，分类03，搜索04
+            string source = !string.IsNullOrEmpty(keyword) ? "04" : !string.IsNullOrEmpty(category) ? "03" : type == "game" ? "02" : "01";
             var html = new StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\"><title>Store</title>");
             html.Append("<script>var zjb={app:{states:['下载中','已下载','安装中','已安装','下载失败','安装失败','下载','安装'],");
             html.Append("ChangeBtnStateInHtml:function(p,s){var b=document.getElementById('btn_'+p);if(b){b.innerHTML=zjb.app.states[s];}}}};");
@@ -449,7 +455,7 @@ namespace WebServices
             foreach (StoreApp app in _data.Apps().Where(a => a.Type == type && (string.IsNullOrEmpty(category) || a.Category == category)
                 && (string.IsNullOrEmpty(keyword) || a.Name.Contains(keyword) || a.Package.Contains(keyword))))
             {
-                string data = string.Join("|", app.Package, app.VersionCode, app.Name, app.FileSizeInKb, ApkUrl(app), IconUrl(app), type, app.WebId);
+                string data = string.Join("|", app.Package, app.VersionCode, app.Name, app.FileSizeInKb, ApkUrl(app), IconUrl(app), source, app.WebId);
                 html.AppendFormat("<li><img src=\"{0}\" width=\"48\" height=\"48\"> {1} {2} ({3} KB) <button id=\"btn_{4}\" data-app=\"{5}\" onclick=\"install(this)\">安装</button></li>",
                     Escape(IconUrl(app)), Escape(app.Name), Escape(app.VersionName), app.FileSizeInKb, Escape(app.Package), Escape(data));
             }
