@@ -4,6 +4,7 @@ namespace Elvidor
     using Microsoft.Win32;
     using System;
     using System.IO;
+    using System.Net;
     using System.Reflection;
     using System.Runtime.CompilerServices;
     using System.Threading;
@@ -78,6 +79,12 @@ namespace Elvidor
                 }
                 _logger.Error("Feedback failed. Server return: " + this._feedbackError);
                 return FeedbackResult.Unknown;
+            }
+            catch (WebException exception)
+            {
+                this._feedbackError = exception.Message;
+                _logger.Error("Feedback failed. Network is not available. " + exception.Message);
+                return FeedbackResult.BadInternetConnect;
             }
             catch (Exception exception)
             {

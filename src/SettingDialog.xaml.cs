@@ -34,6 +34,10 @@ namespace Elvidor
         }
         private void ApplyButton_Click(object sender, RoutedEventArgs e)
         {
+            DevicePrompt originPromt = _dataContext.DevicePrompt;
+            //勾选框的状态写回设置，统计时才能报告它的变化
+            _dataContext.DevicePrompt = promptCheckbox.IsChecked != true ? DevicePrompt.None
+                : (originPromt == DevicePrompt.PromptAfter7Days ? originPromt : DevicePrompt.Prompt);
             #region 统计建议和信息反馈
             string strSettingCangeInfo = _dataContext.GetDifferenceWithSnapshot();
             if (!string.IsNullOrEmpty(strSettingCangeInfo))
@@ -48,7 +52,6 @@ namespace Elvidor
                 DirectoryService.ChangeManagedRootPath(_dataContext.DownloadPath);
                 userProfile.SetStoragePath(_dataContext.DownloadPath);
             }
-            DevicePrompt originPromt = _dataContext.DevicePrompt;
             if (promptCheckbox.IsChecked == true)
             {
                 if (originPromt != DevicePrompt.PromptAfter7Days)
@@ -91,7 +94,6 @@ namespace Elvidor
                     }               
                 }
             }
-            userProfile.SetIsInterrelateApk(_dataContext.ApkAssociate);
             if (!userProfile.SetApkAssociate(_dataContext.ApkAssociate))
             {
                 if (_dataContext.ApkAssociate)
@@ -105,6 +107,7 @@ namespace Elvidor
                     _dataContext.ApkAssociate = true;
                 }
             }
+            userProfile.SetIsInterrelateApk(_dataContext.ApkAssociate);
             DialogResult = true;
         }
         private void OpenStorageButton_Click(object sender, RoutedEventArgs e)

@@ -241,7 +241,7 @@ namespace Elvidor.Phone
                 {
                     String destFilePath = Elvidor.Directory.ModuleInterface.DirectoryService.CopyApplicationFileToManagedDir(filePath, pr.DisplayName);
                     record = localModel.CreateAppPackage(pr.PackageName, pr.DisplayName,
-                        pr.VersionCode, pr.FileSizeInKb, null, pr.IconData, null, destFilePath);
+                        pr.VersionCode, pr.FileSizeInKb * 1024, null, pr.IconData, null, destFilePath);
                     localModel.UpdateAppPackageIcon(record, pr.IconData);
                 }
 

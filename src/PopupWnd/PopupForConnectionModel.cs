@@ -80,7 +80,7 @@ namespace Elvidor.PopupWnd
         /// </summary>
         public double AvailableMemoryThreshold
         {
-            get { return _availableStorageThreshold; }
+            get { return PopupModuleInterface.AvailableMemoryThreshold; }
         }
 
         /// <summary>

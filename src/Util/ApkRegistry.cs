@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace Elvidor.Util
@@ -15,9 +14,6 @@ namespace Elvidor.Util
         private const string OpenCommandKey = @"shell\open\command";
         private const int SHCNE_ASSOCCHANGED = 0x08000000;
         private const uint SHCNF_IDLIST = 0x0000;
-
-        [DllImport("shell32.dll")]
-        private static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         /// <summary>
         /// .apk 是否已关联到本程序
@@ -64,7 +60,7 @@ namespace Elvidor.Util
                     extension.SetValue(null, ApkProgId);
                 }
             }
-            SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, null, IntPtr.Zero);
             return IsApkFileTypeInstalled();
         }
 
@@ -85,7 +81,7 @@ namespace Elvidor.Util
                 }
                 classes.DeleteSubKeyTree(ApkProgId, false);
             }
-            SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, null, IntPtr.Zero);
             return !IsApkFileTypeInstalled();
         }
     }

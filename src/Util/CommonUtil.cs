@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.ServiceProcess;
 using log4net;
@@ -17,9 +16,6 @@ namespace Elvidor.Util
         private const string MyComputerIconKey = @"Software\Classes\CLSID\{20D04FE0-3AEA-1069-A2D8-08002B30309D}\DefaultIcon";
         private const int SHCNE_ASSOCCHANGED = 0x08000000;
         private const uint SHCNF_IDLIST = 0x0000;
-
-        [DllImport("shell32.dll")]
-        private static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         /// <summary>
         /// 操作系统位数："64" 或 "32"
@@ -138,7 +134,7 @@ namespace Elvidor.Util
                 {
                     key.SetValue(null, iconPath, iconPath.Contains("%") ? RegistryValueKind.ExpandString : RegistryValueKind.String);
                 }
-                SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
+                NativeMethods.SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, null, IntPtr.Zero);
             }
             catch (Exception e)
             {

@@ -36,7 +36,7 @@ namespace Elvidor.WebService
         /// </summary>
         public static ws.AdviceReturn AdviceApi(ws.Advice advice, int timeout)
         {
-            byte[] result = Invoke("advice", advice.ToByteArray(), timeout);
+            byte[] result = Invoke("advice", advice.ToByteArray(), timeout, true);
             return result == null ? null : GetDataByBytes<ws.AdviceReturn>(result);
         }
 
@@ -127,7 +127,8 @@ namespace Elvidor.WebService
             }
         }
 
-        private static byte[] Invoke(string method, byte[] body, int timeout)
+        /// <param name="throwNetworkError">为true时网络不通（连接失败、超时）抛出WebException，由调用者区分网络故障</param>
+        private static byte[] Invoke(string method, byte[] body, int timeout, bool throwNetworkError = false)
         {
             string url = BaseUrl.TrimEnd('/') + "/" + method;
             try
@@ -156,6 +157,10 @@ namespace Elvidor.WebService
             catch (Exception ex)
             {
                 _logger.Error("Request " + url + " failed. " + ex.Message);
+                if (throwNetworkError && ex is WebException && ((WebException)ex).Status != WebExceptionStatus.ProtocolError)
+                {
+                    throw;
+                }
                 return null;
             }
         }

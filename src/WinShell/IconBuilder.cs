@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.IO;
-using System.Runtime.InteropServices;
 using log4net;
 
 namespace Elvidor.WinShell
@@ -17,12 +16,6 @@ namespace Elvidor.WinShell
         private static readonly ILog Log = LogManager.GetLogger(typeof(IconBuilder));
 
         private const int IconSize = 48;
-
-        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-        private static extern int SHDefExtractIcon(string pszIconFile, int iIndex, uint uFlags, out IntPtr phiconLarge, out IntPtr phiconSmall, uint nIconSize);
-
-        [DllImport("user32.dll")]
-        private static extern bool DestroyIcon(IntPtr hIcon);
 
         /// <summary>
         /// 程序图标加角标，返回生成的 .ico 路径；失败返回 null
@@ -83,7 +76,7 @@ namespace Elvidor.WinShell
             file = Environment.ExpandEnvironmentVariables(file.Trim().Trim('"'));
 
             IntPtr large, small;
-            int hr = SHDefExtractIcon(file, index, 0, out large, out small, (uint)((16 << 16) | IconSize));
+            int hr = NativeMethods.SHDefExtractIcon(file, index, 0, out large, out small, (uint)((16 << 16) | IconSize));
             if (hr != 0 || large == IntPtr.Zero)
             {
                 throw new IOException("No icon in " + iconLocation);
@@ -97,10 +90,10 @@ namespace Elvidor.WinShell
             }
             finally
             {
-                DestroyIcon(large);
+                NativeMethods.DestroyIcon(large);
                 if (small != IntPtr.Zero)
                 {
-                    DestroyIcon(small);
+                    NativeMethods.DestroyIcon(small);
                 }
             }
         }

@@ -19,9 +19,6 @@ namespace Elvidor.WinShell
         private const uint SHCNF_PATHW = 0x0005;
         private const int MAX_PATH = 260;
 
-        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-        private static extern void SHChangeNotify(int wEventId, uint uFlags, string dwItem1, IntPtr dwItem2);
-
         [ComImport]
         [Guid("00021401-0000-0000-C000-000000000046")]
         private class ShellLink
@@ -105,7 +102,7 @@ namespace Elvidor.WinShell
 
                         link.SetIconLocation(iconPath, 0);
                         file.Save(lnkFile, true);
-                        SHChangeNotify(SHCNE_UPDATEITEM, SHCNF_PATHW, lnkFile, IntPtr.Zero);
+                        NativeMethods.SHChangeNotify(SHCNE_UPDATEITEM, SHCNF_PATHW, lnkFile, IntPtr.Zero);
                     }
                     finally
                     {

@@ -23,15 +23,6 @@ namespace Elvidor.DeviceMonitor.Internal
         private const int MonitorInterval = 10000;
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
-        [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern IntPtr SetupDiGetClassDevs(IntPtr classGuid, string enumerator, IntPtr hwndParent, uint flags);
-
-        [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiEnumDeviceInfo(IntPtr deviceInfoSet, uint memberIndex, ref NativeMethods.SP_DEVINFO_DATA deviceInfoData);
-
-        [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
-
         private readonly ILog _logger = LogManager.GetLogger("DeviceModule");
         private readonly ManualResetEvent _exitEvent = new ManualResetEvent(false);
         private readonly AutoResetEvent _deviceChangedEvent = new AutoResetEvent(false);
@@ -186,7 +177,7 @@ namespace Elvidor.DeviceMonitor.Internal
             var interfaces = new List<DeviceInfo>();
             var mobiles = new List<MobileDevice>();
 
-            IntPtr devInfoSet = SetupDiGetClassDevs(IntPtr.Zero, "USB", IntPtr.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
+            IntPtr devInfoSet = NativeMethods.SetupDiGetClassDevs(IntPtr.Zero, "USB", IntPtr.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
             if (devInfoSet == INVALID_HANDLE_VALUE)
             {
                 _logger.Error("SetupDiGetClassDevs failed, error=" + Marshal.GetLastWin32Error());
@@ -196,7 +187,7 @@ namespace Elvidor.DeviceMonitor.Internal
             {
                 var data = new NativeMethods.SP_DEVINFO_DATA();
                 data.cbSize = Marshal.SizeOf(typeof(NativeMethods.SP_DEVINFO_DATA));
-                for (uint i = 0; SetupDiEnumDeviceInfo(devInfoSet, i, ref data); i++)
+                for (uint i = 0; NativeMethods.SetupDiEnumDeviceInfo(devInfoSet, i, ref data); i++)
                 {
                     var device = new WinDevice(devInfoSet, data);
                     DeviceInfo info = ReadDeviceInfo(device);
@@ -225,7 +216,7 @@ namespace Elvidor.DeviceMonitor.Internal
             }
             finally
             {
-                SetupDiDestroyDeviceInfoList(devInfoSet);
+                NativeMethods.SetupDiDestroyDeviceInfoList(devInfoSet);
             }
 
             foreach (DeviceInfo info in interfaces)

@@ -1,36 +1,37 @@
 using System;
 using System.Diagnostics;
 using log4net;
+using Elvidor.Statis;
 
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// When the bridge cannot open a device (AdbDeviceModel.OpenFailed), another ADB server
-    /// (adb.exe, or one of other phone assistants: tadb, tbadb, PPAdbServer...) holds its USB interface.
-    /// Run() ends those processes so that the bridge can take the device.
+    /// 桥接模块打不开设备时（AdbDeviceModel.OpenFailed），是别的手机助手的adb服务占住了设备的USB接口。
+    /// Run()结束ThirdProcessHelper所知的竞品进程（tadb、tbadb、PPAdbServer等），让桥接模块能接管设备。
     /// </summary>
     static class AdbProcessKiller
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(AdbProcessKiller));
+        private static readonly ILog _logger = LogManager.GetLogger("ConnectionModule");
 
         public static void Run()
         {
             int self = Process.GetCurrentProcess().Id;
+            ThirdProcessHelper helper = new ThirdProcessHelper();
             foreach (Process process in Process.GetProcesses())
             {
                 using (process)
                 {
                     try
                     {
-                        if (process.Id == self || process.ProcessName.IndexOf("adb", StringComparison.OrdinalIgnoreCase) < 0)
+                        if (process.Id == self || string.IsNullOrEmpty(helper.IsCompetingProcess(process.ProcessName)))
                             continue;
                         process.Kill();
                         process.WaitForExit(3000);
-                        Log.Info("Killed competing adb process " + process.ProcessName + " (" + process.Id + ").");
+                        _logger.Info("Killed competing process " + process.ProcessName + " (" + process.Id + ").");
                     }
                     catch (Exception e)
                     {
-                        Log.Warn("Cannot kill process " + process.Id + ". " + e.Message);
+                        _logger.Warn("Cannot kill process " + process.Id + ". " + e.Message);
                     }
                 }
             }
