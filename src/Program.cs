@@ -25,16 +25,12 @@ namespace Elvidor
 
         private volatile bool _isHalting;
 
-        /// <summary>App.OnStartup 结束时</summary>
-        public event EventHandler ApplicationStartup;
         /// <summary>主窗口加载完成(sender 为主窗口)</summary>
         public event EventHandler MainWindowLoaded;
         /// <summary>主窗口加载完成后延迟一段时间, 后台业务开始工作</summary>
         public event EventHandler MainWindowLoadedDelaySeconds;
         /// <summary>主窗口收到 WM_DEVICECHANGE</summary>
         public event Win32DeviceChangedEventHandler Win32DeviceChanged;
-        /// <summary>用户确认关闭主窗口(常规模式)</summary>
-        public event EventHandler MainWindowClosing;
         public event EventHandler MainWindowClosed;
         /// <summary>WPF 应用退出, 各模块释放自己</summary>
         public event EventHandler WpfApplicationExit;
@@ -170,8 +166,6 @@ namespace Elvidor
         /// </summary>
         public void RaiseApplicationStartup(App app)
         {
-            Raise(this.ApplicationStartup, app);
-
             MainWindow mainWindow = new MainWindow(CommandLine.Current.GetOptionValue(CommandLineConstants.KeyMainOpenSource));
             app.MainWindow = mainWindow;
             if (!mainWindow.IsRegularMode())
@@ -208,8 +202,8 @@ namespace Elvidor
 
         public void RaiseMainWindowClosing(MainWindow mainWindow)
         {
+            //用户确认关闭主窗口(常规模式)
             _isHalting = true;
-            Raise(this.MainWindowClosing, mainWindow);
         }
 
         public void RaiseMainWindowClosed(MainWindow mainWindow)

@@ -1,7 +1,6 @@
 using System;
 using System.Management;
 using System.Text.RegularExpressions;
-using Elvidor.Common;
 
 namespace Elvidor
 {

@@ -6,7 +6,7 @@ namespace Elvidor.Helper
 {
     public static class PathHelper
     {
-        public static string RemoveInvalidPathChars(string path)
+        public static string RemoveInvalidPathChars(this string path)
         {
             char[] chr = Path.GetInvalidPathChars();
             for (int i = 0; i < chr.Length; i++)

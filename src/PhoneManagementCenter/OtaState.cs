@@ -9,7 +9,6 @@ using System.Runtime.Serialization.Json;
 using Elvidor.Phone;
 using System.Windows.Data;  //为了使用CollectionViewSource类
 using Elvidor.PhoneManagementCenter.Internel;
-using Elvidor.Common;
 using Elvidor.Backup;
 using Elvidor.PhoneManagementCenter;
 using Elvidor.PopupWnd;

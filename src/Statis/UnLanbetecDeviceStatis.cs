@@ -1,4 +1,3 @@
-using Elvidor.Common;
 using Elvidor.Phone.Internal;
 using System;
 

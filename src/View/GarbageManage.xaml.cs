@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 
-using Elvidor.Common;
 using Elvidor.GarbageClean;
 
 

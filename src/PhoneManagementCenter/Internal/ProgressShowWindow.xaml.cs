@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using Elvidor.Common;
 
 using Elvidor.View;
 using Elvidor.Phone;

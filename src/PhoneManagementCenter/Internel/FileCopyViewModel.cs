@@ -7,7 +7,6 @@ using Elvidor.Phone;
 using Elvidor.View;
 using Elvidor.Helper;
 using Elvidor.Statis;
-using Elvidor.Common;
 
 
 namespace Elvidor.PhoneManagementCenter.Internel

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Elvidor.Common;
 
 namespace Elvidor.PhoneManagementCenter.Internel
 {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Elvidor.Common;
 using Google.ProtocolBuffers;
 
 namespace Elvidor.PhoneManagementCenter.Internel

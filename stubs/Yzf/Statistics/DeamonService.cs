@@ -25,20 +25,6 @@ namespace Yzf.Statistics
             _dataPath = dataPath;
         }
 
-        /// <summary>
-        /// 已记录、尚未写出的统计项。
-        /// </summary>
-        public IList<string> Records
-        {
-            get
-            {
-                lock (_records)
-                {
-                    return _records.ToArray();
-                }
-            }
-        }
-
         public void AppendAction(int id, string tag, int duration, int count)
         {
             Record(string.Format("action id={0} tag={1} duration={2} count={3}", id, tag, duration, count));
