@@ -11,14 +11,14 @@ namespace Elvidor
     /// </summary>
     internal static class DispatchedException
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(DispatchedException));
+        private static ILog _logger = LogManager.GetLogger("App");
 
         /// <summary>
         /// 界面线程上未处理的异常: 记录后程序继续运行
         /// </summary>
         public static void HandleException(Exception ex)
         {
-            Log.Error("Unhandled exception in GUI thread.", ex);
+            _logger.Error("Unhandled exception in GUI thread.", ex);
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Elvidor
                 return false;
             }
 
-            Log.Error("Exception recorded at " + where + ".", ex);
+            _logger.Error("Exception recorded at " + where + ".", ex);
             return true;
         }
 
@@ -60,7 +60,7 @@ namespace Elvidor
                 return RecordException(ex, source);
             }
 
-            Log.Warn("Exception from " + source + " is rethrown in GUI thread: " + ex.Message);
+            _logger.Warn("Exception from " + source + " is rethrown in GUI thread: " + ex.Message);
             ExceptionDispatchInfo info = ExceptionDispatchInfo.Capture(ex);
             dispatcher.BeginInvoke(new Action(info.Throw));
             return true;

@@ -14,7 +14,7 @@ namespace Elvidor.OnlineStore
     /// </summary>
     public partial class AnimationWindow : Window
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(AnimationWindow));
+        private readonly ILog _logger = LogManager.GetLogger("OnlineStore");
 
         public AnimationWindow()
         {
@@ -80,7 +80,7 @@ namespace Elvidor.OnlineStore
                 this.ImageHref, null, this.AppFileUrl, null);
             if (pkg == null)
             {
-                Log.WarnFormat("Cannot create app package for {0}", this.AppPackageName);
+                _logger.WarnFormat("Cannot create app package for {0}", this.AppPackageName);
                 return;
             }
 
@@ -93,7 +93,7 @@ namespace Elvidor.OnlineStore
                 pkg.DisplayName,
                 this.ImageHref,
                 pkg.FileSize);
-            Log.InfoFormat("Schedule app job {0}: {1}", this.AppPackageName, result);
+            _logger.InfoFormat("Schedule app job {0}: {1}", this.AppPackageName, result);
         }
     }
 }

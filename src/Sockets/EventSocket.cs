@@ -5,7 +5,7 @@ using System.Net.Sockets;
 namespace Elvidor.Sockets
 {
     /// <summary>
-    /// Packeted socket that can also read stream-like replies (ADB shell output): one line, or all until the peer closes.
+    /// 还能读取流式应答（ADB shell的输出）的整包socket：读一行，或一直读到对方关闭。
     /// </summary>
     public class EventSocket : PacketedSocket
     {
@@ -19,7 +19,7 @@ namespace Elvidor.Sockets
         }
 
         /// <summary>
-        /// Reads up to and including '\n' (or until the buffer is full); readCount counts the line end too.
+        /// 读到'\n'为止（含'\n'，或读满缓冲区）；readCount包括行尾。
         /// </summary>
         public int ReceiveUtilNewline2(byte[] buffer, int timeout, ref int readCount)
         {
@@ -39,7 +39,7 @@ namespace Elvidor.Sockets
         }
 
         /// <summary>
-        /// Copies everything into sink until the peer closes; a normal end returns ERR_REMOTECLOSED.
+        /// 把收到的全部写入sink，直到对方关闭；正常结束时返回ERR_REMOTECLOSED。
         /// </summary>
         public int ReceiveUtilClose2(MemoryStream sink, int timeout, ref int readCount)
         {

@@ -7,19 +7,19 @@ using log4net;
 namespace Elvidor.Sockets
 {
     /// <summary>
-    /// TCP client socket that sends and receives whole packets (exact byte counts) within a timeout.
-    /// The calls return 0 on success, one of the ERR_* codes, or a Winsock error code; a negative timeout waits forever.
+    /// 按整包（确切的字节数）在超时内收发的TCP客户端socket。
+    /// 各调用成功返回0，否则返回某个ERR_*错误码或Winsock错误码；超时为负数时一直等待。
     /// </summary>
     public class PacketedSocket : IDisposable
     {
-        public const int ERR_REMOTECLOSED = -1;  // the peer closed (or reset) the connection
+        public const int ERR_REMOTECLOSED = -1;  // 对方关闭（或重置）了连接
         public const int ERR_TIMEOUT = -2;
-        public const int ERR_INTERRUPTED = -3;   // the socket was closed locally while waiting
+        public const int ERR_INTERRUPTED = -3;   // 等待中本地关闭了socket
 
         private const int kPollSliceMs = 200;
-        private static readonly ILog Log = LogManager.GetLogger(typeof(PacketedSocket));
+        private readonly ILog _logger = LogManager.GetLogger("ConnectionModule");
 
-        // Sockets opened between Initialize() and Cleanup(); Cleanup() closes those still open.
+        // Initialize()与Cleanup()之间打开的socket；Cleanup()关闭其中仍打开的
         private static readonly HashSet<PacketedSocket> s_openSockets = new HashSet<PacketedSocket>();
         private static bool s_initialized;
 
@@ -65,7 +65,7 @@ namespace Elvidor.Sockets
             {
                 if (!s_initialized)
                 {
-                    Log.Error("Connect before Initialize (or after Cleanup).");
+                    _logger.Error("Connect before Initialize (or after Cleanup).");
                     return false;
                 }
             }
@@ -78,7 +78,7 @@ namespace Elvidor.Sockets
             }
             catch (SocketException e)
             {
-                Log.ErrorFormat("Connect {0}:{1} failed. {2}", ip, port, e.SocketErrorCode);
+                _logger.ErrorFormat("Connect {0}:{1} failed. {2}", ip, port, e.SocketErrorCode);
                 socket.Close();
                 return false;
             }
@@ -139,7 +139,7 @@ namespace Elvidor.Sockets
         }
 
         /// <summary>
-        /// Waits for data and receives at most count bytes (at least one).
+        /// 等待数据，最多接收count字节（至少一个）。
         /// </summary>
         protected int ReceiveSome(byte[] buffer, int offset, int count, int timeout, Stopwatch watch, out int received)
         {
@@ -174,7 +174,7 @@ namespace Elvidor.Sockets
             }
         }
 
-        // Polls in short slices so that a Close() from another thread ends the wait.
+        // 分成小段轮询，别的线程调用Close()时能结束等待。
         private int Wait(SelectMode mode, int timeout, Stopwatch watch)
         {
             while (true)

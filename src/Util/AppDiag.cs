@@ -8,7 +8,7 @@ namespace Elvidor.Util
     /// </summary>
     public static class AppDiag
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(AppDiag));
+        private static ILog _logger = LogManager.GetLogger("App");
 
         /// <summary>
         /// 条件不成立时记录调用栈；调试版同时弹出断言
@@ -17,7 +17,7 @@ namespace Elvidor.Util
         {
             if (!condition)
             {
-                Log.Error("Assertion failed at " + new StackTrace(1, true));
+                _logger.Error("Assertion failed at " + new StackTrace(1, true));
                 Debug.Assert(condition);
             }
         }

@@ -11,7 +11,7 @@ namespace Elvidor.Util
     /// </summary>
     public static class CommonUtil
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(CommonUtil));
+        private static ILog _logger = LogManager.GetLogger("CommonUtil");
 
         private const string MyComputerIconKey = @"Software\Classes\CLSID\{20D04FE0-3AEA-1069-A2D8-08002B30309D}\DefaultIcon";
         private const int SHCNE_ASSOCCHANGED = 0x08000000;
@@ -53,7 +53,7 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("Query service wuauserv failed. " + e.Message);
+                _logger.Error("Query service wuauserv failed. " + e.Message);
                 return false;
             }
         }
@@ -80,12 +80,12 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("RegOpenSubKey at " + root.Name + " exception " + e.Message + ". path=" + path);
+                _logger.Error("RegOpenSubKey at " + root.Name + " exception " + e.Message + ". path=" + path);
                 return null;
             }
             if (registryKey == null)
             {
-                Log.Error("RegOpenSubKey at " + root.Name + " null return. path=" + path);
+                _logger.Error("RegOpenSubKey at " + root.Name + " null return. path=" + path);
             }
             return registryKey;
         }
@@ -98,7 +98,7 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("RegSetValue '" + name + "' at " + registryKey.Name + " failed. " + e.Message);
+                _logger.Error("RegSetValue '" + name + "' at " + registryKey.Name + " failed. " + e.Message);
             }
         }
 
@@ -111,7 +111,7 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("GetSubKeyNames of '" + parent.Name + "' failed. " + e.Message);
+                _logger.Error("GetSubKeyNames of '" + parent.Name + "' failed. " + e.Message);
                 return false;
             }
             return Array.IndexOf(subKeyNames, keyName) >= 0;
@@ -138,7 +138,7 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("UpdateMyComputerIcon '" + iconPath + "' failed. " + e.Message);
+                _logger.Error("UpdateMyComputerIcon '" + iconPath + "' failed. " + e.Message);
             }
         }
 

@@ -13,7 +13,7 @@ namespace Elvidor.WinShell
     /// </summary>
     public static class IconBuilder
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(IconBuilder));
+        private static ILog _logger = LogManager.GetLogger("WinShell");
 
         private const int IconSize = 48;
 
@@ -58,7 +58,7 @@ namespace Elvidor.WinShell
             }
             catch (Exception e)
             {
-                Log.Error("Build icon " + fileName + " from '" + iconLocation + "' failed. " + e.Message);
+                _logger.Error("Build icon " + fileName + " from '" + iconLocation + "' failed. " + e.Message);
                 return null;
             }
         }

@@ -13,7 +13,7 @@ namespace Elvidor.WinShell
     /// </summary>
     public static class ShortcutUtil
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(ShortcutUtil));
+        private static ILog _logger = LogManager.GetLogger("WinShell");
 
         private const int SHCNE_UPDATEITEM = 0x00002000;
         private const uint SHCNF_PATHW = 0x0005;
@@ -55,7 +55,7 @@ namespace Elvidor.WinShell
         /// </summary>
         public static void ChangeDesktopShortcut(string iconPath, int count)
         {
-            Log.Debug("Change desktop shortcut icon, updatable count=" + count);
+            _logger.Debug("Change desktop shortcut icon, updatable count=" + count);
             SetShortcutIcon(iconPath);
         }
 
@@ -111,7 +111,7 @@ namespace Elvidor.WinShell
                 }
                 catch (Exception e)
                 {
-                    Log.Error("Update shortcut '" + lnkFile + "' failed. " + e.Message);
+                    _logger.Error("Update shortcut '" + lnkFile + "' failed. " + e.Message);
                 }
             }
         }

@@ -17,7 +17,7 @@ namespace Elvidor.Backup.Internal
     /// </summary>
     internal class ContactCodec
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(ContactCodec));
+        private readonly ILog _logger = LogManager.GetLogger("DataBackup");
 
         private const string GroupRecord = "X-GROUP-RECORD";
         private const string ContactRecord = "X-CONTACT-RECORD";
@@ -108,7 +108,7 @@ namespace Elvidor.Backup.Internal
             }
             catch (Exception ex)
             {
-                Log.Error("(SaveToFile) " + path + " failed. " + ex.Message);
+                _logger.Error("(SaveToFile) " + path + " failed. " + ex.Message);
                 return false;
             }
         }
@@ -183,7 +183,7 @@ namespace Elvidor.Backup.Internal
             }
             catch (Exception ex)
             {
-                Log.Error("(LoadFormFile) " + path + " failed. " + ex.Message);
+                _logger.Error("(LoadFormFile) " + path + " failed. " + ex.Message);
                 _groups.Clear();
                 _contacts.Clear();
                 return false;

@@ -12,7 +12,7 @@ namespace Elvidor.Directory.Internal
     /// </summary>
     class DirectoryService : IDirectoryService
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(DirectoryService));
+        private readonly ILog _logger = LogManager.GetLogger("DirectoryModule");
 
         private const string DefaultManagedRootName = "OPPO手机助手数据";
 
@@ -68,7 +68,7 @@ namespace Elvidor.Directory.Internal
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                Log.Error("Change managed root path to " + newPath + " failed.", ex);
+                _logger.Error("Change managed root path to " + newPath + " failed.", ex);
                 return false;
             }
 

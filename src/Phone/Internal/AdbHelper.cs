@@ -4,12 +4,12 @@ using System.Text;
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// Messages of the ADB host protocol: service requests ("%04x" length + text) and
-    /// sync requests (4-letter id + little-endian 32-bit value + data).
+    /// ADB主机协议的消息：服务请求（"%04x"长度+文本）和
+    /// sync请求（4个字母的标识+小端32位数值+数据）。
     /// </summary>
     static class AdbHelper
     {
-        private const int kRegularFile0644 = 0x81A4;  // S_IFREG | 0644, the mode given with SEND
+        private const int kRegularFile0644 = 0x81A4;  // S_IFREG | 0644，SEND时给出的文件模式
 
         public static byte[] GetCommandLengthPrefixBuffer(string command)
         {

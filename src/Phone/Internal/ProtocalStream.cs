@@ -5,15 +5,15 @@ using System.Text;
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// Builds and parses the packets of the phone service protocol (header + payload).
-    /// Numbers are big-endian; bool is one byte; DateTime is a long of milliseconds since 1970 UTC;
-    /// string (UTF-8) and buffer carry an int length before their bytes, -1 standing for null.
-    /// Writes always append; reads start at the beginning and go on from where the last read stopped.
+    /// 组装和解析手机服务协议的数据包（包头+负载）。
+    /// 数值为大端序；bool占一个字节；DateTime为1970年UTC起的毫秒数(long)；
+    /// string（UTF-8）和buffer在字节前带一个int长度，-1表示null。
+    /// 写总是追加；读从头开始，接着上一次读到的位置往下读。
     /// </summary>
     public class ProtocalStream : IDisposable
     {
         public const int HEADERSIZE = 15;
-        private const int kTotalLengthOffset = 2;  // ModuleId, CommandId, then the total length
+        private const int kTotalLengthOffset = 2;  // ModuleId、CommandId之后是总长度
 
         private readonly MemoryStream _data = new MemoryStream();
         private int _readPosition;
@@ -106,7 +106,7 @@ namespace Elvidor.Phone.Internal
         }
 
         /// <summary>
-        /// Everything written so far: the packet to send.
+        /// 到目前为止写入的全部内容：即要发送的数据包。
         /// </summary>
         public byte[] ReadRaw()
         {
@@ -114,7 +114,7 @@ namespace Elvidor.Phone.Internal
         }
 
         /// <summary>
-        /// Puts the length of the whole packet (header + payload) into the header's TotalLength.
+        /// 把整个数据包（包头+负载）的长度写入包头的TotalLength。
         /// </summary>
         public void RewritePayloadLength()
         {
@@ -149,7 +149,7 @@ namespace Elvidor.Phone.Internal
             return value;
         }
 
-        // Reserves count unread bytes and returns where they start.
+        // 预取count个未读字节，返回它们的起始位置。
         private int Take(int count)
         {
             if (count > _data.Length - _readPosition)
