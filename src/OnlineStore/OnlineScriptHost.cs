@@ -15,6 +15,7 @@ namespace Elvidor.OnlineStore
 
         public void AppContentChanged()
         {
+            _browserContainerWindow.OnWebAppContentChanged();
         }
 
         public void MakesureJavascriptOk()

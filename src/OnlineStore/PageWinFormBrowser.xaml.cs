@@ -267,9 +267,6 @@ namespace Elvidor.OnlineStore
             {
                 _progressBarViewModel.WebControlVisible = false;
                 _loadWebPageTime = DateTime.Now;
-
-                return;
-
             }
 
             if (e.Uri != null)
