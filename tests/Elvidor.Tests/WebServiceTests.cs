@@ -197,7 +197,8 @@ namespace Elvidor.Tests
                 WebServiceApi.BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/ws/";
                 probe.Stop();
                 Assert.Null(WebServiceApi.QueryAppTop(200, 2000));
-                Assert.Null(WebServiceApi.AdviceApi(new ws.Advice.Builder().SetContent("x").Build(), 2000));
+                // FeedbackDialog.AdviceService tells this apart as BadInternetConnect.
+                Assert.Throws<WebException>(() => WebServiceApi.AdviceApi(new ws.Advice.Builder().SetContent("x").Build(), 2000));
                 using (LocalModel2 offline = QueryCleanConfig())
                 {
                     string updateTime;
