@@ -39,7 +39,7 @@ namespace Elvidor.JobCenter.Internal
         private int _appVersiCode;
         private string _appDisplayName;
         private byte[] _appIcon { get; set; }
-        private BitmapImage _iconImage = null;
+        private object _iconImage = null; // 存 BitmapImage；字段不用 WPF 类型，没有 WPF 的环境也能加载任务类
 
         private volatile AppJobRunningState _runningState;
         private volatile AppJobError _appJobError;
@@ -155,10 +155,11 @@ namespace Elvidor.JobCenter.Internal
                         // 不能跨线程操作 BitmapImage, 需要优化到 UI 线程 Dispatcher 上绑定该对象
                         Application.Current.Dispatcher.VerifyAccess();
 
-                        _iconImage = new BitmapImage();
-                        _iconImage.BeginInit();
-                        _iconImage.StreamSource = new System.IO.MemoryStream(AppIcon);
-                        _iconImage.EndInit();
+                        var iconImage = new BitmapImage();
+                        iconImage.BeginInit();
+                        iconImage.StreamSource = new System.IO.MemoryStream(AppIcon);
+                        iconImage.EndInit();
+                        _iconImage = iconImage;
                     }
                     catch (Exception) // 当 byte[] AppIcon 为非有效的图片时，转换将会出错
                     {
@@ -169,7 +170,7 @@ namespace Elvidor.JobCenter.Internal
                 if (_iconImage == null)
                     return ResourceConsts.DefaultAppIcon;
 
-                return _iconImage;
+                return (BitmapImage)_iconImage;
             }
         }
 

@@ -90,7 +90,7 @@ namespace Elvidor.JobCenter.Internal
             private set { this._appIcon = value; }
         }
 
-        private BitmapImage _iconImage;
+        private object _iconImage; // 存 BitmapImage；字段不用 WPF 类型，没有 WPF 的环境也能加载任务类
         public BitmapImage IconImage
         {
             get
@@ -99,16 +99,17 @@ namespace Elvidor.JobCenter.Internal
                 {
                     Application.Current.Dispatcher.VerifyAccess();
 
-                    _iconImage = new BitmapImage();
-                    _iconImage.BeginInit();
-                    _iconImage.StreamSource = new MemoryStream(AppIcon);
-                    _iconImage.EndInit();
+                    var iconImage = new BitmapImage();
+                    iconImage.BeginInit();
+                    iconImage.StreamSource = new MemoryStream(AppIcon);
+                    iconImage.EndInit();
+                    _iconImage = iconImage;
                 }
 
                 if (_iconImage == null)
                     return ResourceConsts.DefaultAppIcon;
 
-                return _iconImage;
+                return (BitmapImage)_iconImage;
             }
         }
 

@@ -931,7 +931,7 @@ namespace Elvidor.JobCenter.Internal
 					}
 				});
 			}
-			if (list.Count > 0)
+			if (list != null && list.Count > 0)
 			{
 				installTaskDbAccess.DeleteAll();
 			}
@@ -1028,7 +1028,7 @@ namespace Elvidor.JobCenter.Internal
 				_installedAppList.Clear();
 				foreach (InstalledApplication application in e.Applications)
 				{
-					_installedAppList.Add(application.PackageName, application.VersionCode);
+					_installedAppList[application.PackageName] = application.VersionCode;
 				}
 			}
 			List<AppJob> list = null;
