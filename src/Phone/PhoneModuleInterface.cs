@@ -44,9 +44,27 @@ namespace Elvidor.Phone
         public static void Setup()
         {
             s_phoneModel.SetupEventHandler();
+            s_connectionManager.ConnectionEstablished += OnConnectionEstablished;
+            s_connectionManager.ConnectionLosed += OnConnectionLosed;
             Program.Instance.MainWindowLoaded += new EventHandler(OnMainWindowLoaded);
             Program.Instance.MainWindowLoadedDelaySeconds += new EventHandler(OnMainWindowLoadedDelaySeconds);
             Program.Instance.WpfApplicationExit += new EventHandler(OnWpfApplicationExit);
+        }
+
+        private static void OnConnectionEstablished(ConnectionDeviceAbstract device)
+        {
+            lock (_lockS_CurrentConnection)
+            {
+                s_currentConnection = device.CurrentConnection;
+            }
+        }
+
+        private static void OnConnectionLosed(ConnectionDeviceAbstract device)
+        {
+            lock (_lockS_CurrentConnection)
+            {
+                s_currentConnection = null;
+            }
         }
 
         private static void OnMainWindowLoadedDelaySeconds(object sender, EventArgs e)
@@ -62,6 +80,7 @@ namespace Elvidor.Phone
             }
 
             s_connectionManager.StartOdbAdbService();
+            s_connectionManager.StartWifiService();
             s_connectionManager.StartWindowCloseMonitor();
 
             s_isAdbOdbStarted = true;
@@ -112,7 +131,7 @@ namespace Elvidor.Phone
                 if (s_currentConnection != null)
                 {
                     normalClosed = true;
-                    UsbConnection usbConn = (UsbConnection)s_currentConnection;
+                    PhoneConnectionBase usbConn = (PhoneConnectionBase)s_currentConnection;
                     string serial = usbConn.Serial;
                     usbConn.Close();
                     s_currentConnection = null;
@@ -125,6 +144,7 @@ namespace Elvidor.Phone
                 if (s_isAdbOdbStarted)
                 {
                     s_connectionManager.StopOdbAdbService();
+                    s_connectionManager.StopWifiService();
                     s_connectionManager.StopWindowCloseMonitor();
                 }
                 s_connectionManager = null;

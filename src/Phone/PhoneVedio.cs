@@ -8,7 +8,7 @@ namespace Elvidor.Phone
     {
         private bool _bCheckd = false;
         private byte[] _iconData;
-        private BitmapImage _dynamicIcon = null;
+        private object _dynamicIcon = null;  // BitmapImage；类型写作 object，没有 WPF 时（MobileModel 的视频列表）也能加载这个类
 
         /// <summary>
         /// picture width
@@ -69,17 +69,18 @@ namespace Elvidor.Phone
             {
                 if (_dynamicIcon != null)
                 {
-                    return _dynamicIcon;
+                    return (BitmapImage)_dynamicIcon;
                 }
 
                 if (Thumbnail != null)
                 {
-                    _dynamicIcon = new BitmapImage();
-                    _dynamicIcon.BeginInit();
-                    _dynamicIcon.StreamSource = new MemoryStream(Thumbnail);
-                    _dynamicIcon.EndInit();
+                    BitmapImage dynamicIcon = new BitmapImage();
+                    dynamicIcon.BeginInit();
+                    dynamicIcon.StreamSource = new MemoryStream(Thumbnail);
+                    dynamicIcon.EndInit();
+                    _dynamicIcon = dynamicIcon;
 
-                    return _dynamicIcon;
+                    return dynamicIcon;
                 }
 
                 return ResourceConsts.DefaultVedioIcon;

@@ -121,14 +121,14 @@ namespace Elvidor.Phone
             }
         }
 
-        private BitmapImage _thumbImage;
+        private object _thumbImage;  // BitmapImage；类型写作 object，没有 WPF 时（MobileModel 的照片列表）也能加载这个类
         public BitmapImage ThumbImage
         {
             get
             {
                 if (_thumbImage == null)
                     return ResourceConsts.DefaultPhoto;
-                else return _thumbImage;
+                else return (BitmapImage)_thumbImage;
             }
             set 
             {

@@ -37,8 +37,7 @@ namespace Elvidor.Phone.Internal
             }
             catch (DllNotFoundException)
             {
-                MessageBox.Show("程序无法继续运行：OPPO手机助手丢失核心组件。请重新安装程序。", "OPPO手机助手", MessageBoxButton.OK, MessageBoxImage.Error);
-                Environment.Exit(255);
+                ExitForMissingCoreComponent();
                 return;
             }
 
@@ -51,14 +50,20 @@ namespace Elvidor.Phone.Internal
             }
             catch (DllNotFoundException)
             {
-                MessageBox.Show("程序无法继续运行：OPPO手机助手丢失核心组件。请重新安装程序。", "OPPO手机助手", MessageBoxButton.OK, MessageBoxImage.Error);
-                Environment.Exit(255);
+                ExitForMissingCoreComponent();
                 return;
             }
            
             _connectingDisptachTimer = new System.Timers.Timer(1500);
             _connectingDisptachTimer.Elapsed += OnConnectingDispatcherTimerCallback;
             _connectingDisptachTimer.Start();
+        }
+
+        // 提示框单独成方法：StartOdbAdbService 本身不碰 WPF 类型，没有 WPF 时也能运行
+        private static void ExitForMissingCoreComponent()
+        {
+            MessageBox.Show("程序无法继续运行：OPPO手机助手丢失核心组件。请重新安装程序。", "OPPO手机助手", MessageBoxButton.OK, MessageBoxImage.Error);
+            Environment.Exit(255);
         }
 
         public void StopOdbAdbService()
@@ -198,20 +203,7 @@ namespace Elvidor.Phone.Internal
                 {
                     if (device.DeviceState == ConnDeviceState.AdbAuthRequest)
                     {
-                        if (Application.Current != null)
-                        {
-                            if (Application.Current != null && Application.Current.Dispatcher != null)
-                            {
-                                Application.Current.Dispatcher.Invoke(new Action(() =>
-                                {
-                                    MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-                                    if (mainWindow != null && mainWindow.IsRegularMode())
-                                    {
-                                        AdbAuthWindow.ShowModelDailog();
-                                    }
-                                }));
-                            }
-                        }
+                        ShowAdbAuthWindow();
                     }
                     else
                     {
@@ -225,6 +217,25 @@ namespace Elvidor.Phone.Internal
             if (_connectingDisptachTimer != null)
             {
                 _connectingDisptachTimer.Start();
+            }
+        }
+
+        // 授权提示单独成方法：定时器的回调本身不碰 WPF 类型，没有 WPF 时也能运行
+        private static void ShowAdbAuthWindow()
+        {
+            if (Application.Current != null)
+            {
+                if (Application.Current != null && Application.Current.Dispatcher != null)
+                {
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                    {
+                        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+                        if (mainWindow != null && mainWindow.IsRegularMode())
+                        {
+                            AdbAuthWindow.ShowModelDailog();
+                        }
+                    }));
+                }
             }
         }
 

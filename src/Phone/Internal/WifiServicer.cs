@@ -54,6 +54,15 @@ namespace Elvidor.Phone.Internal
             }
         }
 
+        /// <summary>
+        /// 在 IpHelper 当前的端口（Wi-Fi 窗口显示给用户的端口）上重新监听。
+        /// </summary>
+        public void StartListen()
+        {
+            WifiStop();
+            WifiStart();
+        }
+
         public void WifiStop()
         {
             lock (_lock)
