@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Elvidor.Tests
 {
+    [Collection(Phones.Collection)] // the pipe is one per machine: not beside AppJobTests' ApkUtil pipe
     public class ShellTests
     {
         [Fact]

@@ -223,7 +223,7 @@ namespace Elvidor.Tests
         /// The local module as Program starts it and its MainWindowLoaded loads it, over the program's store; downloads go to
         /// the storage folder chosen in the settings.
         /// </summary>
-        private static readonly Lazy<LocalModel2> LocalModules = new Lazy<LocalModel2>(() =>
+        internal static readonly Lazy<LocalModel2> LocalModules = new Lazy<LocalModel2>(() =>
         {
             Directory.ModuleInterface.DirectoryService.ChangeManagedRootPath(Path.Combine(ProgramStore.Open(), "managed"));
             if (LocalModuleInterface.LocalModel == null)
