@@ -211,6 +211,37 @@ namespace Elvidor.Tests
             Assert.Null(Jobs.FindAppJobByPackageName("com.sample.puzzle"));
         }
 
+        [Fact]
+        public void ARecommendedAppsNewVersionKeepsItsIconAndIsDownloadedAfresh()
+        {
+            LocalModel2 local = Modules.Value;
+            byte[] icon = File.ReadAllBytes(Path.Combine(WebServer.DataFolder, "icons", "com.sample.notes.png"));
+            Func<int, ws.RecommendApp> server = version => ws.RecommendApp.ParseFrom(ProtoWire.Encode((1, "com.test.recommend"), (2, "推荐"), (3, version),
+                (4, 9), (5, WebServer.Start().BaseAddress + "files/apps/com.sample.notes.apk"), (6, "http://127.0.0.1/none.png"), (7, 9)));
+            // Installed once from the PC (version 1, its APK kept in the managed folder), then recommended by the server with its icon.
+            string kept = Directory.ModuleInterface.DirectoryService.CopyApplicationFileToManagedDir(Apks.Build("com.test.recommend", 1, "推荐"), "推荐");
+            var package = local.CreateAppPackage("com.test.recommend", "推荐", 1, 9216, null, null, null, kept);
+            Loader(local, "RecommendTobeCreated", server(1));
+            local.UpdateAppPackageIcon(package, icon); // IconDataLoader
+            var recommended = (RecommendPackage)local.FindRecommendAppPackage("com.test.recommend");
+            Assert.Equal(new object[] { icon, kept }, new object[] { recommended.IconData, package.FilePath });
+
+            Loader(local, "RecommendTobeUpdated", recommended, server(2));
+            Assert.Equal(new object[] { 2, icon, 2 }, new object[] { recommended.VersionCode, recommended.IconData, package.VersionCode });
+            Assert.False(File.Exists(package.FilePath)); // the kept version-1 file no longer stands for it
+            // So the store's install of version 2 (AnimationWindow) goes to a download, not to the old file.
+            Assert.Same(package, local.CreateOrUpdateAppPackage("com.test.recommend", "推荐", 2, 9216, null, null, package.FileUrl, null));
+            Assert.Equal(JobScheduleResult.RunWaiting, Jobs.ScheduleAppJob2("1001_01", package.FileUrl, package.FilePath, "com.test.recommend", 2, "推荐", "http://127.0.0.1/none.png", 9216));
+            Assert.Equal(AppJobQueryResult.AJQR_Downloading, Jobs.QueryAppPackageJobState("com.test.recommend"));
+            Assert.True(Jobs.DeleteSingleJob(Jobs.FindAppJobByPackageName("com.test.recommend")));
+        }
+
+        /// <summary>What OnlineApplicationLoadWorker's events call in LocalModel2.</summary>
+        private static void Loader(LocalModel2 local, string handler, params object[] args)
+        {
+            typeof(LocalModel2).GetMethod("OnInternetResourceLoader_" + handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(local, args);
+        }
+
         private static AppJob WaitFor(string package, Func<AppJob, bool> condition)
         {
             AppJob job = null;

@@ -1230,7 +1230,7 @@ namespace Elvidor.Local.Internal
             var originRecord = AppRecordHelper.MakeFromLocal(originPackage);
             AppRecord record = new AppRecord();
             record.AppName = newRecord.DisplayName;
-            record.FilePath = null;
+            record.FilePath = newRecord.VersionCode > originPackage.VersionCode ? string.Empty : null; // 新版本：旧的安装包不再对应，要重新下载
             record.FileSize = newRecord.FileSize;
             record.VersionCode = newRecord.VersionCode;
             record.AppUrl = newRecord.AppUrl;

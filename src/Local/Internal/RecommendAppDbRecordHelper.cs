@@ -13,6 +13,7 @@ namespace Elvidor.Local.Internal
             rv.FileSize = localItem.FileSize;
             rv.AppUrl = localItem.AppUrl;
             rv.IconUrl = localItem.IconUrl;
+            rv.IconData = localItem.IconData;
             rv.DisplayOrder = localItem.DisplayOrder;
             rv.InstallCount = localItem.InstallCount;
             return rv;
