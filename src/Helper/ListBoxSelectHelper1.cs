@@ -28,9 +28,14 @@ namespace Elvidor.Helper
         int j = 1;
 
         public ListBoxSelectHelper1(ItemsControl itemsControl, StackPanel stackPanel)
+            : this(VisualTreeHelper.GetChild(itemsControl, 0) as ScrollViewer, itemsControl, stackPanel)
+        {
+        }
+
+        protected ListBoxSelectHelper1(ScrollViewer scrollViewer, ItemsControl itemsControl, StackPanel stackPanel)
         {
             _itemsControl = itemsControl;
-           _scrollViewer = VisualTreeHelper.GetChild(_itemsControl, 0) as ScrollViewer;
+            _scrollViewer = scrollViewer;
             _foreStackPanel = stackPanel;
 
             _scrollViewer.MouseLeftButtonUp += OnMouseLeftButtonUp;
@@ -67,12 +72,28 @@ namespace Elvidor.Helper
                 //根据现在的坐标和原来的坐标，确定圈选的范围
                 Rect rec = new Rect(_startPos, posNow);
                 //选择所有角标在范围之内的控件
-                var ss = GetSelectedItems(rec);
-                ss.ForEach(m => { m.IsChecked = true; });
-                PhotoViewModel.UniqueInstance.CheckStatus();
+                SelectItemsInRect(rec);
 
             }
 
+        }
+
+        /// <summary>
+        /// 选中圈选范围内的项
+        /// </summary>
+        protected virtual void SelectItemsInRect(Rect rec)
+        {
+                var ss = GetSelectedItems(rec);
+                ss.ForEach(m => { m.IsChecked = true; });
+                PhotoViewModel.UniqueInstance.CheckStatus();
+        }
+
+        /// <summary>
+        /// 按下左键时是否开始圈选
+        /// </summary>
+        protected virtual bool BeginSelect(MouseButtonEventArgs e)
+        {
+            return true;
         }
 
         public void Reset()
@@ -87,7 +108,7 @@ namespace Elvidor.Helper
             var point = e.GetPosition(_scrollViewer);
 
             //解决按下按下左键之后从scrolllbar之间移出时候也可以滑动的问题
-            if (point.X <= _scrollViewer.ViewportWidth && point.Y < _scrollViewer.ViewportHeight)
+            if (point.X <= _scrollViewer.ViewportWidth && point.Y < _scrollViewer.ViewportHeight && BeginSelect(e))
             {
                 _startPos = e.GetPosition(_scrollViewer);
                 _startScrollVerticalOffset = _scrollViewer.VerticalOffset;
@@ -218,6 +239,73 @@ namespace Elvidor.Helper
                 }
                 return group;
             }
+        }
+    }
+
+    /// <summary>
+    /// 列表（ListBox/ListView）的圈选：选中圈选范围内的列表项，交给页面处理
+    /// </summary>
+    public class ListBoxSelectHelper : ListBoxSelectHelper1
+    {
+        private readonly ScrollViewer _scrollViewer;
+        private readonly ListBox _listBox;
+        private readonly List<ListBoxItem> _selectedItems;
+        private readonly Action _handleSelectedItems;
+        private readonly bool _canDrag;
+        private bool _isDragging;
+
+        /// <summary>
+        /// 在列表项上按下并移动（拖出）时的鼠标移动，sender为列表
+        /// </summary>
+        public event MouseEventHandler PreviewMouseMove;
+
+        public ListBoxSelectHelper(ScrollViewer scrollViewer, ListBox listBox, StackPanel stackPanel, List<ListBoxItem> selectedItems,
+            List<ListBoxItem> lastSelectedItems, Action handleSelectedItems, bool canDrag = false)
+            : base(scrollViewer, listBox, stackPanel)
+        {
+            _scrollViewer = scrollViewer;
+            _listBox = listBox;
+            _selectedItems = selectedItems;
+            _handleSelectedItems = handleSelectedItems;
+            _canDrag = canDrag;
+
+            _scrollViewer.PreviewMouseMove += (s, e) =>
+            {
+                if (_isDragging && PreviewMouseMove != null)
+                {
+                    PreviewMouseMove(_listBox, e);
+                }
+            };
+        }
+
+        protected override bool BeginSelect(MouseButtonEventArgs e)
+        {
+            //可拖出时，在列表项上按下是拖出文件，不圈选
+            _isDragging = _canDrag && ItemsControl.ContainerFromElement(_listBox, e.OriginalSource as DependencyObject) is ListBoxItem;
+            return !_isDragging;
+        }
+
+        protected override void SelectItemsInRect(Rect rec)
+        {
+            _selectedItems.Clear();
+            foreach (object item in _listBox.Items)
+            {
+                ListBoxItem container = _listBox.ItemContainerGenerator.ContainerFromItem(item) as ListBoxItem;
+                if (container == null || !container.IsVisible)
+                {
+                    continue;
+                }
+
+                //列表项在滚动内容中的位置
+                Rect bounds = container.TransformToAncestor(_scrollViewer).TransformBounds(new Rect(0, 0, container.ActualWidth, container.ActualHeight));
+                bounds.Offset(0, _scrollViewer.VerticalOffset);
+                if (bounds.IntersectsWith(rec))
+                {
+                    _selectedItems.Add(container);
+                }
+            }
+
+            _handleSelectedItems();
         }
     }
 }

@@ -4,5 +4,6 @@ namespace Elvidor.PhoneManagementCenter
     {
         Reshow = 0,
         PartDelete = 1,
+        FullDelete = 2,
     }
 }

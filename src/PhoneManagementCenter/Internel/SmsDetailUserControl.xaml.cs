@@ -148,6 +148,27 @@ namespace Elvidor.PhoneManagementCenter.Internel
             smsWebBrowser.Navigate(localUri);
         }
 
+        /// <summary>
+        /// 页面载入完成：取得浏览器的COM对象，挂上文档的点击事件（删除按钮）
+        /// </summary>
+        private void smsWebBrowser_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            if (_comObjectIWebBrowser2 == null)
+            {
+                Guid sid = SID_SWebBrowserSms;
+                Guid iid = typeof(IWebBrowser2).GUID;
+                _comObjectIWebBrowser2 = (IWebBrowser2)((Elvidor.OnlineStore.IServiceProvider)smsWebBrowser.Document).QueryService(ref sid, ref iid);
+            }
+
+            doc = smsWebBrowser.Document as mshtml.HTMLDocument;
+            if (doc != null)
+            {
+                System.Runtime.InteropServices.ComEventsHelper.Combine(doc, new Guid("3050F613-98B5-11CF-BB82-00AA00BDCE0B"), -600,
+                    new mshtml.HTMLDocumentEvents2_onclickEventHandler(LinkBtnClickEventHandler));
+            }
+            _loadCompleted = true;
+        }
+
         private void smsWebBrowser_Navigating(object sender, System.Windows.Navigation.NavigatingCancelEventArgs e)
         {
             var obj = _comObjectIWebBrowser2;

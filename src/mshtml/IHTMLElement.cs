@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace mshtml
+{
+	/// <summary>
+	/// IHTMLElement of the "Microsoft HTML Object Library" (mshtml.tlb); only the members the program calls.
+	/// </summary>
+	[TypeIdentifier]
+	[Guid("3050F1FF-98B5-11CF-BB82-00AA00BDCE0B")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[ComImport]
+	public interface IHTMLElement
+	{
+		[DispId(-2147417111)]
+		string className { [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(-2147417110)]
+		string id { [return: MarshalAs(UnmanagedType.BStr)] get; }
+	}
+}

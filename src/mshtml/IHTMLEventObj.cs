@@ -1,0 +1,18 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace mshtml
+{
+	/// <summary>
+	/// IHTMLEventObj of the "Microsoft HTML Object Library" (mshtml.tlb); only the members the program calls.
+	/// </summary>
+	[TypeIdentifier]
+	[Guid("3050F32D-98B5-11CF-BB82-00AA00BDCE0B")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[ComImport]
+	public interface IHTMLEventObj
+	{
+		[DispId(1001)]
+		IHTMLElement srcElement { [return: MarshalAs(UnmanagedType.Interface)] get; }
+	}
+}
