@@ -87,7 +87,7 @@ namespace Elvidor.Helper
             ICommand command = ls.GetValue(ListViewSelectionChangedCommandProperty) as ICommand;
             if (command != null)
             {
-                command.Execute(ls.SelectedItems);
+                command.Execute(ls);
             }
         }
     }

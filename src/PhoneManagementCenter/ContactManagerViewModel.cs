@@ -97,7 +97,12 @@ namespace Elvidor.PhoneManagementCenter
             _logger =  log4net.LogManager.GetLogger("PhoneManagementCenter");
 
             this.ContactList.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(ContactList_CollectionChanged);
-           
+
+            // 页面晚于加载打开时，取已加载的联系人
+            if (Connected)
+            {
+                LoadPhoneContactInfo();
+            }
         }
 
         private void pm_ContactUpdate(object sender, ContactListEventArgs e)

@@ -518,6 +518,9 @@ namespace Elvidor.PhoneManagementCenter
                 else
                 {
                     Connected = true;
+                    // 页面晚于连接打开时：sim卡信息和短信、联系人
+                    InitSimInfo(cm.GetCurrentConnection().SimStatus);
+                    OnRefresh();
                 }
             }
         }

@@ -120,6 +120,14 @@ namespace Elvidor.ViewModel
         }
 
         /// <summary>
+        /// 手机管理页要打开的子模块
+        /// </summary>
+        public MobileManageSelectedChildModule GetWhichChildModuleToSelect()
+        {
+            return _mobileManageSelectedChildModule;
+        }
+
+        /// <summary>
         /// 记下手机管理页要打开的应用管理子页（用户、可升级或系统应用）
         /// </summary>
         public void SetPageAppManageSelectedChildModule1(AppManageSelectedChildModule childModule)

@@ -295,7 +295,7 @@ namespace Elvidor.Phone.Internal
             {
                 _contacts.RemoveAll(c => tempList.Exists(d => d.RecordId == c.RecordId));
             }
-            Raise(ContactDeleted, new ContactListEventArgs(tempList, null));
+            Raise(ContactDeleted, new ContactListEventArgs(new List<Contact>(tempList), null));
         }
 
         public event Action<int> ContactDetailInfoLoading;

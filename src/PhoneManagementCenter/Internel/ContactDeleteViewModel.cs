@@ -61,7 +61,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
 
                 int tSucceedRowsCount;
                 List<Backup.Contact> tempList = new List<Backup.Contact>();
-                this._deleteContactList.ForEach(contactItem =>
+                foreach (Backup.Contact contactItem in this._deleteContactList)
                 {
                     tempList.Add(contactItem);
                     if (tempList.Count == 200)
@@ -89,7 +89,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                         }
                         tempList.Clear();
                     }
-                });
+                }
                 if (!string.IsNullOrEmpty(_inportFailedResult))
                 {
                     return;

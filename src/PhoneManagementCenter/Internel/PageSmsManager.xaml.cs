@@ -23,6 +23,15 @@ namespace Elvidor.PhoneManagementCenter.Internel
         }
 
         /// <summary>
+        /// 短信内容中点击了删除按钮：删除这条短信
+        /// </summary>
+        private void SmsDetail_DocumentClicked(object sender, RoutedEventArgs e)
+        {
+            SmsManagerViewModel viewModel = DataContext as SmsManagerViewModel;
+            viewModel.DeleteSingleSmsCommand.Execute(e.OriginalSource);
+        }
+
+        /// <summary>
         /// 根据指定的父对象查寻号码项在视图中对应的ListViewItem
         /// </summary>
         /// <param name="item">父对象</param>

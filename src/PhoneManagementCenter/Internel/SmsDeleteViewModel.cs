@@ -129,7 +129,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 }
                 else
                 {
-                    this._deleteSmsList.ForEach(item =>
+                    foreach (SMS item in this._deleteSmsList)
                         {
                             if (_executeBkgWorker.CancellationPending)
                             {
@@ -167,7 +167,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
 
                                 deleteList.Clear();
                             }
-                        });
+                        }
                 }
 
                 if (!string.IsNullOrEmpty(this._failedResult))
