@@ -39,6 +39,12 @@ namespace Elvidor.Phone
                 connMgr.ConnectionLosed += this.OnConnectionLosed;
             }
             _appManageSelectedChildModuleInfo = AppManageSelectedChildModule.UserApp;
+
+            // 页面在应用列表加载之后才创建时，按已有的加载结果显示
+            CanRefersh = _isMobileConnected && !mm.IsApplicationInfoRequesting();
+            ShowLoaded = mm.IsApplicationInfoLoaded();
+            ShowLoadFailed = mm.IsApplicationInfoLoadFailed();
+            ShowLoading = mm.IsApplicationInfoRequesting();
         }
 
         private void OnConnectionLosed(ConnectionDeviceAbstract device)

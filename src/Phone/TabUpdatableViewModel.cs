@@ -78,6 +78,65 @@ namespace Elvidor.Phone
             }
         }
 
+        public void CommandSelectAll(bool isAll)
+        {
+            foreach (InstalledApplication app in _updatableApplicationList)
+            {
+                app.Checked = isAll;
+            }
+        }
+
+        /// <summary>
+        /// 升级选中的、尚未开始升级的应用
+        /// </summary>
+        public void CommandUpdateSelected()
+        {
+            foreach (InstalledApplication app in _updatableApplicationList.Where(app => app.Checked
+                && (app.OperationState == InstalledPackageState.UJ_Ready || app.OperationState == InstalledPackageState.UJ_InstallFailed)).ToList())
+            {
+                CommandUpdate(app);
+            }
+        }
+
+        /// <summary>
+        /// 取消升级：删除任务，回到可升级状态
+        /// </summary>
+        public void CommandCancelUpdate(InstalledApplication app)
+        {
+            IJobModel jobModel = JobModuleInterface.JobSubject;
+            if (null == jobModel || null == app)
+            {
+                return;
+            }
+
+            IAppJob job = jobModel.FindAppJobByPackageName(app.PackageName);
+            if (null != job)
+            {
+                jobModel.DeleteSingleJob(job);
+            }
+            app.DetachMobileJob();
+            app.OperationState = InstalledPackageState.UJ_Ready;
+        }
+
+        /// <summary>
+        /// 重试失败的升级；任务已不在时重新升级
+        /// </summary>
+        public void CommandRetryUpdate(InstalledApplication app)
+        {
+            IJobModel jobModel = JobModuleInterface.JobSubject;
+            if (null == jobModel || null == app)
+            {
+                return;
+            }
+
+            IAppJob job = jobModel.FindAppJobByPackageName(app.PackageName);
+            if (null != job && jobModel.RetrySingleJob(job))
+            {
+                return;
+            }
+            CommandUpdate(app);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (_disposed)

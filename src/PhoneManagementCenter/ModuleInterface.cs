@@ -9,6 +9,7 @@ namespace Elvidor.PhoneManagementCenter
     {
         static ContactManagerViewModel s_contactViewModel = null;
         static SmsManagerViewModel s_smsManagerViewModel = null;
+        static OtaManagerViewModel s_otaViewModel = null;
         static readonly object s_lock = new object();
 
         /// <summary>
@@ -38,6 +39,24 @@ namespace Elvidor.PhoneManagementCenter
                     s_smsManagerViewModel = new SmsManagerViewModel();
                 }
                 return s_smsManagerViewModel;
+            }
+        }
+
+        /// <summary>
+        /// 系统升级页面的视图模型（唯一实例）
+        /// </summary>
+        static public OtaManagerViewModel OtaViewModel
+        {
+            get
+            {
+                lock (s_lock)
+                {
+                    if (s_otaViewModel == null)
+                    {
+                        s_otaViewModel = new OtaManagerViewModel();
+                    }
+                    return s_otaViewModel;
+                }
             }
         }
 

@@ -672,7 +672,7 @@ namespace Elvidor.PhoneManagementCenter
                     return;
                 }
 
-                if (!IsDifferentOta && CurrentState == OtaState.Unset)
+                if (!IsDifferentOta && CurrentState == OtaState.NoConnection)
                 {
                     Application.Current.Dispatcher.Invoke(new Action(delegate
                     {

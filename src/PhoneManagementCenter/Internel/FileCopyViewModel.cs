@@ -220,6 +220,10 @@ namespace Elvidor.PhoneManagementCenter.Internel
         {
             try
             {
+                if (!AccquireContentSize(this.TotalSize))
+                {
+                    return;
+                }
                 string tempRemoteDir = _romoteDirectory;
                 if (!tempRemoteDir.EndsWith("/"))
                     tempRemoteDir += "/";
@@ -450,7 +454,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                     this._IsExecutSameOperation = existedPromptWin.IsExecuteSameOperation;
                 }));
             }
-            if (_existFileOperation == CopyOperation.Cover)  // 覆盖
+            if (_existFileOperation == CopyOperation.CopyAndReplace)  // 覆盖
             {
                 tConnection = PhoneModuleInterface.GetOpenedConnection();
                 connectionManager = PhoneModuleInterface.ConnectionManager;
@@ -498,7 +502,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                         if (exist)
                         {
                             appendString = "(" + iIndex.ToString() + ")";
-                            romoteFullName = curRomoteDir + System.IO.Path.GetFileNameWithoutExtension(file.Name.RemoveInvalidPathChars()) + appendString + System.IO.Path.GetExtension(file.Name.RemoveInvalidPathChars());
+                            romoteFullName = curRomoteDir + System.IO.Path.GetFileNameWithoutExtension(PathHelper.RemoveInvalidPathChars(file.Name)) + appendString + System.IO.Path.GetExtension(PathHelper.RemoveInvalidPathChars(file.Name));
                         }
                         else
                         {

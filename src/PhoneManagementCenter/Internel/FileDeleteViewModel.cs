@@ -152,6 +152,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                     else
                     {
                         _warningTip = resultInfo;
+                        _isExecuteComplated = false;
                     }
 
                     try

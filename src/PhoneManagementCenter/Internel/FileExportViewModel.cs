@@ -338,7 +338,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                         }));
                     }
 
-                    if (_existFileOperation == CopyOperation.OverWrite)
+                    if (_existFileOperation == CopyOperation.CopyAndReplace)
                     {
                         try
                         {

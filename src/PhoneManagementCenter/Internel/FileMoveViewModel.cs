@@ -247,7 +247,15 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 return;
             }
 
-            connection.FsMoveFile2(file.FullName, fileDestFullName, file.IsDirectory);
+            if (connection.FsMoveFile2(file.FullName, fileDestFullName, file.IsDirectory))
+            {
+                ProceedSize += file.FileSize;
+            }
+            else
+            {
+                _isExecuteComplated = false;
+                _warningTip = _sExecuteFailedTip + file.Name;
+            }
                
         }
 
@@ -329,7 +337,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 }));
             }
 
-            if (_existFileOperation == Elvidor.View.CopyOperation.ReplaceExistedFile)
+            if (_existFileOperation == Elvidor.View.CopyOperation.CopyAndReplace)
             {
                 string errorMsg = "";
    
