@@ -387,6 +387,12 @@ namespace Elvidor.PhoneManagementCenter
             otaModule.OtaJobDownloadSucceed += OnOtaJobCompleted;
             otaModule.OtaJobScheduled += OnOtaJobScheduled;
             otaModule.OtaJobCompleted += OnOtaJobCompleted;
+
+            // 页面在手机连接之后才打开时，立即检查一次
+            if (mgr != null && PhoneModuleInterface.GetOpenedConnection() != null)
+            {
+                Task.Factory.StartNew(() => OnConnectionEstablished(mgr.GetConnectedDevice()));
+            }
         }
 
         private void OnOtaJobScheduled(IOtaJob job)

@@ -33,10 +33,13 @@ namespace Elvidor.Phone.Internal
 
         public void SetWorkItems(List<InstalledApplication> apps)
         {
-            _workItems.Clear();
-            foreach (InstalledApplication app in apps)
+            lock (_workItems)
             {
-                _workItems.Add(new WorkItem() { App = app, PriorityLevel = 0 });
+                _workItems.Clear();
+                foreach (InstalledApplication app in apps)
+                {
+                    _workItems.Add(new WorkItem() { App = app, PriorityLevel = 0 });
+                }
             }
         }
 
@@ -106,6 +109,7 @@ namespace Elvidor.Phone.Internal
                             }
                         }
 
+                        _currentWorkItem = workItem;
                         if (workItem == null)
                         {
                             break;

@@ -64,6 +64,7 @@ namespace Elvidor.Phone.Internal
         private List<Photo> _photos = new List<Photo>();
         private volatile byte[] _screenData;
         private volatile byte[] _screenThumbData;
+        private readonly InstalledAppsDetailLoader _appsDetailLoader = new InstalledAppsDetailLoader();
 
         #region 连接
 
@@ -490,6 +491,13 @@ namespace Elvidor.Phone.Internal
                 {
                     _apps = apps;
                 }
+            }
+
+            if (ok)
+            {
+                // 图标等详情逐个从本地库或手机读取
+                _appsDetailLoader.SetWorkItems(apps);
+                _appsDetailLoader.StartAsync();
             }
 
             _lsApp = ok ? LS_Loaded : LS_LoadFailed;
