@@ -56,6 +56,10 @@ namespace Elvidor.PhoneManagementCenter
                 phoneModel.PhoneFileDeleted += OnPhoneFileDeleted;
                 phoneModel.WechatVedioSummaryLoaded += pm_WechatVedioSummaryLoaded;
             }
+
+            //页面创建前已加载的视频
+            LoadMobileVideos();
+            System.Threading.Tasks.Task.Factory.StartNew(LoadWechatVideo);
         }
 
         /// <summary>
@@ -139,14 +143,14 @@ namespace Elvidor.PhoneManagementCenter
                         delLoadThumb.EndInvoke(ar);
                     }, null);
 
-                    RaisePropertyChanged("WeichatVedioList");
+                    RaisePropertyChanged("WeiChatVedioList");
                 });
             }
 
-            _isMoblieVideoLoading = false;
+            _isWechatVideoLoading = false;
             if (_curVideoType == VideoType.WechatVideo)
             {
-                Refreshing = _isMoblieVideoLoading; 
+                Refreshing = _isWechatVideoLoading; 
             }
 
             PageHomeViewModel.UniqueInstance.VideoCount = _VedioList.Count + _wechatVedioList.Count;
@@ -243,7 +247,7 @@ namespace Elvidor.PhoneManagementCenter
                         });
                     }
                 });
-                RaisePropertyChanged("WechatVideoList");
+                RaisePropertyChanged("WeiChatVedioList");
             }
         }
 

@@ -258,10 +258,10 @@ namespace Elvidor.PhotoManage
                 {
                     _refreshClickCommand = new RelayCommand((param) =>
                         {
+                            ModuleInterface.Action(16002, 1, 0, "", "");
                             Refresh();
                         });
                 }
-                ModuleInterface.Action(16002, 1, 0, "", "");
                 return _refreshClickCommand;
             }
         }
@@ -984,6 +984,7 @@ namespace Elvidor.PhotoManage
                 phoneModel.PhotoCreated -= OnPhotoCreated;
                 phoneModel.PhotoDeleted -= OnPhotoDeleted;
                 phoneModel.PhotoDetailLoaded -= OnPhotoDetailLoaded;
+                phoneModel.AllPhotoDetailLoaded -= OnAllPhotoDetailLoaded;
                 phoneModel.PhoneFileDeleted -= OnPhoneFileDeleted;               
             }
 

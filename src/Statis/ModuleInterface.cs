@@ -143,7 +143,7 @@ namespace Elvidor.Statis
         /// <param name="count">操作计数（可填0）</param>
         /// <param name="duration">操作耗时（可填0）</param>
         /// <param name="tag">操作标签（可填null）</param>
-        public static void Action(int id, int count, int duration, string tag, string extraTag = null)
+        public static void Action(int id, int count, int duration, string tag = "", string extraTag = null)
         {
             IDeamonService deamon = Yzf.Statistics.Service.GetRunningInstance();
             if (deamon != null)

@@ -56,6 +56,69 @@ namespace Elvidor.Local.Internal
             }
         }
 
+        private int _videoCount;
+        private int _phoneVideoCount;
+        private int _wechatVideoCount;
+        private int _photoCount;
+
+        /// <summary>
+        /// 手机上的视频总数（手机视频和微信视频），由视频页面更新
+        /// </summary>
+        public int VideoCount
+        {
+            get { return _videoCount; }
+            set
+            {
+                if (_videoCount != value)
+                {
+                    _videoCount = value;
+                    RaisePropertyChanged("VideoCount");
+                }
+            }
+        }
+
+        public int PhoneVideoCount
+        {
+            get { return _phoneVideoCount; }
+            set
+            {
+                if (_phoneVideoCount != value)
+                {
+                    _phoneVideoCount = value;
+                    RaisePropertyChanged("PhoneVideoCount");
+                }
+            }
+        }
+
+        public int WechatVideoCount
+        {
+            get { return _wechatVideoCount; }
+            set
+            {
+                if (_wechatVideoCount != value)
+                {
+                    _wechatVideoCount = value;
+                    RaisePropertyChanged("WechatVideoCount");
+                }
+            }
+        }
+
+        /// <summary>
+        /// 手机上的照片数，由照片页面更新
+        /// </summary>
+        public int PhotoCount
+        {
+            get { return _photoCount; }
+            set
+            {
+                if (_photoCount != value)
+                {
+                    _photoCount = value;
+                    RaisePropertyChanged("PhotoCount");
+                }
+            }
+        }
+
         /// <summary>
         /// 在后台向手机查询内存用量
         /// </summary>

@@ -25,6 +25,7 @@ namespace Elvidor.PhoneManagementCenter.Internal
         private string _romoteDirectory = string.Empty;
         private List<string> _localDirs = null;
         private long _finishedSize = 0L;
+        private int _importedCount = 0;//交给手机媒体库登记的文件数
         private Func<int> _photoFinishFunc = null;
         private Action<List<string>> _callBack = null;
         private List<BasePhoneFile> _listFiles = null;
@@ -265,7 +266,7 @@ namespace Elvidor.PhoneManagementCenter.Internal
 
                 if (_photoFinishFunc != null)
                 {
-                    while (_listFiles.Count() != _photoFinishFunc.Invoke() && _executeBkgWorker.CancellationPending == false)
+                    while (_importedCount != _photoFinishFunc.Invoke() && _executeBkgWorker.CancellationPending == false)
                     {
                         WindowContentText = "正在生成图片...";
                         Thread.Sleep(10);
@@ -317,7 +318,7 @@ namespace Elvidor.PhoneManagementCenter.Internal
                             })
                             );
                         }
-                        if (_existFileOperation == CopyOperation.OverrideOriginal)
+                        if (_existFileOperation == CopyOperation.CopyAndReplace)
                         {
                             try
                             {
@@ -545,7 +546,7 @@ namespace Elvidor.PhoneManagementCenter.Internal
                                 _IsExecutSameOperation = fileExistedPropgmtWindow.IsExecuteSameOperation;
                             }));
                         }
-                        if (_existFileOperation == CopyOperation.OverrideOriginal)
+                        if (_existFileOperation == CopyOperation.CopyAndReplace)
                         {
                             isExistFile = true;
                             try
@@ -688,6 +689,7 @@ namespace Elvidor.PhoneManagementCenter.Internal
                 if (phoneModel != null)
                 {
                     phoneModel.ImportFileToDatabase(new List<BasePhoneFile> { basePhoneFile });
+                    _importedCount++;
                 }
                 if (string.IsNullOrEmpty(fileExtension))
                 {
