@@ -10,6 +10,7 @@ namespace Elvidor.PhoneManagementCenter
         static ContactManagerViewModel s_contactViewModel = null;
         static SmsManagerViewModel s_smsManagerViewModel = null;
         static OtaManagerViewModel s_otaViewModel = null;
+        static PageVideoViewModel s_videoViewModel = null;
         static readonly object s_lock = new object();
 
         /// <summary>
@@ -57,6 +58,21 @@ namespace Elvidor.PhoneManagementCenter
                     }
                     return s_otaViewModel;
                 }
+            }
+        }
+
+        /// <summary>
+        /// 视频页面的视图模型（唯一实例）
+        /// </summary>
+        static internal PageVideoViewModel GetVideoViewModelUniqueInstance()
+        {
+            lock (s_lock)
+            {
+                if (s_videoViewModel == null)
+                {
+                    s_videoViewModel = new PageVideoViewModel();
+                }
+                return s_videoViewModel;
             }
         }
 
