@@ -136,6 +136,9 @@ namespace Elvidor.Backup.Internal
             if (e != null)
             {
                 IList<Photo> photos = e.Photos;
+                _photoList.Clear();
+                _selectedFileList.Clear();
+                _categoryList.Clear();
                 _photoList.AddRange(photos);
                 foreach (var photo in _photoList)
                 {

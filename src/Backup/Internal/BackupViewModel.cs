@@ -25,7 +25,7 @@ namespace Elvidor.Backup.Internal
             if (up != null)
             {
                 baseDriectory = up.GetStoragePath();
-                baseDriectory = baseDriectory.Substring(0, baseDriectory.LastIndexOf("\\"));
+                baseDriectory = baseDriectory.Substring(0, Math.Max(0, baseDriectory.LastIndexOf("\\")));
             }
 
             if (string.IsNullOrEmpty(baseDriectory))
@@ -120,6 +120,9 @@ namespace Elvidor.Backup.Internal
             _appModule = new BackupApp();
             _backupSelectionOC.Add(_appModule);
             _appModule.PropertyChanged += OnItem_PropertyChanged;
+            _photoModule = new BackupPhoto();
+            _backupSelectionOC.Add(_photoModule);
+            _photoModule.PropertyChanged += OnItem_PropertyChanged;
 
             var conn = PhoneModuleInterface.GetOpenedConnection();
             if (conn == null)
@@ -130,6 +133,7 @@ namespace Elvidor.Backup.Internal
                 _smsModule.CurrentState = BackupItemState.BIS_LoadFailed;
                 _callRecModule.CurrentState = BackupItemState.BIS_LoadFailed;
                 _appModule.CurrentState = BackupItemState.BIS_LoadFailed;
+                _photoModule.CurrentState = BackupItemState.BIS_LoadFailed;
                 _logger.Error("(Backup view model)connection was lost.");
 
                 String bkgFileFolderNow = String.Format("{0}({1:yyyy-MMdd-HHmmss})", "", DateTime.Now);
@@ -166,7 +170,7 @@ namespace Elvidor.Backup.Internal
                     cm.ConnectionLosed -= OnConnectionLosed;
                 }
 
-                if (_callRecModule != null)
+                if (_contactModule != null)
                 {
                     _contactModule.Dispose();
                 }
@@ -181,6 +185,10 @@ namespace Elvidor.Backup.Internal
                 if (_appModule != null)
                 {
                     _appModule.Dispose();
+                }
+                if (_photoModule != null)
+                {
+                    _photoModule.Dispose();
                 }
             }
 
@@ -204,7 +212,7 @@ namespace Elvidor.Backup.Internal
 
         public override void CancelSubscribes()
         {
-            if (_callRecModule != null)
+            if (_contactModule != null)
             {
                 _contactModule.PropertyChanged -= OnItem_PropertyChanged;
             }
@@ -219,6 +227,10 @@ namespace Elvidor.Backup.Internal
             if (_appModule != null)
             {
                 _appModule.PropertyChanged -= OnItem_PropertyChanged;
+            }
+            if (_photoModule != null)
+            {
+                _photoModule.PropertyChanged -= OnItem_PropertyChanged;
             }
         }
 
@@ -296,6 +308,7 @@ namespace Elvidor.Backup.Internal
             itemList.Add(_smsModule);
             itemList.Add(_callRecModule);
             itemList.Add(_appModule);
+            itemList.Add(_photoModule);
 
             foreach (var item in itemList)
             {
@@ -327,6 +340,7 @@ namespace Elvidor.Backup.Internal
             itemList.Add(_smsModule);
             itemList.Add(_callRecModule);
             itemList.Add(_appModule);
+            itemList.Add(_photoModule);
 
             int selectaedCount = 0;
             foreach (var item in itemList)
@@ -356,7 +370,7 @@ namespace Elvidor.Backup.Internal
             }
             catch (Exception ex)
             {
-                CurrentState = BackupState.BS_BackupSucceed;
+                CurrentState = BackupState.BS_ZipCompressFailed;
                 if (!Elvidor.DispatchedException.RethrowInGui(ex, null))
                     throw;
             }
@@ -386,6 +400,7 @@ namespace Elvidor.Backup.Internal
             itemList.Add(_smsModule);
             itemList.Add(_callRecModule);
             itemList.Add(_appModule);
+            itemList.Add(_photoModule);
 
             foreach (var item in itemList)
             {
@@ -444,6 +459,7 @@ namespace Elvidor.Backup.Internal
         BackupSMS _smsModule;
         BackupCallRecord _callRecModule;
         BackupApp _appModule;
+        BackupPhoto _photoModule;
         int _backupItemCount;
         bool _isMobileConnected = true;
         BackupState _currentState;

@@ -10,6 +10,7 @@ using Elvidor.Statis;
 
 namespace Elvidor.Backup.Internal
 {
+    using ModuleInterface = Elvidor.Statis.ModuleInterface;
     class RestoreContact : RestoreModuleItem
     {
         private List<Contact> _contactList;
@@ -290,6 +291,7 @@ namespace Elvidor.Backup.Internal
 
 namespace Elvidor.Backup.Internal
 {
+    using ModuleInterface = Elvidor.Statis.ModuleInterface;
     // 还原通话记录（不覆盖）
     class RestoreCallRecord : RestoreModuleItem
     {

@@ -13,6 +13,7 @@ using Elvidor.Statis;
 
 namespace Elvidor.Backup.Internal
 {
+    using ModuleInterface = Elvidor.Statis.ModuleInterface;
     class RestoreApp : RestoreModuleItem
     {
         private List<System.IO.FileInfo> _apkFileList;
@@ -141,7 +142,7 @@ namespace Elvidor.Backup.Internal
                     isSdcardMounted = phone.IsSdcardMounted;
                     sdcardPath = phone.SdcardMountedPath;
 
-                    bool isColorOS = _connection.Brand.ToLower() == "lanbetec";
+                    bool isColorOS = "lanbetec".Equals(_connection.Brand, StringComparison.OrdinalIgnoreCase);
                     bool isSingelPartition = _connection.IsSinglePartition;
                     this.CurrentState = RestoreItemState.RIS_DoingRestore;
 

@@ -46,7 +46,7 @@ namespace Elvidor.Backup.Internal
             if (null != UserConfig)
             {
                 initDir = UserConfig.GetStoragePath();
-                initDir = initDir.Substring(0, initDir.LastIndexOf("\\"));
+                initDir = initDir.Substring(0, Math.Max(0, initDir.LastIndexOf("\\")));
             }
 
             // 先获取电脑上的用户目录

@@ -18,6 +18,7 @@ namespace Elvidor.Backup.Internal
 		RestoreSMS _smsModule;
 		RestoreCallRecord _callRecModule;
 		RestoreApp _appModule;
+		RestorePhoto _photoModule;
 
 		string _backupFileName;
 		RestoreState _currentState;
@@ -87,6 +88,11 @@ namespace Elvidor.Backup.Internal
 					_appModule.Dispose();
 					_appModule = null;
 				}
+				if (_photoModule != null)
+				{
+					_photoModule.Dispose();
+					_photoModule = null;
+				}
 				Phone.IConnectionManager connManager = Phone.PhoneModuleInterface.ConnectionManager;
 				if (connManager != null)
 				{
@@ -114,6 +120,10 @@ namespace Elvidor.Backup.Internal
 			if (_appModule != null)
 			{
 				_appModule.PropertyChanged -= OnItem_PropertyChanged;
+			}
+			if (_photoModule != null)
+			{
+				_photoModule.PropertyChanged -= OnItem_PropertyChanged;
 			}
 		}
 		public bool IsMobileConnected
@@ -196,6 +206,10 @@ namespace Elvidor.Backup.Internal
 			{
 				returnList.Add(_appModule);
 			}
+			if (_photoModule != null)
+			{
+				returnList.Add(_photoModule);
+			}
 			return returnList;
 		}
 
@@ -208,7 +222,7 @@ namespace Elvidor.Backup.Internal
 			foreach (RestoreModuleItem item in itemList)
 			{
 				if (item.CurrentState == RestoreItemState.RIS_LoadSucceed ||
-					item.CurrentState == RestoreItemState.RIS_LoadSucceed)
+					item.CurrentState == RestoreItemState.RIS_LoadFailed)
 				{
 					parseSucceedCount++;
 				}
@@ -365,6 +379,11 @@ namespace Elvidor.Backup.Internal
 				_appModule = new RestoreApp();
 				_appModule.PropertyChanged += OnItem_PropertyChanged;
 			}
+			if (Directory.Exists(tempDir + "\\Photo"))
+			{
+				_photoModule = new RestorePhoto();
+				_photoModule.PropertyChanged += OnItem_PropertyChanged;
+			}
 			System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(()=>
 			{
 				if (_contactModule != null)
@@ -387,7 +406,11 @@ namespace Elvidor.Backup.Internal
 					_appModule.CurrentState = RestoreItemState.RIS_WaitLoadFromDisk;
 					_restoreSelectionOC.Add(_appModule);
 				}
-
+				if (_photoModule != null)
+				{
+					_photoModule.CurrentState = RestoreItemState.RIS_WaitLoadFromDisk;
+					_restoreSelectionOC.Add(_photoModule);
+				}
 
 				foreach (RestoreModuleItem item in _restoreSelectionOC)
 				{
@@ -430,7 +453,7 @@ namespace Elvidor.Backup.Internal
 				_callRecModule = new RestoreCallRecord();
 				_callRecModule.PropertyChanged += OnItem_PropertyChanged;
 			}
-			string dir2 = dir + "\\app";
+			string dir2 = dir + "\\App";
 			if (Directory.Exists(dir2))
 			{
 				DirectoryInfo di = new DirectoryInfo(dir2);
@@ -440,6 +463,11 @@ namespace Elvidor.Backup.Internal
 					_appModule = new RestoreApp();
 					_appModule.PropertyChanged += OnItem_PropertyChanged;
 				}
+			}
+			if (Directory.Exists(dir + "\\Photo"))
+			{
+				_photoModule = new RestorePhoto();
+				_photoModule.PropertyChanged += OnItem_PropertyChanged;
 			}
 			System.Windows.Application.Current.Dispatcher.Invoke(new Action(()=>
 			{
@@ -463,12 +491,17 @@ namespace Elvidor.Backup.Internal
 					_appModule.CurrentState = RestoreItemState.RIS_WaitLoadFromDisk;
 					_restoreSelectionOC.Add(_appModule);
 				}
+				if (_photoModule != null)
+				{
+					_photoModule.CurrentState = RestoreItemState.RIS_WaitLoadFromDisk;
+					_restoreSelectionOC.Add(_photoModule);
+				}
 			}));
 			foreach (RestoreModuleItem item in _restoreSelectionOC)
 			{
 				if (item is RestoreApp)
 				{
-					item.ExecuteLoader(dir + "\\app");
+					item.ExecuteLoader(dir + "\\App");
 				}
 				else
 				{
@@ -632,7 +665,7 @@ namespace Elvidor.Backup.Internal
 				catch (Exception ex)
 				{
 					_logger.Error("CommandRestore failed. Error: " + ex.Message);
-					CurrentState = RestoreState.RS_RestoreSucceed;
+					CurrentState = RestoreState.RS_ConnectionLosedIn2ndView;
 					Statis.ModuleInterface.Action(21007, 1, 0, "FAILED", ex.Message);
 					if (!DispatchedException.RethrowInGui(ex))
 					{
@@ -657,6 +690,7 @@ namespace Elvidor.Backup.Internal
 			_smsModule = null;
 			_callRecModule = null;
 			_appModule = null;
+			_photoModule = null;
 			_restoreSelectionOC.Clear();
 			IsAnyItemSelected = false;
 			CurrentState = RestoreState.RS_ParsingFile;
