@@ -224,6 +224,28 @@ namespace Elvidor
 
         }
 
+        // 再次启动时交来的命令行：静默启动的来源同本次启动时一样请求弹窗，常规启动由0x0401消息切换到常规模式
+        protected override void WhenIPCUserOpenProcessRequest(string commandLine)
+        {
+            string openSource = new CommandLine(commandLine.Split(' ')).GetOptionValue(CommandLineConstants.KeyMainOpenSource);
+            this.Dispatcher.BeginInvoke(new System.Action(() =>
+            {
+                if (openSource == CommandLineConstants.KeyMainOpenSource_StartFromNDayNoScan)
+                {
+                    PopupModuleInterface.RequestLongTimeNonScanPopup();
+                }
+                else if (openSource == CommandLineConstants.KeyMainOpenSource_StartFromUsbPlugin)
+                {
+                    PopupModuleInterface.RequestMobilePluginPopup();
+                }
+                else if (openSource == CommandLineConstants.KeyMainOpenSource_SilentStartAfterSetup)
+                {
+                    StatisticsInterface.Action(11153, 1, 0, "SilentStartAfterSetup", null);
+                    PopupModuleInterface.RequestFirstSetupPopup();
+                }
+            }));
+        }
+
         protected override void WhenIPCApkUtilEventRequest(string command)
         {
             this.Dispatcher.BeginInvoke(new System.Action(() =>

@@ -123,6 +123,7 @@ namespace Elvidor.Config
 
         public bool SetDeviceTargetId(int index, string id)
         {
+            index++;
             string key = string.Format("target_id" + index);
             string value = id;
             try
@@ -199,6 +200,7 @@ namespace Elvidor.Config
 
         public bool SetOdbDeviceId(int index, string id)
         {
+            index++;
             string key = string.Format("odb_pid" + index);
             string value = id;
             try

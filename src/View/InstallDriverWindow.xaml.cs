@@ -35,7 +35,7 @@ namespace Elvidor.View
                 }));
                 
             }
-            else if (state == DriverInstallState.install_failed)
+            else if (state == DriverInstallState.install_failed || state == DriverInstallState.download_failed)
             {
                 this.Dispatcher.BeginInvoke(new Action(() => 
                 {

@@ -76,7 +76,7 @@ namespace Elvidor.Wifi
 
         private void CloseWindow(object obj)
         {
-            return;
+            _closeAction();
         }
     }
 }

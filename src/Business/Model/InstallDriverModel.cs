@@ -381,6 +381,12 @@ namespace Elvidor.Business.Model
             }
 
             InstallDriver(driverPath);
+            m_installDriverTimer.Change(Timeout.Infinite, 1500);
+            // 驱动装好后拨插发现驱动问题的USB设备，让它用上新驱动
+            if (DriverState == DriverInstallState.install_succeed && _instanceId != null)
+            {
+                DevconTools.StartDevconProcess(_instanceId);
+            }
             DriverStateChange stateHandler = this.OnDriverStateChange;
             if (stateHandler != null)
             {
@@ -533,7 +539,7 @@ namespace Elvidor.Business.Model
                             {
                                 uninstallExePath = (String)regSub.GetValue("UninstallString".ToString());
                                 //字符串尾部有""
-                                if (uninstallExePath.LastIndexOf("\"") == uninstallExePath.Length - 1)
+                                if (!String.IsNullOrEmpty(uninstallExePath) && uninstallExePath.LastIndexOf("\"") == uninstallExePath.Length - 1)
                                 {
                                     uninstallExePath = uninstallExePath.Substring(1, uninstallExePath.Length - 2);
                                 }
@@ -614,6 +620,12 @@ namespace Elvidor.Business.Model
                 try
                 {
                     this.DoDownloadDriver(url);
+                    // 下载失败也通知等待安装结果的窗口
+                    DriverStateChange failedHandler = this.OnDriverStateChange;
+                    if (this.DriverState == DriverInstallState.download_failed && failedHandler != null)
+                    {
+                        failedHandler(this.DriverState);
+                    }
                 }
                 catch (Exception ex)
                 {

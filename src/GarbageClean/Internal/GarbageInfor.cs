@@ -12,6 +12,10 @@ namespace Elvidor.GarbageClean.Internal
 
         private EntryType _entryType = EntryType.Normal;
 
+        // 首页显示的可清理内存（正在运行的程序）和可清理空间（大文件）
+        private readonly BaseGarbageModel _listRunPrograms = new BaseGarbageModel(GarbageTypeEnum.RunningProgramInfo);
+        private readonly BaseGarbageModel _listBigFiles = new BaseGarbageModel(GarbageTypeEnum.BigFileInfo);
+
         private GarbageInfor()
         {
         }
@@ -19,6 +23,16 @@ namespace Elvidor.GarbageClean.Internal
         public static GarbageInfor UniqueInstance
         {
             get { return _uniqueInstance; }
+        }
+
+        public BaseGarbageModel ListRunPrograms
+        {
+            get { return _listRunPrograms; }
+        }
+
+        public BaseGarbageModel ListBigFiles
+        {
+            get { return _listBigFiles; }
         }
 
         public EntryType EntryType
