@@ -23,11 +23,14 @@ namespace Elvidor.Tests
                 {
                     Assert.True(first.IsFirstInstance);
                     Assert.False(second.IsFirstInstance);
-                    second.HandOverToFirstInstance("-open_source=x", false);
+                    second.HandOverToFirstInstance("-open_source=popup_usb_plugin -screen_splash=no", false);
                 }
                 string message;
                 Assert.True(received.TryTake(out message, 10000));
-                Assert.Equal("open -open_source=x", message);
+                Assert.Equal("open -open_source=popup_usb_plugin -screen_splash=no", message);
+                // the running side (MainWindow.WhenIPCUserOpenProcessRequest) reads the source so and requests the USB plug-in popup
+                var options = new CommandLine(message.Substring(5).Split(' '));
+                Assert.Equal(CommandLineConstants.KeyMainOpenSource_StartFromUsbPlugin, options.GetOptionValue(CommandLineConstants.KeyMainOpenSource));
 
                 using (var apkUtil = new NamedPipeClientStream(".", "MisaVan_IPCPipe", PipeDirection.Out))
                 {
