@@ -1,4 +1,9 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using Elvidor.Business;
+using Elvidor.Config;
+using log4net;
 
 namespace Elvidor.Phone
 {
@@ -7,5 +12,37 @@ namespace Elvidor.Phone
     /// </summary>
     public class PhoneInfoSecurityCheckModel : ManagerModelBase
     {
+        private readonly ILog _logger = LogManager.GetLogger("PhoneModule");
+
+        /// <summary>
+        /// 在资源管理器中打开备份文件所在的目录（与备份时的目录相同：存储路径的上级目录\LANBETEC\backup）
+        /// </summary>
+        public void OpenBackupFileDir()
+        {
+            try
+            {
+                string baseDirectory = "";
+                UserProfile up = ConfigService.UserProfile;
+                if (up != null && up.GetStoragePath().Contains("\\"))
+                {
+                    baseDirectory = up.GetStoragePath();
+                    baseDirectory = baseDirectory.Substring(0, baseDirectory.LastIndexOf("\\"));
+                }
+                if (string.IsNullOrEmpty(baseDirectory))
+                {
+                    baseDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                }
+                string backupDirectory = baseDirectory + "\\LANBETEC\\backup";
+                if (!System.IO.Directory.Exists(backupDirectory))
+                {
+                    System.IO.Directory.CreateDirectory(backupDirectory);
+                }
+                Process.Start("explorer.exe", "\"" + backupDirectory + "\"");
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("(OpenBackupFileDir) Open backup directory failed. " + ex.Message);
+            }
+        }
     }
 }

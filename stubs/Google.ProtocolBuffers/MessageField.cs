@@ -57,6 +57,18 @@ namespace Google.ProtocolBuffers
                 (output, value) => output.WriteBool((bool)value), input => input.ReadBool());
         }
 
+        public static MessageField Double(int number)
+        {
+            return new MessageField(number, WireFormat.WireType.Fixed64, 0d,
+                (output, value) => output.WriteDouble((double)value), input => input.ReadDouble());
+        }
+
+        public static MessageField Strings(int number)
+        {
+            return new MessageField(number, WireFormat.WireType.LengthDelimited, null,
+                (output, value) => output.WriteString((string)value), input => input.ReadString(), () => new List<string>());
+        }
+
         public static MessageField Message<T>(int number) where T : AbstractMessage, new()
         {
             return new MessageField(number, WireFormat.WireType.LengthDelimited, new T(), WriteMessage, ReadMessage<T>);

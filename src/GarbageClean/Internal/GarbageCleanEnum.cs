@@ -15,7 +15,7 @@ namespace Elvidor.GarbageClean.Internal
         RecommendAppInfo = 11, //推荐应用
         UselessAPKs = 12, //已安装冗余安装包
         BigFileInfo = 13,//大文件
-        DuplicateFiles = 14//重复文件
+        DuplicateFiles = UselessAPKsAndBigFileInfo//重复文件（多余安装包、大文件的扫描记录）
     }
 
     public enum GarbageType
