@@ -107,7 +107,9 @@ namespace Elvidor.GarbageClean.Internal
             }
         }
 
-        public ImageSource SystemIcon { get; set; }
+        // 字段不用WPF类型：没有WPF的环境（测试）也能创建这个模型
+        private object _systemIcon;
+        public ImageSource SystemIcon { get { return (ImageSource)_systemIcon; } set { _systemIcon = value; } }
 
         public ImageSource IconImage
         {
