@@ -160,6 +160,14 @@ namespace Elvidor.Statis
         }
 
         /// <summary>
+        /// 操作性统计（无符号参数）
+        /// </summary>
+        public static void Action(uint id, uint count, uint duration, string tag, string extraTag = null)
+        {
+            Action((int)id, (int)count, (int)duration, tag, extraTag);
+        }
+
+        /// <summary>
         /// 安装统计
         /// </summary>
         /// <param name="package">包名</param>
