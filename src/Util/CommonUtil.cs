@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.ServiceProcess;
 using log4net;
@@ -12,14 +11,11 @@ namespace Elvidor.Util
     /// </summary>
     public static class CommonUtil
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(CommonUtil));
+        private static ILog _logger = LogManager.GetLogger("CommonUtil");
 
         private const string MyComputerIconKey = @"Software\Classes\CLSID\{20D04FE0-3AEA-1069-A2D8-08002B30309D}\DefaultIcon";
         private const int SHCNE_ASSOCCHANGED = 0x08000000;
         private const uint SHCNF_IDLIST = 0x0000;
-
-        [DllImport("shell32.dll")]
-        private static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         /// <summary>
         /// 操作系统位数："64" 或 "32"
@@ -57,7 +53,7 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("Query service wuauserv failed. " + e.Message);
+                _logger.Error("Query service wuauserv failed. " + e.Message);
                 return false;
             }
         }
@@ -84,12 +80,12 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("RegOpenSubKey at " + root.Name + " exception " + e.Message + ". path=" + path);
+                _logger.Error("RegOpenSubKey at " + root.Name + " exception " + e.Message + ". path=" + path);
                 return null;
             }
             if (registryKey == null)
             {
-                Log.Error("RegOpenSubKey at " + root.Name + " null return. path=" + path);
+                _logger.Error("RegOpenSubKey at " + root.Name + " null return. path=" + path);
             }
             return registryKey;
         }
@@ -102,7 +98,7 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("RegSetValue '" + name + "' at " + registryKey.Name + " failed. " + e.Message);
+                _logger.Error("RegSetValue '" + name + "' at " + registryKey.Name + " failed. " + e.Message);
             }
         }
 
@@ -115,7 +111,7 @@ namespace Elvidor.Util
             }
             catch (Exception e)
             {
-                Log.Error("GetSubKeyNames of '" + parent.Name + "' failed. " + e.Message);
+                _logger.Error("GetSubKeyNames of '" + parent.Name + "' failed. " + e.Message);
                 return false;
             }
             return Array.IndexOf(subKeyNames, keyName) >= 0;
@@ -138,11 +134,11 @@ namespace Elvidor.Util
                 {
                     key.SetValue(null, iconPath, iconPath.Contains("%") ? RegistryValueKind.ExpandString : RegistryValueKind.String);
                 }
-                SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
+                NativeMethods.SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, null, IntPtr.Zero);
             }
             catch (Exception e)
             {
-                Log.Error("UpdateMyComputerIcon '" + iconPath + "' failed. " + e.Message);
+                _logger.Error("UpdateMyComputerIcon '" + iconPath + "' failed. " + e.Message);
             }
         }
 

@@ -36,7 +36,7 @@ namespace Elvidor.WebService
         /// </summary>
         public static ws.AdviceReturn AdviceApi(ws.Advice advice, int timeout)
         {
-            byte[] result = Invoke("advice", advice.ToByteArray(), timeout);
+            byte[] result = Invoke("advice", advice.ToByteArray(), timeout, true);
             return result == null ? null : GetDataByBytes<ws.AdviceReturn>(result);
         }
 
@@ -47,6 +47,15 @@ namespace Elvidor.WebService
         {
             byte[] result = Invoke("apptop?count=" + count, null, timeout);
             return result == null ? null : GetDataByBytes<ws.AppTopReturn>(result);
+        }
+
+        /// <summary>
+        /// 查询手机上应用的可升级版本
+        /// </summary>
+        public static ws.AppUpgradeReturn AppUpgradeReqApi(ws.AppUpgradeReq req, int timeout)
+        {
+            byte[] result = Invoke("appupgrade", req.ToByteArray(), timeout);
+            return result == null ? null : GetDataByBytes<ws.AppUpgradeReturn>(result);
         }
 
         /// <summary>
@@ -127,7 +136,8 @@ namespace Elvidor.WebService
             }
         }
 
-        private static byte[] Invoke(string method, byte[] body, int timeout)
+        /// <param name="throwNetworkError">为true时网络不通（连接失败、超时）抛出WebException，由调用者区分网络故障</param>
+        private static byte[] Invoke(string method, byte[] body, int timeout, bool throwNetworkError = false)
         {
             string url = BaseUrl.TrimEnd('/') + "/" + method;
             try
@@ -156,6 +166,10 @@ namespace Elvidor.WebService
             catch (Exception ex)
             {
                 _logger.Error("Request " + url + " failed. " + ex.Message);
+                if (throwNetworkError && ex is WebException && ((WebException)ex).Status != WebExceptionStatus.ProtocolError)
+                {
+                    throw;
+                }
                 return null;
             }
         }

@@ -13,14 +13,11 @@ namespace Elvidor.WinShell
     /// </summary>
     public static class ShortcutUtil
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(ShortcutUtil));
+        private static ILog _logger = LogManager.GetLogger("WinShell");
 
         private const int SHCNE_UPDATEITEM = 0x00002000;
         private const uint SHCNF_PATHW = 0x0005;
         private const int MAX_PATH = 260;
-
-        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-        private static extern void SHChangeNotify(int wEventId, uint uFlags, string dwItem1, IntPtr dwItem2);
 
         [ComImport]
         [Guid("00021401-0000-0000-C000-000000000046")]
@@ -58,7 +55,7 @@ namespace Elvidor.WinShell
         /// </summary>
         public static void ChangeDesktopShortcut(string iconPath, int count)
         {
-            Log.Debug("Change desktop shortcut icon, updatable count=" + count);
+            _logger.Debug("Change desktop shortcut icon, updatable count=" + count);
             SetShortcutIcon(iconPath);
         }
 
@@ -105,7 +102,7 @@ namespace Elvidor.WinShell
 
                         link.SetIconLocation(iconPath, 0);
                         file.Save(lnkFile, true);
-                        SHChangeNotify(SHCNE_UPDATEITEM, SHCNF_PATHW, lnkFile, IntPtr.Zero);
+                        NativeMethods.SHChangeNotify(SHCNE_UPDATEITEM, SHCNF_PATHW, lnkFile, IntPtr.Zero);
                     }
                     finally
                     {
@@ -114,7 +111,7 @@ namespace Elvidor.WinShell
                 }
                 catch (Exception e)
                 {
-                    Log.Error("Update shortcut '" + lnkFile + "' failed. " + e.Message);
+                    _logger.Error("Update shortcut '" + lnkFile + "' failed. " + e.Message);
                 }
             }
         }
