@@ -62,13 +62,15 @@ namespace Elvidor.Local.Internal
             }
         }
 
-        // 手机连上后换成该机型的外壳图片，并截取手机屏幕
+        // 手机连上后换成该机型的外壳图片，截取手机屏幕，查询内存和存储空间
         private void OnConnectionEstablished(ConnectionDeviceAbstract device)
         {
             IPhoneConnection connection = device.CurrentConnection;
             _phoneModel = connection != null ? connection.Model : null;
             RaisePropertyChanged("PhoneBackground");
             RefreshScreenData();
+            GetMemoryGarbage();
+            GetStorageGarbage();
         }
 
         private void OnConnectionLosed(ConnectionDeviceAbstract device)
