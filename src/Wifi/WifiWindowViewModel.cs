@@ -46,8 +46,8 @@ namespace Elvidor.Wifi
                 string ip = IpHelper.Instance.IPAddress;
                 int port = IpHelper.Instance.Port;
 
-                const string url = "http://i.assistant.example/wifi/page/wifi.html?ip={0}&port={1}";
-                const string urlDebug = "http://i.assistant-test.example/wifi/page/wifi.html?ip={0}&port={1}";
+                string url = System.Configuration.ConfigurationManager.AppSettings["WifiPageUrl"];
+                string urlDebug = System.Configuration.ConfigurationManager.AppSettings["WifiPageUrlDebug"];
 
                 string useUrl = url;
                 if (Config.ConfigService.SysProfile.IsDebugWebServer())
