@@ -87,5 +87,21 @@ namespace Elvidor.Local.Internal
                 }
             });
         }
+
+        /// <summary>
+        /// 首页(及系统升级页)的"备份"按钮：打开备份对话框
+        /// </summary>
+        public void OnBackUpClicked(System.Windows.FrameworkElement button)
+        {
+            new BackupDialog { Owner = System.Windows.Window.GetWindow(button) }.ShowDialog();
+        }
+
+        /// <summary>
+        /// 首页的"恢复"按钮：打开还原对话框
+        /// </summary>
+        public void OnRestoreClicked(System.Windows.FrameworkElement button)
+        {
+            new Backup.Internal.RestoreDialog { Owner = System.Windows.Window.GetWindow(button) }.ShowDialog();
+        }
     }
 }
