@@ -218,6 +218,8 @@ namespace Elvidor.Stubs
                     SyncFail(stream, "unexpected " + id);
                     return;
                 }
+                if (local != null && !File.Exists(Path.GetDirectoryName(local)))
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(local));  // adbd 和 adb push 一样先建好上级目录
                 if (local == null || !System.IO.Directory.Exists(Path.GetDirectoryName(local)) || System.IO.Directory.Exists(local))
                 {
                     SyncFail(stream, "couldn't create file: " + (local == null ? "Permission denied" : "No such file or directory"));
