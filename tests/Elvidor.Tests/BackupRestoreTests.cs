@@ -47,6 +47,7 @@ namespace Elvidor.Tests
 
                 // BackupContact, BackupSMS, BackupCallRecord, BackupApp, BackupPhoto: ExecuteBackup(folder)
                 string folder = Path.Combine(_root, conn.Model + "(2026-0101-120000)");
+                System.IO.Directory.CreateDirectory(folder + "\\App\\");  // BackupModel.Execute, BackupApp
                 var contacts = new ContactCodec();
                 model.TakeContactGroups().ToList().ForEach(contacts.AddGroup);
                 model.TakeContacts().ToList().ForEach(contacts.AddContact);
@@ -64,6 +65,7 @@ namespace Elvidor.Tests
                 foreach (Photo photo in model.TakePhotos())
                 {
                     string[] parts = photo.FullPath.Split('/');
+                    System.IO.Directory.CreateDirectory(folder + "\\Photo\\" + parts[parts.Length - 2]);
                     photos.Add(Pull(conn, folder + "\\Photo\\" + parts[parts.Length - 2] + "\\" + parts.Last(), photo.FullPath));
                 }
                 Assert.Equal(new[] { 3, 2, 3, 3, 2, 3 },
