@@ -45,7 +45,7 @@ namespace Elvidor.Tests
         }
 
         [Fact]
-        public void ConnectsAPhoneOverWifiFromItsAnnouncement()
+        public void ConnectsAPhoneOverWifiFromItsAnnouncementAndLosesItWhenItLeaves()
         {
             using (PhoneStandIn phone = Phones.Plug(usb: false))
             {
@@ -55,6 +55,8 @@ namespace Elvidor.Tests
                 Assert.Equal(new object[] { "127.0.0.1", servicePort, "860000000000001" }, new object[] { connection.IP, connection.LocalPort, connection.IMEI });
                 Assert.True(connection.SysQuerySdcardStorageInfo(new StorageInfo()));
             }
+            // the heartbeat finds the phone gone
+            Assert.True(SpinWait.SpinUntil(() => Phones.Manager.GetConnectedDevice() == null, 10000));
         }
 
         [Fact]
