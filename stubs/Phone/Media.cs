@@ -1,5 +1,5 @@
 // 替代：手机的媒体库（MediaStore）和服务应用的照片（13）、音乐（14）、视频（15）模块。
-// 媒体记录指向 SD 卡上的真实文件：第一次用到时像开机的媒体扫描一样登记 SD 卡上已有的媒体文件（有 .nomedia 的目录除外），
+// 媒体记录指向 SD 卡上的真实文件：第一次用到时像开机的媒体扫描一样登记 SD 卡上已有的媒体文件（有 .nomedia 的目录和应用的视频目录除外），
 // 之后电脑导入（13/2、14/2、15/2）的文件才登记。列表只报文件还在的记录；删除记录同时删除文件。
 // 缩略图是真的小 PNG：PNG 照片取其尺寸和颜色缩小，其他文件按内容取一个颜色。
 // 微信视频（15/73）和美拍视频（15/80）不在媒体库里，列出各自应用目录下的视频文件。
@@ -77,7 +77,7 @@ namespace Elvidor.Stubs
 
         private void Scan(string folder)
         {
-            if (File.Exists(Path.Combine(folder, ".nomedia")))
+            if (File.Exists(Path.Combine(folder, ".nomedia")) || folder == MapPath(WechatVideoFolder) || folder == MapPath(MeipaiVideoFolder))
                 return;
             foreach (string file in System.IO.Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal))
             {
