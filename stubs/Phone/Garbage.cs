@@ -1,7 +1,7 @@
 // 替代：手机上服务应用的垃圾清理模块（ZjbModuleType.GarbageCleanModule：扫描 QueryGarbageInfoReq、清理 CleanGarbageInfoReq）。
 // 垃圾取自手机自己的数据：SD 卡上 Android/data/<包名>/cache 里已安装应用的缓存、*.tmp/*.temp 临时文件、
-// 已卸载应用留下的 Android/data/<包名>、正在运行的应用（PhoneApp.Running，占用内存 PhoneApp.Memory）、
-// SD 卡上的安装包和大文件（不小于 100MB）。清理时删掉电脑选中的、确是这一类垃圾的路径（运行的应用则结束），
+// 已卸载应用留下的 Android/data/<包名>、正在运行的应用（PhoneApp.Running，占用内存 PhoneApp.Memory）、开机自启的应用（PhoneApp.Autorun）、
+// SD 卡上的安装包和大文件（不小于 100MB）。清理时删掉电脑选中的、确是这一类垃圾的路径（运行的应用则结束，自启的应用不再自启），
 // 每清理一项回复一条记录。
 // 回复的格式（PhoneConnectionBase.5.cs）：先 {int 类型, int 状态}，再每项一条记录（状态 ReturnResult），
 // 最后一条状态为 Finished 的空记录；清理时没有可清理的就只回 {类型, Finished}。
@@ -21,6 +21,8 @@ namespace Elvidor.Stubs
         [XmlAttribute] public bool Running;
         /// <summary>运行时占用的内存，字节</summary>
         [XmlAttribute] public long Memory;
+        /// <summary>应用开机自启（垃圾清理的“自启软件”里可以禁止）</summary>
+        [XmlAttribute] public bool Autorun;
     }
 
     public partial class PhoneStandIn
@@ -97,7 +99,7 @@ namespace Elvidor.Stubs
         }
 
         /// <summary>
-        /// 手机上这一类的垃圾（调用者持有 Data 的锁）；手机上没有的类型（病毒、自启）为空。
+        /// 手机上这一类的垃圾（调用者持有 Data 的锁）；手机上没有的类型（病毒）为空。
         /// </summary>
         private List<GarbageItem> FindGarbage(int type)
         {
@@ -127,6 +129,10 @@ namespace Elvidor.Stubs
                 case GarbageTypeEnum.RunningProgramInfo:
                     foreach (PhoneApp app in Data.Apps.Where(a => a.Running && a.Package != ServicePackage))
                         items.Add(new GarbageItem { Path = app.Package, Size = app.Memory, Name = app.Label, Package = app.Package, Clean = () => app.Running = false });
+                    break;
+                case GarbageTypeEnum.AutorunAppInfo:
+                    foreach (PhoneApp app in Data.Apps.Where(a => a.Autorun))
+                        items.Add(new GarbageItem { Path = app.Package, Size = app.Memory, Name = app.Label, Package = app.Package, Clean = () => app.Autorun = false });
                     break;
                 case GarbageTypeEnum.UselessAPKsAndBigFileInfo:
                     foreach (string file in files)

@@ -27,7 +27,7 @@ namespace Elvidor.Tests
 
         private static PhoneStandIn PhoneWithGarbage(out string cache, out string apk, out string big)
         {
-            PhoneStandIn phone = Phones.Plug(data => { PhoneApp app = data.FindApp("com.example.weather"); app.Running = true; app.Memory = 40 << 20; });
+            PhoneStandIn phone = Phones.Plug(data => { PhoneApp app = data.FindApp("com.example.weather"); app.Running = app.Autorun = true; app.Memory = 40 << 20; });
             Phones.Connect(phone);
             cache = Seed(phone, "Android/data/com.example.notes/cache/img.bin", 3000);
             apk = Seed(phone, "Download/old.apk", 0);
@@ -70,6 +70,7 @@ namespace Elvidor.Tests
                 GarbageDetailInfor running = Group(Garbage.ListRunPrograms).ListDetailInfor.Single();
                 Assert.Equal("天气", running.Desc);
                 Assert.Equal(40 << 20, running.Number);
+                Assert.Equal("com.example.weather", Garbage.ListRunPrograms.ListGroupInfor[1].ListDetailInfor.Single().FilePath);
 
                 Garbage.CleanGarbageByType(GarbageTypeEnum.CacheFiles);
                 Wait(GarbageState.CleanFinished);
@@ -79,6 +80,7 @@ namespace Elvidor.Tests
                 Wait(GarbageState.CleanFinished);
 
                 Assert.False(phone.Data.FindApp("com.example.weather").Running);
+                Assert.True(phone.Data.FindApp("com.example.weather").Autorun);   // 只清理了运行的程序这一组
                 Assert.False(System.IO.Directory.Exists(Path.GetDirectoryName(cache)));
                 Assert.False(File.Exists(apk));
                 Assert.True(File.Exists(big));

@@ -12,7 +12,7 @@ namespace Elvidor.GarbageClean.Internal
     /// <summary>
     /// 垃圾清理页面的数据模型（单例）。EntryType记录用户从哪里进入垃圾清理（弹窗要求扫描或清理时由主窗口设置），
     /// 页面据此决定是否自动开始扫描、扫描后是否自动清理。
-    /// 扫描：缓存垃圾（应用缓存、临时文件、卸载残留）、多余安装包和大文件、运行中的程序，逐类向手机查询；
+    /// 扫描：缓存垃圾（应用缓存、临时文件、卸载残留）、多余安装包和大文件、运行中的程序和自启软件，逐类向手机查询；
     /// 清理：把选中的文件路径（用分号分开）交给手机删除。
     /// </summary>
     public class GarbageInfor : ModelBase
@@ -122,7 +122,7 @@ namespace Elvidor.GarbageClean.Internal
         }
 
         /// <summary>
-        /// 运行加速：正在运行的程序
+        /// 运行加速：正在运行的程序、自启软件
         /// </summary>
         public BaseGarbageModel ListRunPrograms
         {
@@ -221,7 +221,9 @@ namespace Elvidor.GarbageClean.Internal
                         && connection.SecureQueryTemporayFileInfo(callback, out errorMessage)
                         && connection.SecureQueryAppUninstallRemainingInfo(callback, out errorMessage))
                 && ScanColumn(context, _listBigFiles, "多余安装包,大文件", () => connection.SecureQueryUselessApkAndBigFileInfo(callback, out errorMessage))
-                && ScanColumn(context, _listRunPrograms, "运行加速", () => connection.SecureQueryAppMemoryUsingInfo(callback, out errorMessage));
+                && ScanColumn(context, _listRunPrograms, "运行加速", () =>
+                        connection.SecureQueryAppMemoryUsingInfo(callback, out errorMessage)
+                        && connection.SecureQueryAutorunAppInfo(callback, out errorMessage));
 
             if (!finished)
             {
@@ -234,17 +236,20 @@ namespace Elvidor.GarbageClean.Internal
             });
             if (finished && ShowDetailAction != null)
             {
-                ShowDetailAction();
+                InvokeOnPage(context, ShowDetailAction);
             }
         }
 
         private bool ScanColumn(SynchronizationContext context, BaseGarbageModel model, string caption, Func<bool> scan)
         {
-            InvokeOnPage(context, () => model.GarbageState = GarbageState.CheckingGarbage);
-            if (ShowCurrentColumn != null)
+            InvokeOnPage(context, () =>
             {
-                ShowCurrentColumn(caption);
-            }
+                model.GarbageState = GarbageState.CheckingGarbage;
+                if (ShowCurrentColumn != null)
+                {
+                    ShowCurrentColumn(caption);
+                }
+            });
             bool result = scan();
             InvokeOnPage(context, () =>
             {
