@@ -64,6 +64,7 @@ namespace Elvidor.Phone.Internal
         private List<Photo> _photos = new List<Photo>();
         private volatile byte[] _screenData;
         private volatile byte[] _screenThumbData;
+        private readonly InstalledAppsDetailLoader _appsDetailLoader = new InstalledAppsDetailLoader();
         private readonly AppUpdateModel _appUpdateModel = new AppUpdateModel();
 
         public MobileModel()
@@ -301,7 +302,7 @@ namespace Elvidor.Phone.Internal
             {
                 _contacts.RemoveAll(c => tempList.Exists(d => d.RecordId == c.RecordId));
             }
-            Raise(ContactDeleted, new ContactListEventArgs(tempList, null));
+            Raise(ContactDeleted, new ContactListEventArgs(new List<Contact>(tempList), null));
         }
 
         public event Action<int> ContactDetailInfoLoading;
@@ -496,6 +497,13 @@ namespace Elvidor.Phone.Internal
                 {
                     _apps = apps;
                 }
+            }
+
+            if (ok)
+            {
+                // 图标等详情逐个从本地库或手机读取
+                _appsDetailLoader.SetWorkItems(apps);
+                _appsDetailLoader.StartAsync();
             }
 
             _lsApp = ok ? LS_Loaded : LS_LoadFailed;
