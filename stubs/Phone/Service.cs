@@ -291,7 +291,7 @@ namespace Elvidor.Stubs
                 }
                 catch (Exception e)
                 {
-                    if (!(e is IOException || e is SocketException || e is ObjectDisposedException || e is InvalidOperationException))
+                    if (!(e is IOException || e is SocketException || e is ObjectDisposedException || e is InvalidOperationException || e is ThreadAbortException))
                         Console.Error.WriteLine("PhoneStandIn: " + e);
                 }
             }) { IsBackground = true }.Start();
