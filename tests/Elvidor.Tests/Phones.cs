@@ -20,6 +20,7 @@ namespace Elvidor.Tests
         public const string Collection = "Phone";
 
         private static readonly object s_lock = new object();
+        private static readonly string s_folder = Path.Combine(Path.GetTempPath(), "misavan-phones-" + Guid.NewGuid().ToString("N"));
         private static ConnectionManager s_manager;
         private static int s_count;
 
@@ -38,9 +39,9 @@ namespace Elvidor.Tests
         public static PhoneStandIn Plug(Action<PhoneData> setup = null, bool usb = true)
         {
             StartModule();
-            string folder = Path.Combine(Path.GetTempPath(), "misavan-phone-" + Guid.NewGuid().ToString("N"));
-            string serial = @"\\?\usb#vid_22d9&pid_2769&mi_01#7&" + Interlocked.Increment(ref s_count) + "&0&0001#{a5dcbf10-6530-11d2-901f-00c04fb951ed}";
-            return PhoneStandIn.Start(folder, serial, setup, usb);
+            int n = Interlocked.Increment(ref s_count);
+            string serial = @"\\?\usb#vid_22d9&pid_2769&mi_01#7&" + n + "&0&0001#{a5dcbf10-6530-11d2-901f-00c04fb951ed}";
+            return PhoneStandIn.Start(Path.Combine(s_folder, n.ToString()), serial, setup, usb);
         }
 
         /// <summary>
@@ -63,6 +64,11 @@ namespace Elvidor.Tests
                 // Program.Main's instance: the bridge's callback checks Program.Instance.IsHalting
                 typeof(Program).GetField("s_instance", BindingFlags.NonPublic | BindingFlags.Static)
                     .SetValue(null, Activator.CreateInstance(typeof(Program), true));
+                AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+                {
+                    if (System.IO.Directory.Exists(s_folder))
+                        System.IO.Directory.Delete(s_folder, true);
+                };
                 ProgramStore.Open();  // the Directory module, which the connect step asks for the install folder
                 Environment.SetEnvironmentVariable("MISAVAN_PHONE_ADB", "127.0.0.1:" + PhoneStandIn.AdbServerPort);
                 PhoneModuleInterface.Initialize();
