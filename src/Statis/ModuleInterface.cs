@@ -143,7 +143,7 @@ namespace Elvidor.Statis
         /// <param name="count">操作计数（可填0）</param>
         /// <param name="duration">操作耗时（可填0）</param>
         /// <param name="tag">操作标签（可填null）</param>
-        public static void Action(int id, int count, int duration, string tag, string extraTag = null)
+        public static void Action(int id, int count, int duration, string tag = "", string extraTag = null)
         {
             IDeamonService deamon = Yzf.Statistics.Service.GetRunningInstance();
             if (deamon != null)
@@ -157,6 +157,14 @@ namespace Elvidor.Statis
                     deamon.AppendActionEx(id, tag, duration, count, extraTag);
                 }
             }
+        }
+
+        /// <summary>
+        /// 操作性统计（无符号参数）
+        /// </summary>
+        public static void Action(uint id, uint count, uint duration, string tag, string extraTag = null)
+        {
+            Action((int)id, (int)count, (int)duration, tag, extraTag);
         }
 
         /// <summary>
