@@ -64,6 +64,13 @@ namespace Elvidor.Phone.Internal
         private List<Photo> _photos = new List<Photo>();
         private volatile byte[] _screenData;
         private volatile byte[] _screenThumbData;
+        private readonly InstalledAppsDetailLoader _appsDetailLoader = new InstalledAppsDetailLoader();
+        private readonly AppUpdateModel _appUpdateModel = new AppUpdateModel();
+
+        public MobileModel()
+        {
+            _appUpdateModel.UpdateSummaryLoaded += this.OnUpdatableApplicationsLoaded;
+        }
 
         #region 连接
 
@@ -295,7 +302,7 @@ namespace Elvidor.Phone.Internal
             {
                 _contacts.RemoveAll(c => tempList.Exists(d => d.RecordId == c.RecordId));
             }
-            Raise(ContactDeleted, new ContactListEventArgs(tempList, null));
+            Raise(ContactDeleted, new ContactListEventArgs(new List<Contact>(tempList), null));
         }
 
         public event Action<int> ContactDetailInfoLoading;
@@ -492,13 +499,43 @@ namespace Elvidor.Phone.Internal
                 }
             }
 
+            if (ok)
+            {
+                // 图标等详情逐个从本地库或手机读取
+                _appsDetailLoader.SetWorkItems(apps);
+                _appsDetailLoader.StartAsync();
+            }
+
             _lsApp = ok ? LS_Loaded : LS_LoadFailed;
             Raise(AppSummaryLoaded, ok ? new AppListEventArgs(new List<InstalledApplication>(apps),
                 apps.FindAll(app => !app.IsBuildIn), apps.FindAll(app => app.IsBuildIn)) : null);
             if (ok)
             {
-                Raise(UpdateSummaryLoaded);
+                // 向web服务查询可升级的新版本，应答到达后发出UpdateSummaryLoaded
+                _appUpdateModel.RefershUpdatableApplicationsAsync(apps);
             }
+        }
+
+        private void OnUpdatableApplicationsLoaded(object sender, EventArgs e)
+        {
+            IList<ws.AppReturn> updatables = _appUpdateModel.TakeUpdatableApplications();
+            if (null != updatables)
+            {
+                List<InstalledApplication> apps;
+                lock (_lock)
+                {
+                    apps = _apps;
+                }
+                foreach (ws.AppReturn info in updatables)
+                {
+                    InstalledApplication app = apps.Find(a => a.PackageName == info.Package);
+                    if (null != app)
+                    {
+                        app.SetUpdateInfo(info);
+                    }
+                }
+            }
+            Raise(UpdateSummaryLoaded);
         }
 
         #endregion
