@@ -128,6 +128,9 @@ namespace Elvidor.Phone.Internal
             }
             catch (Exception ex)
             {
+                // 出错后不再停在“正在请求”，以后的刷新照常进行
+                _lsUpdatable = LS_LoadFailed;
+                OnUpdateSummaryLoaded(EventArgs.Empty);
                 if (!DispatchedException.RethrowInGui(ex, null))
                 {
                     throw;
