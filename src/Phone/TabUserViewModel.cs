@@ -24,6 +24,7 @@ namespace Elvidor.Phone
                     _userApplicationList.Add(app);
                 }
             }
+            _appCount = _userApplicationList.Count;
 
             mm.AppSummaryLoaded += this.OnLoadAppComplete;
             mm.AppSummaryRequesting += this.OnLoadAppBegin;
