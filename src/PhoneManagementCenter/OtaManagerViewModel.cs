@@ -528,6 +528,7 @@ namespace Elvidor.PhoneManagementCenter
             var otaModule = OtaModuleInterface.OtaSubject;
             if (otaModule != null)
             {
+                otaModule.OtaJobDownloadSucceed -= OnOtaJobCompleted;
                 otaModule.OtaJobScheduled -= OnOtaJobScheduled;
                 otaModule.OtaJobCompleted -= OnOtaJobCompleted;
             }

@@ -319,7 +319,7 @@ namespace Elvidor.SystemUpdate
                 if (this._jobList.Remove(job))
                 {
                     job.LastError = OtaJobError.UserAborted;
-                    job.RunningState = OtaJobRunningState.UploadCompleted;
+                    job.RunningState = OtaJobRunningState.DownloadCompleted;
                     this.OnJobCompleted(job);
                     return true;
                 }

@@ -766,7 +766,7 @@ namespace Elvidor.SystemUpdate
             try
             {
                 var otaDescription = DescriptionJson.ParseFromString(result);
-                if (result != null)
+                if (otaDescription != null)
                 {
                     return otaDescription.content2;
                 }
@@ -793,7 +793,7 @@ namespace Elvidor.SystemUpdate
             try
             {
                 var otaDescription = DescriptionJson.ParseFromString(result);
-                if (result != null)
+                if (otaDescription != null)
                 {
                     return otaDescription.content2;
                 }
