@@ -23,7 +23,7 @@ namespace Elvidor.Phone.Internal
         /// </summary>
         public delegate bool LoadContactListCallback(int loadedCount, bool connectionOpened);
 
-        private static readonly ILog Log = LogManager.GetLogger(typeof(MobileModel));
+        private readonly ILog _logger = LogManager.GetLogger("PhoneModule");
 
         private const int LS_None = 0;
         private const int LS_Requesting = 1;
@@ -659,7 +659,7 @@ namespace Elvidor.Phone.Internal
             string errorMessage = null;
             if (null == conn || !conn.MmDeleteMusic(music, out errorMessage))
             {
-                Log.Warn("Delete music failed. " + music.FilePath + " " + errorMessage);
+                _logger.Warn("Delete music failed. " + music.FilePath + " " + errorMessage);
                 return false;
             }
 
@@ -680,7 +680,7 @@ namespace Elvidor.Phone.Internal
             PhoneMusic music = null;
             if (null == conn || !(update ? conn.MmUpdateMusic(path, out music) : conn.MmImportMusic(path, out music)))
             {
-                Log.Warn("Import music failed. " + path);
+                _logger.Warn("Import music failed. " + path);
                 return;
             }
 
@@ -815,7 +815,7 @@ namespace Elvidor.Phone.Internal
                 : conn.FsRmFile(vedio.FilePath, out errorMessage));
             if (!ok)
             {
-                Log.Warn("Delete vedio failed. " + vedio.FilePath + " " + errorMessage);
+                _logger.Warn("Delete vedio failed. " + vedio.FilePath + " " + errorMessage);
                 return false;
             }
 
@@ -835,7 +835,7 @@ namespace Elvidor.Phone.Internal
             PhoneVedio vedio = null;
             if (null == conn || !(update ? conn.MmUpdateVedio(path, out vedio) : conn.MmImportVedio(path, out vedio)))
             {
-                Log.Warn("Import vedio failed. " + path);
+                _logger.Warn("Import vedio failed. " + path);
                 return;
             }
 
@@ -903,7 +903,7 @@ namespace Elvidor.Phone.Internal
             string errorMessage = null;
             if (null == conn || !conn.FsRmFile(PhoneFile.FilePath, out errorMessage))
             {
-                Log.Warn("Delete file failed. " + PhoneFile.FilePath + " " + errorMessage);
+                _logger.Warn("Delete file failed. " + PhoneFile.FilePath + " " + errorMessage);
                 return false;
             }
 
@@ -1017,7 +1017,7 @@ namespace Elvidor.Phone.Internal
             string errorMessage = null;
             if (null == conn || !conn.MmDeletePhoto(photo, out errorMessage))
             {
-                Log.Warn("Delete photo failed. " + photo.FullPath + " " + errorMessage);
+                _logger.Warn("Delete photo failed. " + photo.FullPath + " " + errorMessage);
                 return false;
             }
 
@@ -1038,7 +1038,7 @@ namespace Elvidor.Phone.Internal
             Photo photo = null;
             if (null == conn || !(update ? conn.MmUpdatePhoto(path, out photo) : conn.MmImportPhoto(path, out photo)))
             {
-                Log.Warn("Import photo failed. " + path);
+                _logger.Warn("Import photo failed. " + path);
                 Raise(PhotoCreated, new PhotoEventArgs(null));
                 return;
             }
@@ -1091,7 +1091,7 @@ namespace Elvidor.Phone.Internal
             }
             else
             {
-                Log.Warn("Screen shot failed. " + errorMessage);
+                _logger.Warn("Screen shot failed. " + errorMessage);
             }
 
             _lsScreen = ok ? LS_Loaded : LS_LoadFailed;

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -10,10 +9,9 @@ using Elvidor.Wifi;
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// Wi-Fi connection service. The phone app connects to the PC on IpHelper's port (the address shown to the user)
-    /// and announces itself with 49/16: str serial, str brand, str model, int port of its service; the PC answers
-    /// with str "OK" and raises WifiNotify. The phone's service is then reached on the announced address and port,
-    /// as the forwarded port is over USB.
+    /// Wi-Fi连接服务。手机上的应用连到PC上IpHelper的端口（即显示给用户的地址），
+    /// 用49/16报告自己：str序列号、str品牌、str型号、int服务端口；PC回复str "OK"并发出WifiNotify。
+    /// 之后经报告的地址和端口访问手机的服务，如同USB时访问转发的端口。
     /// </summary>
     public class WifiServicer
     {
@@ -25,7 +23,7 @@ namespace Elvidor.Phone.Internal
         private const int kTimeout = 5000;
         private const int kMaxPayloadSize = 4096;
 
-        private static readonly ILog Log = LogManager.GetLogger(typeof(WifiServicer));
+        private readonly ILog _logger = LogManager.GetLogger("ConnectionModule");
 
         private readonly object _lock = new object();
         private TcpListener _listener;
@@ -75,7 +73,7 @@ namespace Elvidor.Phone.Internal
         }
 
         /// <summary>
-        /// Opens the long connection to the last announced phone and checks its service (49/0 answers "OK").
+        /// 打开到最近报告的手机的长连接，并检查其服务（49/0应答"OK"）。
         /// </summary>
         public EventSocket ConnectAssert(out string failMessage)
         {
@@ -117,11 +115,11 @@ namespace Elvidor.Phone.Internal
             {
                 ps.WriteRaw(payload, 0, payload.Length);
                 androidVersion = ps.ReadString();
-                ps.ReadString();  // screen resolution
+                ps.ReadString();  // 屏幕分辨率
                 imei = ps.ReadString();
-                ps.ReadString();  // model name
+                ps.ReadString();  // 型号名称
                 fireVersion = ps.ReadString();
-                ps.ReadString();  // SIM status
+                ps.ReadString();  // SIM卡状态
                 singlePartition = ps.ReadBool();
             }
             return true;
@@ -138,7 +136,7 @@ namespace Elvidor.Phone.Internal
                 }
                 catch (SocketException)
                 {
-                    return;  // WifiStop
+                    return;  // WifiStop停止了监听
                 }
                 catch (ObjectDisposedException)
                 {
@@ -150,9 +148,9 @@ namespace Elvidor.Phone.Internal
                     {
                         ReadAnnouncement(socket, ((IPEndPoint)accepted.RemoteEndPoint).Address.ToString());
                     }
-                    catch (EndOfStreamException e)
+                    catch (Exception e)
                     {
-                        Log.Error("Bad announcement. " + e.Message);
+                        _logger.Error("Bad announcement. " + e.Message);
                     }
                 }
             }
@@ -165,7 +163,7 @@ namespace Elvidor.Phone.Internal
             if (socket.Receive2(header, 0, header.Length, kTimeout, ref count) != 0)
                 return;
             ProtocalHeader request = new ProtocalHeader(header);
-            if (!request.CheckModule(kModuleConnect, Log) || !request.CheckCommand(kCommandAnnounce, Log)
+            if (!request.CheckModule(kModuleConnect, _logger) || !request.CheckCommand(kCommandAnnounce, _logger)
                 || request.PayloadLength <= 0 || request.PayloadLength > kMaxPayloadSize)
                 return;
             byte[] payload = new byte[request.PayloadLength];
@@ -197,7 +195,7 @@ namespace Elvidor.Phone.Internal
                 _phoneIp = phoneIp;
                 _phonePort = port;
             }
-            Log.InfoFormat("Phone announced: serial={0}, brand={1}, model={2}, address={3}:{4}", serial, brand, model, phoneIp, port);
+            _logger.InfoFormat("Phone announced: serial={0}, brand={1}, model={2}, address={3}:{4}", serial, brand, model, phoneIp, port);
             EventHandler<WifiEventArgs> handler = WifiNotify;
             if (handler != null)
                 handler(this, new WifiEventArgs(serial, brand, model, phoneIp, port));
@@ -221,7 +219,7 @@ namespace Elvidor.Phone.Internal
             return null;
         }
 
-        // Sends a header-only request and returns the payload of the reply (null on failure).
+        // 发送只有包头的请求，返回应答的负载（失败时为null）。
         private byte[] Request(EventSocket socket, byte module, byte command, out string failMessage)
         {
             failMessage = null;
@@ -242,7 +240,7 @@ namespace Elvidor.Phone.Internal
                 return null;
             }
             ProtocalHeader reply = new ProtocalHeader(header);
-            if (!reply.CheckModule(module, Log) || !reply.CheckCommand(command, Log)
+            if (!reply.CheckModule(module, _logger) || !reply.CheckCommand(command, _logger)
                 || reply.PayloadLength <= 0 || reply.PayloadLength > kMaxPayloadSize)
             {
                 failMessage = "Unexpected reply " + reply.ModuleId + "/" + reply.CommandId + ", length " + reply.TotalLength;
