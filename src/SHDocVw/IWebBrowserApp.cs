@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace SHDocVw
 {
 	/// <summary>
-	/// IWebBrowserApp of "Microsoft Internet Controls"; its IID is also the service id SID_SWebBrowserApp.
+	/// "Microsoft Internet Controls"的IWebBrowserApp；其IID也是服务标识SID_SWebBrowserApp。
 	/// </summary>
 	[TypeIdentifier]
 	[Guid("0002DF05-0000-0000-C000-000000000046")]

@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 namespace mshtml
 {
 	/// <summary>
-	/// HTMLDocument (the document coclass's default dispinterface DispHTMLDocument) of the "Microsoft HTML Object
-	/// Library" (mshtml.tlb); its events are reached through HTMLDocumentEvents2.
+	/// "Microsoft HTML Object Library"（mshtml.tlb）的HTMLDocument（文档coclass的默认调度接口DispHTMLDocument）；
+	/// 其事件经HTMLDocumentEvents2获得。
 	/// </summary>
 	[TypeIdentifier]
 	[Guid("3050F55F-98B5-11CF-BB82-00AA00BDCE0B")]

@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 namespace mshtml
 {
 	/// <summary>
-	/// IHTMLDocument2 of the "Microsoft HTML Object Library" (mshtml.tlb); only the members the program calls,
-	/// reached through IDispatch by their DISPIDs.
+	/// "Microsoft HTML Object Library"（mshtml.tlb）的IHTMLDocument2；只有程序调用的成员，
+	/// 经IDispatch按DISPID调用。
 	/// </summary>
 	[TypeIdentifier]
 	[Guid("332C4425-26CB-11D0-B483-00C04FD90119")]

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace mshtml
 {
 	/// <summary>
-	/// IHTMLElement of the "Microsoft HTML Object Library" (mshtml.tlb); only the members the program calls.
+	/// "Microsoft HTML Object Library"（mshtml.tlb）的IHTMLElement；只有程序调用的成员。
 	/// </summary>
 	[TypeIdentifier]
 	[Guid("3050F1FF-98B5-11CF-BB82-00AA00BDCE0B")]

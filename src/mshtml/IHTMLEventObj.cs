@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace mshtml
 {
 	/// <summary>
-	/// IHTMLEventObj of the "Microsoft HTML Object Library" (mshtml.tlb); only the members the program calls.
+	/// "Microsoft HTML Object Library"（mshtml.tlb）的IHTMLEventObj；只有程序调用的成员。
 	/// </summary>
 	[TypeIdentifier]
 	[Guid("3050F32D-98B5-11CF-BB82-00AA00BDCE0B")]

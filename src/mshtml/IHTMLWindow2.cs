@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace mshtml
 {
 	/// <summary>
-	/// IHTMLWindow2 of the "Microsoft HTML Object Library" (mshtml.tlb); only the members the program calls.
+	/// "Microsoft HTML Object Library"（mshtml.tlb）的IHTMLWindow2；只有程序调用的成员。
 	/// </summary>
 	[TypeIdentifier]
 	[Guid("332C4427-26CB-11D0-B483-00C04FD90119")]

@@ -3,8 +3,8 @@ using Google.ProtocolBuffers;
 namespace ws
 {
     /// <summary>
-    /// Feedback for the vendor's advice service (Advice.proto, see ws.Proto.Advice): 1 clientVersion, 2 content,
-    /// 3 phonenumber, 4 bytes advicepicture, 5 pictureformat, 6 userName, 7 osName, 8 phoneModel.
+    /// 提交给厂商意见反馈服务的反馈（Advice.proto，见ws.Proto.Advice）：1 clientVersion、2 content、
+    /// 3 phonenumber、4 bytes advicepicture、5 pictureformat、6 userName、7 osName、8 phoneModel。
     /// </summary>
     public sealed class Advice : GeneratedMessage<Advice, Advice.Builder>
     {

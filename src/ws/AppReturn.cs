@@ -3,8 +3,8 @@ using Google.ProtocolBuffers;
 namespace ws
 {
     /// <summary>
-    /// An installed app's available update, from the app upgrade service: 1 int32 versionCode, 2 fileUrl,
-    /// 3 versionName, 4 int32 fileSize (KB), 5 appWebid, 6 package (the installed app it updates).
+    /// 应用升级服务给出的已安装应用的可用升级：1 int32 versionCode、2 fileUrl、
+    /// 3 versionName、4 int32 fileSize（KB）、5 appWebid、6 package（所升级的已安装应用）。
     /// </summary>
     public sealed class AppReturn : GeneratedMessage<AppReturn, AppReturn.Builder>
     {

@@ -4,8 +4,8 @@ using Google.ProtocolBuffers;
 namespace ws
 {
     /// <summary>
-    /// The app scan store config (AppScanStore.proto, see ws.Proto.AppScanStore): 1 int32 total, 2 updateTime,
-    /// 3 int32 version, 4 repeated AppCache body.
+    /// 应用扫描库配置（AppScanStore.proto，见ws.Proto.AppScanStore）：1 int32 total、2 updateTime、
+    /// 3 int32 version、4 repeated AppCache body。
     /// </summary>
     public sealed class AppScanStore : GeneratedMessage<AppScanStore, AppScanStore.Builder>
     {

@@ -3,8 +3,8 @@ using Google.ProtocolBuffers;
 namespace ws
 {
     /// <summary>
-    /// One folder of an app in the app scan store (AppScanStore.proto): 1 shortdesc, 2 folder, 3 bool isDelete,
-    /// 4 detaildesc.
+    /// 应用扫描库中某应用的一个目录（AppScanStore.proto）：1 shortdesc、2 folder、3 bool isDelete、
+    /// 4 detaildesc。
     /// </summary>
     public sealed class Applist : GeneratedMessage<Applist, Applist.Builder>
     {

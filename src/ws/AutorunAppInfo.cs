@@ -3,8 +3,8 @@ using Google.ProtocolBuffers;
 namespace ws
 {
     /// <summary>
-    /// One app of the autorun clean config: 1 packageName, 2 int32 operationType (what the phone's clean-config
-    /// import takes per app).
+    /// 自启动清理配置中的一个应用：1 packageName、2 int32 operationType（手机导入清理配置时
+    /// 每个应用所需的内容）。
     /// </summary>
     public sealed class AutorunAppInfo : GeneratedMessage<AutorunAppInfo, AutorunAppInfo.Builder>
     {

@@ -4,8 +4,8 @@ using Google.ProtocolBuffers;
 namespace ws
 {
     /// <summary>
-    /// The popup config service's answer: 1 int32 popupFrequency, 2 int32 popupNecessaryCondition,
-    /// 3 int32 popupSdSpare, 4 int32 popupMemorySpare, 5 repeated AppReq apps (the necessary apps).
+    /// 弹框配置服务的应答：1 int32 popupFrequency、2 int32 popupNecessaryCondition、
+    /// 3 int32 popupSdSpare、4 int32 popupMemorySpare、5 repeated AppReq apps（装机必备应用）。
     /// </summary>
     public sealed class PopupConfigReturn : GeneratedMessage<PopupConfigReturn, PopupConfigReturn.Builder>
     {

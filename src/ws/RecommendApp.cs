@@ -3,8 +3,8 @@ using Google.ProtocolBuffers;
 namespace ws
 {
     /// <summary>
-    /// A recommended app from the vendor's service: 1 packageName, 2 showName, 3 int32 versionCode,
-    /// 4 int32 fileSize (KB), 5 fileUrl, 6 iconUrl, 7 int32 apkOrder, 8 int32 installCount.
+    /// 厂商服务给出的推荐应用：1 packageName、2 showName、3 int32 versionCode、
+    /// 4 int32 fileSize（KB）、5 fileUrl、6 iconUrl、7 int32 apkOrder、8 int32 installCount。
     /// </summary>
     public sealed class RecommendApp : GeneratedMessage<RecommendApp, RecommendApp.Builder>
     {

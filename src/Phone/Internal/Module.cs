@@ -1,7 +1,7 @@
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// Module ids of the phone service protocol (ProtocalHeader.ModuleId).
+    /// 手机服务协议的模块号（ProtocalHeader.ModuleId）。
     /// </summary>
     public enum Module
     {
@@ -11,7 +11,7 @@ namespace Elvidor.Phone.Internal
     }
 
     /// <summary>
-    /// Commands of Module.MODULE_PM.
+    /// Module.MODULE_PM的命令。
     /// </summary>
     public enum PmCommand
     {
@@ -22,7 +22,7 @@ namespace Elvidor.Phone.Internal
     }
 
     /// <summary>
-    /// Commands of Module.MODULE_SYS (16 = system info and 65 = close are written as numbers).
+    /// Module.MODULE_SYS的命令（16=系统信息、65=关闭在代码中直接写成数字）。
     /// </summary>
     public enum SysCommand
     {

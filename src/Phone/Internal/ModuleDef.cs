@@ -1,7 +1,7 @@
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// Module ids of the phone service protocol, as the file-system and OTA requests name them.
+    /// 手机服务协议的模块号，文件系统与OTA请求按此命名。
     /// </summary>
     public enum ModuleDef
     {
@@ -10,7 +10,7 @@ namespace Elvidor.Phone.Internal
     }
 
     /// <summary>
-    /// Commands of ModuleDef.FILE_SYSTEM (1 = state and 84 = pull are written as numbers).
+    /// ModuleDef.FILE_SYSTEM的命令（1=取状态、84=拉取文件在代码中直接写成数字）。
     /// </summary>
     public enum Protocal_FileSystem
     {
@@ -22,7 +22,7 @@ namespace Elvidor.Phone.Internal
     }
 
     /// <summary>
-    /// Commands of ModuleDef.SYSTEM besides SysCommand and SocketSystemCommandId.
+    /// ModuleDef.SYSTEM中SysCommand与SocketSystemCommandId之外的命令。
     /// </summary>
     public enum Protocal_System
     {
@@ -30,10 +30,10 @@ namespace Elvidor.Phone.Internal
     }
 
     /// <summary>
-    /// File record type (16 = directory).
+    /// 文件记录的类型（16=目录）。
     /// </summary>
     public enum EFileType
     {
-        TYPE_32 = 32  // regular file
+        TYPE_32 = 32  // 普通文件
     }
 }

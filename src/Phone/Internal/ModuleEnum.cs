@@ -1,7 +1,7 @@
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// Module id of the cleaning configuration import.
+    /// 清理配置导入的模块号。
     /// </summary>
     public enum ModuleEnum
     {

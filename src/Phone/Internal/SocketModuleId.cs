@@ -6,7 +6,7 @@ namespace Elvidor.Phone.Internal
     }
 
     /// <summary>
-    /// Module ids of the phone service protocol, as the storage and move-package requests name them.
+    /// 手机服务协议的模块号，存储查询与移动应用请求按此命名。
     /// </summary>
     public enum SocketModuleId
     {
@@ -31,7 +31,7 @@ namespace Elvidor.Phone.Internal
     }
 
     /// <summary>
-    /// Status of a package move (0 = moved).
+    /// 移动应用的状态（0=已移动）。
     /// </summary>
     public enum SocketPackageMoveError
     {

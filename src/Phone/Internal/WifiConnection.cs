@@ -153,7 +153,7 @@ namespace Elvidor.Phone.Internal
             return base.PmUninstallPackage(packageName);
         }
 
-        // As over USB: the first of "name.ext", "name(1).ext" ... "name(19).ext" that does not exist.
+        // 与USB时相同：取"name.ext"、"name(1).ext" ... "name(19).ext"中第一个不存在的。
         public override bool FsGenerateUniqueFileName(string inputPath, out string outputPath)
         {
             outputPath = null;
@@ -181,7 +181,7 @@ namespace Elvidor.Phone.Internal
             return false;
         }
 
-        // Runs screencap through the shell module (59/0), which answers with the command's output.
+        // 经shell模块（59/0）执行screencap，应答为命令的输出。
         public override bool SysMakeScreenShot(string targetFileOnMobile)
         {
             int count = 0;
@@ -211,7 +211,7 @@ namespace Elvidor.Phone.Internal
                     string output = reader.ReadString();
                     if (!string.IsNullOrEmpty(output))
                         _logger.Error("(ScreenShot)" + output);
-                    return string.IsNullOrEmpty(output);  // screencap prints nothing on success
+                    return string.IsNullOrEmpty(output);  // screencap成功时没有输出
                 }
             }
         }

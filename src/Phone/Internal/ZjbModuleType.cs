@@ -1,7 +1,7 @@
 namespace Elvidor.Phone.Internal
 {
     /// <summary>
-    /// Module id of the garbage scan and clean that streams its results.
+    /// 以流的方式返回结果的垃圾扫描与清理的模块号。
     /// </summary>
     public enum ZjbModuleType
     {
