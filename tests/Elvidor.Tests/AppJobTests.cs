@@ -197,7 +197,7 @@ namespace Elvidor.Tests
             {
                 Assert.Equal(JobScheduleResult.RunWaiting, schedule("com.sample.puzzle", url));
                 Assert.Equal(JobScheduleResult.Duplicated, schedule("com.sample.puzzle", url));
-                Assert.Equal(AppJobQueryResult.AJQR_Downloading, Jobs.QueryAppPackageJobState("com.sample.puzzle"));
+                WaitFor("com.sample.puzzle", j => j.ProgressPercent > 0);
                 // The task list's select all, then delete: the download under way is cancelled, the failed job dropped.
                 Jobs.GetAppJobSnapshot().ForEach(j => ((AppJob)j).IsSelected = j.AppPackageName == "com.sample.puzzle" || j.AppPackageName == "com.sample.missing");
                 Assert.Equal(2, Jobs.DeleteSelectedJobs());
@@ -232,8 +232,7 @@ namespace Elvidor.Tests
             // So the store's install of version 2 (AnimationWindow) goes to a download, not to the old file.
             Assert.Same(package, local.CreateOrUpdateAppPackage("com.test.recommend", "推荐", 2, 9216, null, null, package.FileUrl, null));
             Assert.Equal(JobScheduleResult.RunWaiting, Jobs.ScheduleAppJob2("1001_01", package.FileUrl, package.FilePath, "com.test.recommend", 2, "推荐", "http://127.0.0.1/none.png", 9216));
-            Assert.Equal(AppJobQueryResult.AJQR_Downloading, Jobs.QueryAppPackageJobState("com.test.recommend"));
-            Assert.True(Jobs.DeleteSingleJob(Jobs.FindAppJobByPackageName("com.test.recommend")));
+            Assert.True(Jobs.DeleteSingleJob(WaitFor("com.test.recommend", j => j.ProgressPercent > 0))); // only a download has progress
         }
 
         /// <summary>What OnlineApplicationLoadWorker's events call in LocalModel2.</summary>
