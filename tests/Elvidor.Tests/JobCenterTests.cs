@@ -6,8 +6,7 @@ using Xunit;
 namespace Elvidor.Tests
 {
     /// <summary>
-    /// The download and install jobs (AppJob, BackgroundAppJob) hold a WPF BitmapImage field, so Mono cannot load them;
-    /// only the persistence of unfinished jobs runs here.
+    /// The store of unfinished jobs (install_tasks); the jobs themselves run in AppJobTests.
     /// </summary>
     public class JobCenterTests
     {
