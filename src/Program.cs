@@ -20,7 +20,7 @@ namespace Elvidor
 
         private const string UnhandledExceptionLogFileName = "unhandled_exception.log";
 
-        private static readonly ILog s_logger = LogManager.GetLogger(typeof(Program));
+        private static ILog _logger = LogManager.GetLogger("App");
         private static Program s_instance;
 
         private volatile bool _isHalting;
@@ -84,7 +84,7 @@ namespace Elvidor
                 Directory.IDirectoryService directoryService = Directory.ModuleInterface.DirectoryService;
                 Log.ModuleInterface.Initialize(directoryService.GetProgramAppDataPath());
                 AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-                s_logger.Info("MisaVan " + AppVersionFull + " starts: " + Environment.CommandLine);
+                _logger.Info("MisaVan " + AppVersionFull + " starts: " + Environment.CommandLine);
 
                 ConfigService.Initialize(directoryService.GetInstalledPath(), directoryService.GetProgramAppDataPath());
 
@@ -99,7 +99,7 @@ namespace Elvidor
                 app.Run();
 
                 Raise(this.AfterApplicationExit, this);
-                s_logger.Info("MisaVan exits.");
+                _logger.Info("MisaVan exits.");
             }
         }
 
@@ -146,7 +146,7 @@ namespace Elvidor
         private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             Exception ex = e.ExceptionObject as Exception;
-            s_logger.Fatal("Unhandled exception, the process terminates.", ex);
+            _logger.Fatal("Unhandled exception, the process terminates.", ex);
 
             UnhandledExceptionHelper helper = new UnhandledExceptionHelper(UnhandledExceptionLogFileName);
             helper.RecordException(ex);

@@ -9,14 +9,13 @@ namespace Elvidor.Backup.Internal
     /// </summary>
     internal abstract class CsvCodec<T>
     {
-        private readonly ILog _log;
+        private readonly ILog _logger = LogManager.GetLogger("DataBackup");
         private readonly string[] _header;
         private readonly List<T> _records = new List<T>();
 
         protected CsvCodec(string[] header)
         {
             _header = header;
-            _log = LogManager.GetLogger(GetType());
         }
 
         protected List<T> Records
@@ -43,7 +42,7 @@ namespace Elvidor.Backup.Internal
             }
             catch (Exception ex)
             {
-                _log.Error("(SaveToFile) " + path + " failed. " + ex.Message);
+                _logger.Error("(SaveToFile) " + path + " failed. " + ex.Message);
                 return false;
             }
         }
@@ -61,7 +60,7 @@ namespace Elvidor.Backup.Internal
             }
             catch (Exception ex)
             {
-                _log.Error("(LoadFormFile) " + path + " failed. " + ex.Message);
+                _logger.Error("(LoadFormFile) " + path + " failed. " + ex.Message);
                 _records.Clear();
                 return false;
             }
