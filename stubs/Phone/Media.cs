@@ -298,15 +298,35 @@ namespace Elvidor.Stubs
         [Command(13, 4)]
         private static void ImportPhoto(Request r)
         {
+            ImportMedia(r, MediaKind.Photo, (ps, photo) => r.Phone.WritePhoto(ps, photo, r.Command == 4));
+        }
+
+        // 导入：把手机上的文件登记到媒体库，是 kind 类的媒体时用 write 回它的记录
+        private static void ImportMedia(Request r, MediaKind kind, Action<ProtocalStream, MediaRecord> write)
+        {
             string path = ReadMediaPath(r);
             lock (r.Phone.Data)
             {
                 r.Phone.MediaStore();
-                MediaRecord photo = r.Phone.Register(path);
-                if (photo == null || photo.Kind != MediaKind.Photo)
+                MediaRecord record = r.Phone.Register(path);
+                if (record == null || record.Kind != kind)
                     r.Reply(0);
                 else
-                    r.Reply(1, ps => r.Phone.WritePhoto(ps, photo, r.Command == 4));
+                    r.Reply(1, ps => write(ps, record));
+            }
+        }
+
+        // 删除媒体记录和文件（音乐、视频），回被删记录的编号
+        private static void DeleteMedia(Request r, MediaKind kind)
+        {
+            long id = r.Payload.ReadLong();
+            lock (r.Phone.Data)
+            {
+                MediaRecord record = r.Phone.Unregister(id, kind);
+                if (record == null)
+                    r.Reply(0);
+                else
+                    r.Reply(1, ps => ps.WriteLong(record.Id));
             }
         }
 
@@ -324,30 +344,13 @@ namespace Elvidor.Stubs
         [Command(14, 4)]
         private static void ImportMusic(Request r)
         {
-            string path = ReadMediaPath(r);
-            lock (r.Phone.Data)
-            {
-                r.Phone.MediaStore();
-                MediaRecord music = r.Phone.Register(path);
-                if (music == null || music.Kind != MediaKind.Music)
-                    r.Reply(0);
-                else
-                    r.Reply(1, ps => r.Phone.WriteMusic(ps, music));
-            }
+            ImportMedia(r, MediaKind.Music, r.Phone.WriteMusic);
         }
 
         [Command(14, 3)]
         private static void DeleteMusic(Request r)
         {
-            long id = r.Payload.ReadLong();
-            lock (r.Phone.Data)
-            {
-                MediaRecord music = r.Phone.Unregister(id, MediaKind.Music);
-                if (music == null)
-                    r.Reply(0);
-                else
-                    r.Reply(1, ps => ps.WriteLong(music.Id));
-            }
+            DeleteMedia(r, MediaKind.Music);
         }
 
         [Command(15, 1)]
@@ -375,30 +378,13 @@ namespace Elvidor.Stubs
         [Command(15, 4)]
         private static void ImportVideo(Request r)
         {
-            string path = ReadMediaPath(r);
-            lock (r.Phone.Data)
-            {
-                r.Phone.MediaStore();
-                MediaRecord video = r.Phone.Register(path);
-                if (video == null || video.Kind != MediaKind.Video)
-                    r.Reply(0);
-                else
-                    r.Reply(1, ps => r.Phone.WriteVideo(ps, video.Id, video.Path, false));
-            }
+            ImportMedia(r, MediaKind.Video, (ps, video) => r.Phone.WriteVideo(ps, video.Id, video.Path, false));
         }
 
         [Command(15, 3)]
         private static void DeleteVideo(Request r)
         {
-            long id = r.Payload.ReadLong();
-            lock (r.Phone.Data)
-            {
-                MediaRecord video = r.Phone.Unregister(id, MediaKind.Video);
-                if (video == null)
-                    r.Reply(0);
-                else
-                    r.Reply(1, ps => ps.WriteLong(video.Id));
-            }
+            DeleteMedia(r, MediaKind.Video);
         }
 
         // 缩略图：15/55 按媒体库编号，15/81 按文件路径（微信、美拍视频）
