@@ -37,8 +37,12 @@ namespace Elvidor.GarbageClean.Internal
 
         private readonly UpdatableInfo _listUpdatableInfos = new UpdatableInfo(GarbageTypeEnum.UpdatableInfo);
 
+        // 依次扫描、清理的三栏
+        private readonly BaseGarbageModel[] _columns;
+
         private GarbageInfor()
         {
+            _columns = new[] { _listCacheFiles, _listBigFiles, _listRunPrograms };
         }
 
         public static GarbageInfor UniqueInstance
@@ -139,25 +143,18 @@ namespace Elvidor.GarbageClean.Internal
         /// </summary>
         public void OperateGarbage(bool isClean)
         {
-            if (GarbageState == GarbageState.CheckingGarbage || GarbageState == GarbageState.Cleanning)
-            {
-                return;
-            }
-            IPhoneConnection connection = PhoneModuleInterface.GetOpenedConnection();
-            IsConnected = connection != null;
+            IPhoneConnection connection = BeginOperation(isClean ? GarbageState.Cleanning : GarbageState.CheckingGarbage, "OperateGarbage");
             if (connection == null)
             {
-                _logger.Warn("(OperateGarbage) No phone connected.");
                 return;
             }
 
             SynchronizationContext context = SynchronizationContext.Current;
-            GarbageState = isClean ? GarbageState.Cleanning : GarbageState.CheckingGarbage;
             Task.Factory.StartNew(() =>
             {
                 if (isClean)
                 {
-                    new[] { _listCacheFiles, _listBigFiles, _listRunPrograms }.ToList().ForEach(model =>
+                    _columns.ToList().ForEach(model =>
                         model.ListGroupInfor.ToList().ForEach(group => CleanGroup(connection, context, model, group)));
                     InvokeOnPage(context, () => GarbageState = GarbageState.CleanFinished);
                 }
@@ -173,23 +170,16 @@ namespace Elvidor.GarbageClean.Internal
         /// </summary>
         public void CleanGarbageByType(GarbageTypeEnum garbageTypeEnum)
         {
-            if (GarbageState == GarbageState.CheckingGarbage || GarbageState == GarbageState.Cleanning)
-            {
-                return;
-            }
-            IPhoneConnection connection = PhoneModuleInterface.GetOpenedConnection();
-            IsConnected = connection != null;
+            IPhoneConnection connection = BeginOperation(GarbageState.Cleanning, "CleanGarbageByType");
             if (connection == null)
             {
-                _logger.Warn("(CleanGarbageByType) No phone connected.");
                 return;
             }
 
             SynchronizationContext context = SynchronizationContext.Current;
-            GarbageState = GarbageState.Cleanning;
             Task.Factory.StartNew(() =>
             {
-                foreach (BaseGarbageModel model in new[] { _listCacheFiles, _listBigFiles, _listRunPrograms })
+                foreach (BaseGarbageModel model in _columns)
                 {
                     GarbageGroupInfor group = model.ListGroupInfor.FirstOrDefault(g => g.GarbageTypeEnum == garbageTypeEnum);
                     if (group != null)
@@ -201,11 +191,32 @@ namespace Elvidor.GarbageClean.Internal
             });
         }
 
+        /// <summary>
+        /// 没有扫描或清理在进行且手机已连接时进入state，返回手机的连接；否则返回null
+        /// </summary>
+        private IPhoneConnection BeginOperation(GarbageState state, string caller)
+        {
+            if (GarbageState == GarbageState.CheckingGarbage || GarbageState == GarbageState.Cleanning)
+            {
+                return null;
+            }
+            IPhoneConnection connection = PhoneModuleInterface.GetOpenedConnection();
+            IsConnected = connection != null;
+            if (connection == null)
+            {
+                _logger.Warn("(" + caller + ") No phone connected.");
+                return null;
+            }
+
+            GarbageState = state;
+            return connection;
+        }
+
         private void ScanGarbage(IPhoneConnection connection, SynchronizationContext context)
         {
             InvokeOnPage(context, () =>
             {
-                new[] { _listCacheFiles, _listBigFiles, _listRunPrograms }.ToList().ForEach(model =>
+                _columns.ToList().ForEach(model =>
                 {
                     model.ClearGroupInfor();
                     model.TotolGarbageVolume = 0;
@@ -232,7 +243,7 @@ namespace Elvidor.GarbageClean.Internal
             InvokeOnPage(context, () =>
             {
                 GarbageState = finished ? GarbageState.CheckFinished : GarbageState.NotStartCheck;
-                new[] { _listCacheFiles, _listBigFiles, _listRunPrograms }.ToList().ForEach(model => model.GlobalGarbageState = GarbageState);
+                _columns.ToList().ForEach(model => model.GlobalGarbageState = GarbageState);
             });
             if (finished && ShowDetailAction != null)
             {
