@@ -33,22 +33,9 @@ namespace Elvidor.Tests
             return phone;
         }
 
-        private static T Wait<T>(Action<EventHandler<T>> add, Action<EventHandler<T>> remove, Action start) where T : EventArgs
+        private static T Wait<T>(Action<EventHandler<T>> add, Action<EventHandler<T>> remove, Action start)
         {
-            T args = null;
-            var done = new ManualResetEventSlim();
-            EventHandler<T> handler = (sender, e) => { args = e; done.Set(); };
-            add(handler);
-            try
-            {
-                start();
-                Assert.True(done.Wait(15000));
-                return args;
-            }
-            finally
-            {
-                remove(handler);
-            }
+            return Phones.Await(add, remove, start, 1, 15000)[0];
         }
 
         // RefreshCommand of the contact page: the phone's contacts as its rows (ContactItem) show them.

@@ -43,23 +43,9 @@ namespace Elvidor.Tests
             return Path.Combine(_phone.Phone.SdCardFolder, path);
         }
 
-        // Raises an event of the model by start and collects count of its arguments.
         private static List<T> Await<T>(Action<EventHandler<T>> add, Action<EventHandler<T>> remove, Action start, int count = 1)
         {
-            var got = new List<T>();
-            var done = new ManualResetEventSlim();
-            EventHandler<T> handler = (sender, e) => { lock (got) { got.Add(e); if (got.Count >= count) done.Set(); } };
-            add(handler);
-            try
-            {
-                start();
-                Assert.True(done.Wait(20000));
-            }
-            finally
-            {
-                remove(handler);
-            }
-            return got;
+            return Phones.Await(add, remove, start, count, 20000);
         }
 
         // FileInportViewModel.ImportFiles for the files chosen in the open-file dialog: push each one into the folder

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -53,6 +54,27 @@ namespace Elvidor.Tests
             Assert.True(SpinWait.SpinUntil(() => (device = Manager.GetConnectedDevice()) != null && device.Serial == phone.Serial, 30000),
                 "The program did not connect the phone " + phone.Serial);
             return device.CurrentConnection;
+        }
+
+        /// <summary>
+        /// Raises an event of the program's model by start and collects count of its arguments (waits up to timeout ms).
+        /// </summary>
+        public static List<T> Await<T>(Action<EventHandler<T>> add, Action<EventHandler<T>> remove, Action start, int count, int timeout)
+        {
+            var got = new List<T>();
+            var done = new ManualResetEventSlim();
+            EventHandler<T> handler = (sender, e) => { lock (got) { got.Add(e); if (got.Count >= count) done.Set(); } };
+            add(handler);
+            try
+            {
+                start();
+                Assert.True(done.Wait(timeout));
+            }
+            finally
+            {
+                remove(handler);
+            }
+            return got;
         }
 
         private static void StartModule()
