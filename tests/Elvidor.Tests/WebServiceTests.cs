@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -266,12 +264,6 @@ namespace Elvidor.Tests
         {
             AppDomain.CurrentDomain.DomainUnload += (sender, e) => { if (System.IO.Directory.Exists(FeedbackFolder)) System.IO.Directory.Delete(FeedbackFolder, true); };
             WebStandIn server = WebStandIn.Start(DataFolder, FeedbackFolder);
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
-            foreach (string key in new[] { "StoreUrl", "StoreUrlDebug" })
-                settings[key] = server.BaseAddress + "store/";
-            foreach (string key in new[] { "DriverDownloadUrl", "DriverDownloadUrlDebug" })
-                settings[key] = server.BaseAddress + "files/binary/ODB_Driver.exe";
             return server;
         });
 
