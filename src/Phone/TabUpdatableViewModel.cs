@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Elvidor.Business;
 using Elvidor.JobCenter;
+using Elvidor.Local;
 using Elvidor.Phone.Internal;
 using Elvidor.Statis;
 
@@ -63,13 +64,22 @@ namespace Elvidor.Phone
         public void CommandUpdate(InstalledApplication app)
         {
             IJobModel jobModel = JobModuleInterface.JobSubject;
-            if (null == jobModel || null == app)
+            ILocalModel localModel = LocalModuleInterface.LocalModel;
+            if (null == jobModel || null == localModel || null == app)
             {
                 return;
             }
 
-            jobModel.ScheduleAppJob(StatisSource.MobileAppUpgrade, app.UpdateAppUrl, null, app.PackageName,
-                app.UpdateAppVersionCode, app.DisplayName, app.Icon, app.UpdateAppFileSize);
+            // 任务下载完成后要更新这条应用包记录，所以先建立它
+            IAppPackage pkg = localModel.CreateOrUpdateAppPackage(app.PackageName, app.DisplayName, app.UpdateAppVersionCode,
+                app.UpdateAppFileSize, null, app.Icon, app.UpdateAppUrl, null);
+            if (null == pkg)
+            {
+                return;
+            }
+
+            jobModel.ScheduleAppJob(StatisSource.MobileAppUpgrade, pkg.FileUrl, pkg.FilePath, pkg.PackageName,
+                pkg.VersionCode, pkg.DisplayName, app.Icon, pkg.FileSize);
 
             IAppJob job = jobModel.FindAppJobByPackageName(app.PackageName);
             if (null != job)

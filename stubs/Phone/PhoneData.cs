@@ -26,7 +26,7 @@ namespace Elvidor.Stubs
         [XmlAttribute] public bool SinglePartition;
         [XmlAttribute] public string Cpu = "MSM8939";
         [XmlAttribute] public string Memory = "2GB";
-        [XmlAttribute] public string Battery = "80%";
+        [XmlAttribute] public string Battery = "80";
         [XmlAttribute] public string ColorOS = "2.1";
         [XmlAttribute] public string Baseband = "MPSS.DPM.1.0";
         [XmlAttribute] public string Kernel = "3.10.49";

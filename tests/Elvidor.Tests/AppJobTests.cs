@@ -171,6 +171,33 @@ namespace Elvidor.Tests
         }
 
         [Fact]
+        public void UpgradesAnAppInstalledElsewhereFromTheUpdatableTabAndInstallsTheNextApp()
+        {
+            LocalModel2 local = Modules.Value;
+            Assert.Null(local.FindAppPackage("com.sample.weather")); // installed on the phone, never through the PC
+            using (PhoneStandIn phone = Phones.Plug(d => d.Apps.Add(new PhoneApp { Package = "com.sample.weather", Label = "天气", VersionName = "1.0", VersionCode = 1 })))
+            {
+                Phones.Connect(phone);
+                var model = (MobileModel)PhoneModuleInterface.PhoneModel;
+                using (var found = new ManualResetEventSlim())
+                {
+                    EventHandler handler = (sender, e) => found.Set();
+                    model.UpdateSummaryLoaded += handler;
+                    PhoneAppTests.UserApps();
+                    Assert.True(found.Wait(20000), "no update summary");
+                    model.UpdateSummaryLoaded -= handler;
+                }
+                var tab = new TabUpdatableViewModel(model);
+                tab.CommandUpdate(tab.UpdatableApplicationList.Single(app => app.PackageName == "com.sample.weather"));
+
+                Assert.Equal(AppJobError.Succeed, WaitFor("com.sample.weather", j => j.RunningState == AppJobRunningState.InstallCompleted).LastError);
+                Assert.Equal(30, phone.Data.FindApp("com.sample.weather").VersionCode);
+                Jobs.AddIpcJob(Path.GetDirectoryName(Apks.Build("com.test.next", 2, "下一个")) + "*app.apk"); // the install thread still runs
+                Assert.Equal(AppJobError.Succeed, WaitFor("com.test.next", j => j.RunningState == AppJobRunningState.InstallCompleted).LastError);
+            }
+        }
+
+        [Fact]
         public void RefusesWhatItCannotFetchOrAlreadyHasAndDeletesSelectedJobs()
         {
             LocalModel2 local = Modules.Value;

@@ -51,34 +51,6 @@ namespace Elvidor.Tests
             }
         }
 
-        [Fact]
-        public void FindsAnUpdateForAnInstalledAppDownloadsAndInstallsIt()
-        {
-            WebServer.Start();
-            using (PhoneStandIn phone = Phones.Plug(d => d.Apps.Add(new PhoneApp { Package = "com.sample.reader", Label = "阅读", VersionName = "1.0", VersionCode = 10 })))
-            {
-                IPhoneConnection connection = Phones.Connect(phone);
-                IPhoneModel model = PhoneModuleInterface.PhoneModel;
-                using (ManualResetEventSlim found = new ManualResetEventSlim())
-                {
-                    EventHandler handler = (sender, e) => found.Set();
-                    model.UpdateSummaryLoaded += handler;
-                    UserApps();
-                    bool ok = found.Wait(20000);
-                    model.UpdateSummaryLoaded -= handler;
-                    Assert.True(ok, "no update summary");
-                }
-                // TabUpdatableViewModel's list; CommandUpdate schedules the app job that downloads the newer APK and installs it
-                InstalledApplication reader = model.TakeInstalledUpdatableApplications().Single(a => a.PackageName == "com.sample.reader");
-                Assert.Equal(new object[] { 12, InstalledPackageState.UJ_Ready }, new object[] { reader.UpdateAppVersionCode, reader.OperationState });
-                string apk = Path.GetTempFileName(), message;
-                Assert.True(Yzf.Http.Configurator.GetManager().CreateDownload("ContinuableDownloadStrategy").Invoke(reader.UpdateAppUrl, apk, CancellationToken.None));
-                Assert.True(Install(connection, apk, out message), message);
-
-                Assert.Equal("1.2.0", UserApps().Single(a => a.PackageName == "com.sample.reader").VersionName);
-            }
-        }
-
         /// <summary>As AppJob.DoInstallWork over USB: push to /data/local/tmp, pm install (Auto), remove the pushed file.</summary>
         internal static bool Install(IPhoneConnection connection, string apk, out string message)
         {
