@@ -117,7 +117,7 @@ namespace Elvidor
 
                             if (settingsRegKey == null)
                             {
-                                throw new ZjbFatalException("Open HKCU\\Software\\LANBETEC\\MisaVan\\Settings failed.", null);
+                                throw new ZjbFatalException("Open HKCU\\Software\\LANBETEC\\MisaVan failed.", null);
                             }
 
                             settingsRegKey.Dispose();

@@ -275,7 +275,7 @@ namespace Elvidor.Stubs
             }
         }
 
-        // 照片记录里的路径；MmAddPhotoOnMobile 的记录末尾两项与其他的相反，路径前面都一样
+        // 照片记录里的路径：MmImportPhoto 和 MmAddPhotoOnMobile 都发 13/2，记录末尾两项（缩略图、0）次序相反，所以只读到路径为止
         private static string ReadMediaPath(Request r)
         {
             r.Payload.ReadLong();

@@ -142,7 +142,7 @@ namespace Elvidor.Backup.Internal
                     isSdcardMounted = phone.IsSdcardMounted;
                     sdcardPath = phone.SdcardMountedPath;
 
-                    bool isColorOS = "lanbetec".Equals(_connection.Brand, StringComparison.OrdinalIgnoreCase);
+                    bool isColorOS = _connection.Brand.ToLower() == "lanbetec";
                     bool isSingelPartition = _connection.IsSinglePartition;
                     this.CurrentState = RestoreItemState.RIS_DoingRestore;
 

@@ -170,7 +170,6 @@ namespace Elvidor.Phone.Internal
 
                     header.WriteToProtocalStream(ps);
                     ps.WriteBool(false);
-                    ps.WriteString(curUpdateTime);
                     ps.WriteBuffer(content);
                     ps.RewritePayloadLength();
 

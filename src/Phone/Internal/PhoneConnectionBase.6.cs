@@ -46,8 +46,8 @@ namespace Elvidor.Phone.Internal
                 stream.WriteInt(photo.Width);
                 stream.WriteInt(photo.Height);
                 stream.WriteByte(photo.Format);
-                stream.WriteString(photo.ThumbnailFile);
                 stream.WriteLong(0);
+                stream.WriteString(photo.ThumbnailFile);
                 stream.RewritePayloadLength();
 
                 var data = stream.ReadRaw();

@@ -501,7 +501,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                         if (exist)
                         {
                             appendString = "(" + iIndex.ToString() + ")";
-                            romoteFullName = curRomoteDir + System.IO.Path.GetFileNameWithoutExtension(PathHelper.RemoveInvalidPathChars(file.Name)) + appendString + System.IO.Path.GetExtension(PathHelper.RemoveInvalidPathChars(file.Name));
+                            romoteFullName = curRomoteDir + System.IO.Path.GetFileNameWithoutExtension(file.Name.RemoveInvalidPathChars()) + appendString + System.IO.Path.GetExtension(file.Name.RemoveInvalidPathChars());
                         }
                         else
                         {
