@@ -2,7 +2,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>The advice service's answer (Advice.proto): 1 bool result, 2 errorMessage.</summary>
+    /// <summary>
+    /// 意见反馈服务的应答（Advice.proto）：1 bool result、2 errorMessage。
+    /// </summary>
     public sealed class AdviceReturn : GeneratedMessage<AdviceReturn, AdviceReturn.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.Bool(1), MessageField.String(2) };

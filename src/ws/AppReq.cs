@@ -2,7 +2,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>An app named by its package, with the version on the phone in the app upgrade query: 1 package, 2 int32 versionCode.</summary>
+    /// <summary>
+    /// 应用升级查询中的一个应用（包名和手机上的版本）：1 package、2 int32 versionCode。
+    /// </summary>
     public sealed class AppReq : GeneratedMessage<AppReq, AppReq.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.String(1), MessageField.Int32(2) };

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Google.ProtocolBuffers;
 
 namespace ws
@@ -15,14 +14,6 @@ namespace ws
         };
 
         protected override MessageField[] Fields { get { return fields; } }
-
-        public int Total { get { return Get<int>(0); } }
-
-        public string UpdateTime { get { return Get<string>(1); } }
-
-        public int Version { get { return Get<int>(2); } }
-
-        public IList<AppCache> BodyList { get { return GetList<AppCache>(3); } }
 
         public sealed class Builder : GeneratedBuilder<AppScanStore, Builder>
         {

@@ -2,7 +2,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>One app of the app-top list: 1 packageName.</summary>
+    /// <summary>
+    /// 热门应用列表中的一个应用：1 packageName。
+    /// </summary>
     public sealed class AppTopItem : GeneratedMessage<AppTopItem, AppTopItem.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.String(1) };

@@ -3,7 +3,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>The app-top service's answer: 1 repeated AppTopItem apps.</summary>
+    /// <summary>
+    /// 热门应用服务的应答：1 repeated AppTopItem apps。
+    /// </summary>
     public sealed class AppTopReturn : GeneratedMessage<AppTopReturn, AppTopReturn.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.Messages<AppTopItem>(1) };

@@ -2,7 +2,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>The app upgrade query: 1 repeated AppReq packages (the user apps on the phone with their versions).</summary>
+    /// <summary>
+    /// 应用升级查询：1 repeated AppReq packages（手机上的用户应用及其版本）。
+    /// </summary>
     public sealed class AppUpgradeReq : GeneratedMessage<AppUpgradeReq, AppUpgradeReq.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.Messages<AppReq>(1) };

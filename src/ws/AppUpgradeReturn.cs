@@ -2,7 +2,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>The app upgrade service's answer: 1 bool result, 2 repeated AppReturn updatables (the apps with a newer version).</summary>
+    /// <summary>
+    /// 应用升级服务的应答：1 bool result、2 repeated AppReturn updatables（有新版本的应用）。
+    /// </summary>
     public sealed class AppUpgradeReturn : GeneratedMessage<AppUpgradeReturn, AppUpgradeReturn.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.Bool(1), MessageField.Messages<AppReturn>(2) };

@@ -15,14 +15,6 @@ namespace ws
 
         protected override MessageField[] Fields { get { return fields; } }
 
-        public string Shortdesc { get { return Get<string>(0); } }
-
-        public string Folder { get { return Get<string>(1); } }
-
-        public bool IsDelete { get { return Get<bool>(2); } }
-
-        public string Detaildesc { get { return Get<string>(3); } }
-
         public sealed class Builder : GeneratedBuilder<Applist, Builder>
         {
         }

@@ -3,7 +3,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>The cloud autorun clean config: 1 repeated AutorunAppInfo body, 2 updateTime.</summary>
+    /// <summary>
+    /// 云端的自启动清理配置：1 repeated AutorunAppInfo body、2 updateTime。
+    /// </summary>
     public sealed class AutorunCleanConfig : GeneratedMessage<AutorunCleanConfig, AutorunCleanConfig.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.Messages<AutorunAppInfo>(1), MessageField.String(2) };

@@ -3,7 +3,9 @@ using Google.ProtocolBuffers;
 
 namespace ws
 {
-    /// <summary>The cloud memory clean config: 1 repeated MemoryAppInfo body, 2 updateTime.</summary>
+    /// <summary>
+    /// 云端的内存清理配置：1 repeated MemoryAppInfo body、2 updateTime。
+    /// </summary>
     public sealed class MemoryCleanConfig : GeneratedMessage<MemoryCleanConfig, MemoryCleanConfig.Builder>
     {
         private static readonly MessageField[] fields = { MessageField.Messages<MemoryAppInfo>(1), MessageField.String(2) };

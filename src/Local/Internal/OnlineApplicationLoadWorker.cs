@@ -54,18 +54,18 @@ namespace Elvidor.Local.Internal
             try
             {
                 localModel.WaitLoadDatabaseComplete();
-                RecommendAppLoadBegin?.Invoke();
+                Raise(RecommendAppLoadBegin);
 
                 List<ws.RecommendApp> remoteApps = WebServiceApi.QueryRecommendApps(QueryTimeout);
                 if (_canceled)
                 {
-                    Canceled?.Invoke();
+                    Raise(Canceled);
                     return;
                 }
                 if (remoteApps == null)
                 {
-                    RecommendLoadFailed?.Invoke();
-                    Completed?.Invoke();
+                    Raise(RecommendLoadFailed);
+                    Raise(Completed);
                     return;
                 }
                 _remoteApps = remoteApps;
@@ -75,7 +75,7 @@ namespace Elvidor.Local.Internal
                 {
                     if (_canceled)
                     {
-                        Canceled?.Invoke();
+                        Raise(Canceled);
                         return;
                     }
                     if (!remote.HasPackageName)
@@ -86,29 +86,49 @@ namespace Elvidor.Local.Internal
                     var local = localModel.FindRecommendAppPackage(remote.PackageName) as RecommendPackage;
                     if (local == null)
                     {
-                        RecommendTobeCreated?.Invoke(remote);
+                        var handler = RecommendTobeCreated;
+                        if (handler != null)
+                        {
+                            handler(remote);
+                        }
                     }
                     else if (IsChanged(local, RecommendAppDbRecordHelper.MakeFromRemote(remote)))
                     {
-                        RecommendTobeUpdated?.Invoke(local, remote);
+                        var handler = RecommendTobeUpdated;
+                        if (handler != null)
+                        {
+                            handler(local, remote);
+                        }
                     }
                 }
                 foreach (RecommendPackage local in localModel.TakeRecommendPackage())
                 {
                     if (!remoteNames.Contains(local.PackageName))
                     {
-                        RecommendTobeRemoved?.Invoke(local);
+                        var handler = RecommendTobeRemoved;
+                        if (handler != null)
+                        {
+                            handler(local);
+                        }
                     }
                 }
 
-                RecommendLoadComplete?.Invoke();
-                Completed?.Invoke();
+                Raise(RecommendLoadComplete);
+                Raise(Completed);
             }
             catch (Exception ex)
             {
                 _logger.Error("Load recommend apps failed. " + ex.Message);
-                RecommendLoadFailed?.Invoke();
-                Completed?.Invoke();
+                Raise(RecommendLoadFailed);
+                Raise(Completed);
+            }
+        }
+
+        private static void Raise(Action handler)
+        {
+            if (handler != null)
+            {
+                handler();
             }
         }
 

@@ -10,14 +10,11 @@ namespace Yzf.Statistics
 
         internal static string DataPath { get; private set; }
 
-        internal static string ServerUrl { get; private set; }
-
         public static void Config(string appName, string appVersion, string dataPath, string serverUrl)
         {
             AppName = appName;
             AppVersion = appVersion;
             DataPath = dataPath;
-            ServerUrl = serverUrl;
         }
     }
 }
