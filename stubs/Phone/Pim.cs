@@ -1,5 +1,5 @@
 // 替代：手机服务应用的个人信息模块（联系人 3、分组 4、短信 5、通话记录 7），在手机的内存数据（PhoneData）上真正增删改查。
-// 联系人记录的编解码用程序自己的 ContactHelper（协议只有一份定义）；号码归属地查手机自带的号段表（AreaCodes）。
+// 联系人记录由手机自己按程序收发的排列读写（ReadContact/WriteContact）；号码归属地查手机自带的号段表（AreaCodes）。
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +19,7 @@ namespace Elvidor.Stubs
     public partial class PhoneStandIn
     {
         private const int DetailBatch = 50;
+        private const int DataColumns = 10;
 
         /// <summary>
         /// 号段（手机号前 7 位）和区号对应的城市，以及服务号码
@@ -62,7 +63,7 @@ namespace Elvidor.Stubs
                 if (p == null)
                     r.Reply(0);
                 else
-                    r.Reply(1, ps => ContactHelper.WriteTo(ToContact(p), ps));
+                    r.Reply(1, ps => WriteContact(ps, ToContact(p)));
             }
         }
 
@@ -81,7 +82,7 @@ namespace Elvidor.Stubs
             for (int i = 0; i < contacts.Count; i += DetailBatch)
             {
                 List<Contact> batch = contacts.Skip(i).Take(DetailBatch).ToList();
-                r.Reply(batch.Count, ps => batch.ForEach(c => ContactHelper.WriteTo(c, ps)));
+                r.Reply(batch.Count, ps => batch.ForEach(c => WriteContact(ps, c)));
             }
             r.Reply(0);
         }
@@ -99,7 +100,7 @@ namespace Elvidor.Stubs
                     r.Phone.Data.Contacts.Add(p);
                     c.RecordId = p.Id;
                 }
-                r.Reply(contacts.Count, ps => contacts.ForEach(c => ContactHelper.WriteTo(ToContact(r.Phone.Data.Contacts.Find(p => p.Id == c.RecordId)), ps)));
+                r.Reply(contacts.Count, ps => contacts.ForEach(c => WriteContact(ps, ToContact(r.Phone.Data.Contacts.Find(p => p.Id == c.RecordId)))));
             }
         }
 
@@ -118,7 +119,7 @@ namespace Elvidor.Stubs
                         c.RecordId = 0;
                 }
             }
-            r.Reply(contacts.Count, ps => contacts.ForEach(c => ContactHelper.WriteTo(c, ps)));
+            r.Reply(contacts.Count, ps => contacts.ForEach(c => WriteContact(ps, c)));
         }
 
         /// <summary>
@@ -141,7 +142,7 @@ namespace Elvidor.Stubs
                     FromContact(c, p);
                     return ToContact(p);
                 }).ToList();
-                r.Reply(updated.Count, ps => updated.ForEach(c => ContactHelper.WriteTo(c, ps)));
+                r.Reply(updated.Count, ps => updated.ForEach(c => WriteContact(ps, c)));
             }
         }
 
@@ -191,20 +192,95 @@ namespace Elvidor.Stubs
         {
             var contacts = new List<Contact>();
             for (int i = 0; i < r.RecordCount; i++)
-            {
-                Contact c = new Contact();
-                if (!ContactHelper.ReadCompleteFrom(c, r.Payload))
-                    throw new InvalidOperationException("bad contact record");
-                contacts.Add(c);
-            }
+                contacts.Add(ReadContact(r.Payload));
             return contacts;
         }
 
+        /// <summary>
+        /// 完整的联系人记录：编号，头像(12)，资料列表 1..9，铃声、收藏、存储位置、语音信箱，资料列表 10、11
+        /// </summary>
+        private static Contact ReadContact(ProtocalStream ps)
+        {
+            Contact c = new Contact { RecordId = ps.ReadLong() };
+            if (ps.ReadByte() != 12)
+                throw new InvalidOperationException("bad contact record");
+            if (ps.ReadInt() > 0)
+            {
+                c.FaceIconId = ps.ReadLong();
+                c.FaceIcon = ps.ReadBuffer();
+            }
+            List<ContactDataItem>[] lists = DataLists(c);
+            for (int kind = 1; kind <= lists.Length; kind++)
+            {
+                if (kind == 10)
+                {
+                    c.Ring = ps.ReadString();
+                    c.Favorite = ps.ReadByte() == 1;
+                    c.Storage = ps.ReadByte();
+                    c.VoiceMail = ps.ReadByte() == 1;
+                }
+                if (ps.ReadByte() != kind)
+                    throw new InvalidOperationException("bad contact record");
+                for (int count = ps.ReadInt(); count > 0; count--)
+                {
+                    ContactDataItem item = new ContactDataItem(c) { RecordId = ps.ReadLong() };
+                    ps.ReadLong();  // 所属联系人的编号
+                    item.DataType = ps.ReadByte();
+                    item.LabelName = ps.ReadString();
+                    for (int i = 0; i < DataColumns; i++)
+                        item.Entires[i] = ps.ReadString();
+                    lists[kind - 1].Add(item);
+                }
+            }
+            return c;
+        }
+
+        private static void WriteContact(ProtocalStream ps, Contact c)
+        {
+            ps.WriteLong(c.RecordId);
+            ps.WriteByte(12);
+            ps.WriteInt(c.FaceIcon == null ? 0 : 1);
+            if (c.FaceIcon != null)
+            {
+                ps.WriteLong(c.FaceIconId);
+                ps.WriteBuffer(c.FaceIcon);
+            }
+            List<ContactDataItem>[] lists = DataLists(c);
+            for (int kind = 1; kind <= lists.Length; kind++)
+            {
+                if (kind == 10)
+                {
+                    ps.WriteString(c.Ring);
+                    ps.WriteByte(c.Favorite ? (byte)1 : (byte)0);
+                    ps.WriteByte(c.Storage);
+                    ps.WriteByte(c.VoiceMail ? (byte)1 : (byte)0);
+                }
+                WriteItems(ps, (byte)kind, lists[kind - 1]);
+            }
+        }
+
+        /// <summary>
+        /// 资料列表按种类号 1..11：名称、昵称、号码、邮箱、即时通信、地址、组织、网页、分组、备注、纪念日
+        /// </summary>
+        private static List<ContactDataItem>[] DataLists(Contact c)
+        {
+            return new[] { c.Names, c.Nicknames, c.Phones, c.Emails, c.InstantMessags, c.Addresses, c.Organizations, c.WebPages, c.Groups, c.Remarks, c.Birthdays };
+        }
+
+        // 一条资料：编号、所属联系人编号、类型、自定义类型名、DATA1..DATA10
         private static void WriteItems(ProtocalStream ps, byte kind, List<ContactDataItem> items)
         {
             ps.WriteByte(kind);
             ps.WriteInt(items.Count);
-            items.ForEach(item => ContactDataItemHelper.WriteTo(item, ps));
+            items.ForEach(item =>
+            {
+                ps.WriteLong(item.RecordId);
+                ps.WriteLong(item.Parent.RecordId);
+                ps.WriteByte(item.DataType);
+                ps.WriteString(item.LabelName);
+                for (int i = 0; i < DataColumns; i++)
+                    ps.WriteString(item.Entires[i]);
+            });
         }
 
         private static bool IsCjk(string text)
