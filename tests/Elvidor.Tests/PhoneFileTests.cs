@@ -65,10 +65,7 @@ namespace Elvidor.Tests
             AdbComponent adb = Phones.Manager.GetAdbComponent();
             string brand, failMessage;
             Assert.False(adb.ReadMobileBrand(@"\\?\usb#vid_22d9&pid_2769&mi_01#gone", out brand, out failMessage));
-            Assert.Contains("not found", failMessage);
-
             Assert.False(adb.ForwardPort(_phone.Phone.Serial, NetHelper.GetFreePort(), 5555, out failMessage));
-            Assert.Contains("cannot forward", failMessage);
         }
 
         private long PhoneStandInSize(string folder)

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using Elvidor.Local;
 using Elvidor.Local.Internal;
 using Elvidor.Phone;
@@ -33,8 +35,6 @@ namespace Elvidor.Tests
             using (PhoneStandIn phone = Phones.Plug(d => { d.Model = "X9"; d.OtaVersion = "X9_11_A.01"; }))
             {
                 IPhoneConnection connection = Phones.Connect(phone);
-                // adbd makes the folders a push names; the stand-in's sync SEND does not (yet)
-                System.IO.Directory.CreateDirectory(Path.Combine(phone.SdCardFolder, "pcassistant"));
                 int appVersion;
                 bool permission;
                 string betaV2, mode, current, betaV1, account;
@@ -43,14 +43,20 @@ namespace Elvidor.Tests
 
                 // OtaManagerViewModel.OnConnectionEstablished
                 OtaModel model = ota.QueryOTAApi(phone.Data.Imei, current, connection.Brand, phone.Data.Model, appVersion);
-                Assert.Equal("X9_11_A.02", model.NewVersion);
+                Assert.Equal(new[] { "X9_11_A.02", "修复Wi-Fi断连，优化耗电" }, new[] { model.NewVersion, model.Description });
                 PatchModel patch = model.Patchs.Single();
 
                 // OnekeyUpdate: the patch recorded and downloaded; StartUpdate: a job from the local file uploads it
                 LocalModuleInterface.OtaLocalModel.CreatePatch(patch.Name, patch.Url, (int)patch.Size, patch.Md5, null);
                 OtaJob download = OtaJob.BuildJob(patch.Url, null, patch.Name, patch.Size);
+                var percents = new List<int>();
+                download.PropertyChanged += (sender, e) => { if (e.PropertyName == "ProgressPercent") percents.Add(download.ProgressPercent); };
                 download.DoDownloadWork();
                 Assert.Equal(new object[] { OtaJobRunningState.DownloadCompleted, OtaJobError.Succeed }, new object[] { download.RunningState, download.LastError });
+                Assert.True(percents.Count > 3 && percents.Last() == 100, string.Join(",", percents));
+                Assert.Equal(percents.OrderBy(p => p), percents);
+                Assert.Equal(download.LocalFile, LocalModuleInterface.OtaLocalModel.FindPatch(patch.Name).Path); // kept in the managed rom folder
+                Assert.Equal(patch.Md5, BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(download.LocalFile))).Replace("-", "").ToLowerInvariant());
                 OtaJob upload = OtaJob.BuildJob(patch.Url, download.LocalFile, patch.Name, patch.Size);
                 upload.DoUploadWork();
                 Assert.Equal(new object[] { OtaJobRunningState.UploadCompleted, OtaJobError.Succeed }, new object[] { upload.RunningState, upload.LastError });

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Threading;
 using Elvidor.Local;
 using Elvidor.Local.Internal;
@@ -121,36 +120,6 @@ namespace Elvidor.Tests
             Assert.Equal(new object[] { "com.sample.reader", 12, "1.2.0", _server.BaseAddress + "files/apps/com.sample.reader.apk", (int)((size + 1023) / 1024 * 1024) },
                 new object[] { reader.PackageName, reader.UpdateAppVersionCode, reader.UpdateAppVersionName, reader.UpdateAppUrl, reader.UpdateAppFileSize });
             Assert.Equal(InstalledPackageState.UJ_Ready, reader.OperationState);
-        }
-
-        /// <summary>The xml query (version 1); its json fallback needs the WPF App for the user agent.</summary>
-        [Fact]
-        public void QueriesOtaAndDownloadsTheNewerPackageWithProgress()
-        {
-            _ = LocalModules.Value;
-            var ota = new OtaModule();
-            GC.SuppressFinalize(ota); // never set up: its finalizer would unsubscribe from Program.Instance, null here
-
-            OtaModel model = ota.QueryOTAApi("860000000000001", "X9_11_A.01", "LANBETEC", "X9", 7);
-
-            Assert.Equal(new[] { "X9_11_A.02", "修复Wi-Fi断连，优化耗电" }, new[] { model.NewVersion, model.Description });
-            PatchModel patch = model.Patchs.Single();
-            byte[] package = File.ReadAllBytes(Path.Combine(WebServer.DataFolder, "ota", "X9_11_A.01-A.02.zip"));
-            Assert.Equal(new object[] { "X9_11_A.01-A.02", package.LongLength, package.LongLength.ToString() }, new object[] { patch.Name, patch.Size, model.Size });
-
-            // OtaManagerViewModel.OnekeyUpdate keeps the patch, OtaModule.ScheduleOtaJob builds the job, OtaDownloadScheduler's thread runs its download.
-            OtaJob job = OtaJobFor(patch);
-            var percents = new List<int>();
-            job.PropertyChanged += (sender, e) => { if (e.PropertyName == "ProgressPercent") percents.Add(job.ProgressPercent); };
-            job.DoDownloadWork();
-
-            Assert.Equal(OtaJobRunningState.DownloadCompleted, job.RunningState);
-            Assert.True(percents.Count > 3 && percents.Last() == 100, string.Join(",", percents));
-            Assert.Equal(percents.OrderBy(p => p), percents);
-            Assert.Equal(job.LocalFile, LocalModuleInterface.OtaLocalModel.FindPatch(patch.Name).Path); // kept in the managed rom folder
-            byte[] downloaded = File.ReadAllBytes(job.LocalFile);
-            Assert.Equal(package, downloaded);
-            Assert.Equal(patch.Md5, BitConverter.ToString(MD5.Create().ComputeHash(downloaded)).Replace("-", "").ToLowerInvariant());
         }
 
         [Fact]
