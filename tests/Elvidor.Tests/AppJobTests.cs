@@ -179,14 +179,8 @@ namespace Elvidor.Tests
             {
                 Phones.Connect(phone);
                 var model = (MobileModel)PhoneModuleInterface.PhoneModel;
-                using (var found = new ManualResetEventSlim())
-                {
-                    EventHandler handler = (sender, e) => found.Set();
-                    model.UpdateSummaryLoaded += handler;
-                    PhoneAppTests.UserApps();
-                    Assert.True(found.Wait(20000), "no update summary");
-                    model.UpdateSummaryLoaded -= handler;
-                }
+                // the phone model loads the apps of a phone that connects, then asks the web service for their updates
+                Assert.True(SpinWait.SpinUntil(() => model.TakeInstalledUpdatableApplications()?.Any(app => app.PackageName == "com.sample.weather") == true, 20000));
                 var tab = new TabUpdatableViewModel(model);
                 tab.CommandUpdate(tab.UpdatableApplicationList.Single(app => app.PackageName == "com.sample.weather"));
 
