@@ -60,6 +60,7 @@ namespace Elvidor.Backup.Internal
             {
                 this.ErrorMessage = "USB连接中断";
                 CurrentState = BackupItemState.BIS_LoadFailed;
+                return;
             }
 
             IPhoneModel phone = PhoneModuleInterface.PhoneModel;
