@@ -314,9 +314,9 @@ namespace Elvidor.Backup.Internal
                 //从路径里拆出前后两部分
                 Int32 lastDash = photo.FullPath.LastIndexOf('/');
                 String temp = photo.FullPath.Substring(0, lastDash);
-                pFileName = photo.FullPath.Substring(lastDash + 1);
+                pFileName = PathHelper.RemoveInvaliFileNameChars(photo.FullPath.Substring(lastDash + 1));
                 lastDash = temp.LastIndexOf('/');
-                pDirectory = temp.Substring(lastDash + 1);
+                pDirectory = PathHelper.RemoveInvaliFileNameChars(temp.Substring(lastDash + 1));
 
 
                 String photoDir = directory + "\\Photo";
