@@ -766,7 +766,12 @@ namespace Elvidor.Backup.Internal
 		private void OnConnectionEstablished(Phone.ConnectionDeviceAbstract device)
 		{
 			IsMobileConnected = true;
-			_currentState = RestoreState.RS_SelectBackupFile;
+			if (_currentState == RestoreState.RS_ConnectionLosedIn1stView ||
+				_currentState == RestoreState.RS_ConnectionLosedIn2ndView)
+			{
+				_currentState = RestoreState.RS_SelectBackupFile;
+				RaisePropertyChanged("CurrentState");
+			}
 		}
 	}
 }
