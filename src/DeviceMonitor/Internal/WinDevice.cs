@@ -545,7 +545,7 @@ namespace Elvidor.DeviceMonitor.Internal
         * <a href="http://msdn2.microsoft.com/library/ms687032.aspx">WaitForSingleObject</a>
         * Win32 API function.  
         */
-        public static readonly uint WAIT_TIMEOUT = 0x00000258;
+        public static readonly uint WAIT_TIMEOUT = 0x00000102;
         /**
         * A constant returned by the 
         * <a href="http://msdn2.microsoft.com/library/ms687032.aspx">WaitForSingleObject</a>
