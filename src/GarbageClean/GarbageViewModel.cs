@@ -259,16 +259,6 @@ namespace Elvidor.GarbageClean
                     _garbageInfo.CleanedFiles += _garbageInfo.UninstallRemainFiles.FileSize;
                     _garbageInfo.UninstallRemainFiles.GargageColumnState = GarbageColumnState.CleanFinished;
                 }
-                if (overFlag == true)
-                {
-                    new Task(() =>
-                        {
-                            GarbageState = GarbageState.CleanJustFinished;
-                            System.Threading.Thread.Sleep(1000);
-                            GarbageState = GarbageState.CleanFinished;
-                        }).Start();
-
-                }
                 if (_garbageInfo.InstalledApks.GargageColumnState == GarbageColumnState.FoundFiles)
                 {
                     _garbageInfo.InstalledApks.GargageColumnState = GarbageColumnState.Cleanning;
@@ -278,6 +268,11 @@ namespace Elvidor.GarbageClean
                     }
                     _garbageInfo.CleanedFiles += _garbageInfo.InstalledApks.FileSize;
                     _garbageInfo.InstalledApks.GargageColumnState = GarbageColumnState.CleanFinished;
+                }
+                if (overFlag == true)
+                {
+                    GarbageState = GarbageState.CleanJustFinished;
+                    System.Threading.Thread.Sleep(1000);
                 }
                 GarbageState = GarbageState.CleanFinished;
                 if (_garbageInfo.CleanedFiles == 0)
