@@ -215,7 +215,9 @@ namespace Elvidor.GarbageClean.Internal {
         
         private static void OnGifChanged(System.Windows.DependencyObject obj, System.Windows.DependencyPropertyChangedEventArgs args) {
             GarbageColumn column = obj as GarbageColumn;
-            column.Gif = args.NewValue.ToString();
+            if (args.NewValue != null) {
+                column.Gif = args.NewValue.ToString();
+            }
         }
         
         public string IsConnected {
