@@ -397,7 +397,7 @@ namespace Elvidor.JobCenter.Internal
             }
 
             var pak = model.FindAppPackage(AppPackageName);
-            if (pak.FilePath != LocalFile)
+            if (pak != null && pak.FilePath != LocalFile)
             {
                 if (!model.UpdateAppPackageFile(pak, LocalFile))
                 {
