@@ -198,6 +198,12 @@ namespace Elvidor.JobCenter.Internal
                 jm.AppJobScheduled -= OnAppJobScheduled;
                 jm.AppJobRemoved -= OnAppJobRemoved;
             }
+            IConnectionManager conn = PhoneModuleInterface.ConnectionManager;
+            if( conn != null )
+            {
+                conn.ConnectionLosed -= new Action<ConnectionDeviceAbstract>(OnConnectionLosed);
+                conn.ConnectionEstablished -= new Action<ConnectionDeviceAbstract>(pb_ConnectionEstablished);
+            }
             foreach( var job in _showedJobList)
             {
                 ((AppJob)job).PropertyChanged -= OnJobPropertyChanged;
