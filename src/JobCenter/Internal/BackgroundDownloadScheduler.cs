@@ -72,6 +72,7 @@ namespace Elvidor.JobCenter.Internal
                 while (true)
                 {
                     BackgroundAppJob job = null;
+                    _runningEvent.WaitOne();
                     lock (_jobList)
                     {
                         if (_jobList.Count > 0)
