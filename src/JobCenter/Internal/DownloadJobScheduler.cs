@@ -94,6 +94,7 @@ namespace Elvidor.JobCenter.Internal
                 for( ; ; )
                 {
                     AppJob job = null;
+                    _runningEvent.WaitOne();
                     lock( _jobList )
                     {
                         if( _jobList.Count > 0 )
@@ -245,7 +246,7 @@ namespace Elvidor.JobCenter.Internal
             // 假定该任务是当前正在运行的那个，将会是一个取消操作。
             if( job == _runningJob )
             {
-                _runningJob.CancelAsync();
+                job.CancelAsync();
                 return true;
             }
             else
@@ -281,7 +282,7 @@ namespace Elvidor.JobCenter.Internal
             // 假定暂停的任务就是当前下载的任务
             if( _runningJob == job )
             {
-                _runningJob.PauseAsync();
+                job.PauseAsync();
                 return true;
             }
             else
