@@ -67,6 +67,7 @@ namespace Elvidor.JobCenter.Internal
                 WaitHandle[] handlers = new WaitHandle[] { _runningEvent, _hasItemEvent };
                 while (true)
                 {
+                    _runningEvent.WaitOne();
                     AppJob job = null;
                     lock (_jobList)
                     {
@@ -79,6 +80,11 @@ namespace Elvidor.JobCenter.Internal
                         {
                             return;
                         }
+                        if (job != null)
+                        {
+                            _noExecuteTaskEvent.Reset();
+                            _runningJob = job;
+                        }
                     }
                     if (job == null)
                     {
@@ -86,12 +92,7 @@ namespace Elvidor.JobCenter.Internal
                     }
                     else
                     {
-                        _runningEvent.WaitOne();
-
-
-                        _noExecuteTaskEvent.Reset();
                         job.RunningState = AppJobRunningState.InstallRunning;
-                        _runningJob = job;
 
                         job.DoInstallWork();
 
@@ -162,13 +163,13 @@ namespace Elvidor.JobCenter.Internal
                 return false;
             }
 
-            if (_runningJob != null && _runningJob.AppPackageName == job.AppPackageName)
-            {
-                return false;
-            }
-
             lock (_jobList)
             {
+                var running = _runningJob;
+                if (running != null && running.AppPackageName == job.AppPackageName)
+                {
+                    return false;
+                }
                 if (_jobList.Exists(j => (j.AppPackageName == job.AppPackageName)))
                 {
                     return false;
@@ -211,13 +212,13 @@ namespace Elvidor.JobCenter.Internal
                 throw new System.ArgumentNullException("job to be abort from install scheduler cannot be null.");
             }
 
-            if (job == _runningJob)
-            {
-                _runningJob.CancelAsync();
-                return true;
-            }
             lock (_jobList)
             {
+                if (job == _runningJob)
+                {
+                    job.CancelAsync();
+                    return true;
+                }
                 if (_jobList.Remove(job))
                 {
                     job.LastError = AppJobError.UserAborted;
