@@ -182,7 +182,7 @@ namespace Elvidor.JobCenter.Internal
 				}
 				else
 				{
-					_jobList.Remove(job);
+					_jobList.RemoveAll(j => { return j.AppPackageName == job.AppPackageName; });
 					return true;
 				}
 			}
