@@ -1484,9 +1484,12 @@ namespace Elvidor.Local.Internal
             var dbaccess = new AppPackageDbAccess();
             if (dbaccess.DeleteOne(appPackage.PackageName))
             {
-                if (_namedAppPackages.ContainsKey(appPackage.PackageName))
+                lock (_namedAppPackages)
                 {
-                    _namedAppPackages.Remove(appPackage.PackageName);
+                    if (_namedAppPackages.ContainsKey(appPackage.PackageName))
+                    {
+                        _namedAppPackages.Remove(appPackage.PackageName);
+                    }
                 }
                 return true;
             }
