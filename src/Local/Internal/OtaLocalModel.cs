@@ -216,9 +216,12 @@ namespace Elvidor.Local.Internal
 
             if (patchAccess.DeleteOne(patchName))
             {
-                if (_namedPatchs.ContainsKey(patchName))
+                lock (_namedPatchs)
                 {
-                    _namedPatchs.Remove(patchName);
+                    if (_namedPatchs.ContainsKey(patchName))
+                    {
+                        _namedPatchs.Remove(patchName);
+                    }
                 }
 
                 return true;
@@ -234,9 +237,12 @@ namespace Elvidor.Local.Internal
 
             if (patchAccess.DeleteOne(usePatch.Name))
             {
-                if (_namedPatchs.ContainsKey(usePatch.Name))
+                lock (_namedPatchs)
                 {
-                    _namedPatchs.Remove(usePatch.Name);
+                    if (_namedPatchs.ContainsKey(usePatch.Name))
+                    {
+                        _namedPatchs.Remove(usePatch.Name);
+                    }
                 }
 
                 return true;
