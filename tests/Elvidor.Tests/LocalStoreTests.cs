@@ -89,13 +89,14 @@ namespace Elvidor.Tests
 
             // LocalModel2.RecommendTobeUpdated: the stored app as origin, the server's new record as new value.
             var reader = db.SelectAll(false).Single(r => r.PackageName == "com.example.reader");
-            Assert.True(db.UpdateOne(reader, FromServer((1, "com.example.reader"), (3, 4), (7, 1), (8, 10))));
+            Assert.True(db.UpdateOne(reader, FromServer((1, "com.example.reader"), (3, 4), (8, 10))));
+            Assert.Equal(new object[] { 4, 1 }, new object[] { reader.VersionCode, reader.DisplayOrder }); // the cached origin too
             var gone = db.SelectAll(false).Single(r => r.PackageName == "com.example.gone");
             Assert.True(db.UpdateOne(gone, FromServer((1, "com.example.gone"), (5, ""))));
 
             RecommendAppDbRecord[] kept = db.SelectAll(false).Where(r => r.PackageName.StartsWith("com.example.")).ToArray();
             Assert.Equal(new[] { "com.example.reader" }, kept.Select(r => r.PackageName));
-            Assert.Equal(new object[] { "阅读", 4, "http://127.0.0.1/r.apk" }, new object[] { kept[0].DisplayName, kept[0].VersionCode, kept[0].AppUrl });
+            Assert.Equal(new object[] { "阅读", 4, "http://127.0.0.1/r.apk", 1 }, new object[] { kept[0].DisplayName, kept[0].VersionCode, kept[0].AppUrl, kept[0].DisplayOrder });
             Assert.Equal(1, Rows("recommend_packages", "package_name='com.example.gone'"));
             db.SelectAll(true);
             Assert.Equal(0, Rows("recommend_packages", "package_name='com.example.gone'"));

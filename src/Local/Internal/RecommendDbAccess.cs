@@ -279,11 +279,11 @@ namespace Elvidor.Local.Internal
                             {
                                 origin.IconData = newValue.IconData;
                             }
-                            if (origin.InstallCount != newValue.InstallCount)
+                            if (newValue.InstallCount > 0)
                             {
                                 origin.InstallCount = newValue.InstallCount;
                             }
-                            if (origin.DisplayOrder != newValue.DisplayOrder)
+                            if (newValue.DisplayOrder >= 0)
                             {
                                 origin.DisplayOrder = newValue.DisplayOrder;
                             }
