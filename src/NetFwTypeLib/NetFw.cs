@@ -65,6 +65,8 @@ namespace NetFwTypeLib
 			set;
 		}
 
+		void _VtblGap1_2();
+
 		/// <summary>
 		/// Gets or sets the scope of traffic that is allowed to pass through the firewall from this application.
 		/// </summary>
@@ -76,6 +78,8 @@ namespace NetFwTypeLib
 			[DispId(4)]
 			set;
 		}
+
+		void _VtblGap2_2();
 
 		/// <summary>
 		/// Gets or sets whether the firewall is allowed to receive inbound traffic from this application. 
@@ -99,6 +103,8 @@ namespace NetFwTypeLib
 	[TypeIdentifier]
 	public interface INetFwAuthorizedApplications : System.Collections.IEnumerable
 	{
+		void _VtblGap1_1();
+
 		/// <summary>
 		/// Adds an AuthorizedApplication object to the AuthorizedApplications collection.
 		/// </summary>
@@ -110,6 +116,8 @@ namespace NetFwTypeLib
 		/// </summary>
         [DispId(3)]
         void Remove([In][MarshalAs(UnmanagedType.BStr)] string imageFileName);
+
+        void _VtblGap2_1();
 
         [DispId(-4)]
         [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
@@ -165,6 +173,8 @@ namespace NetFwTypeLib
 	[TypeIdentifier]
 	public interface INetFwProfile
 	{
+        void _VtblGap1_13();
+
         /// <summary>
         /// Gets the collection of authorized applications for the firewall.
         /// </summary>
