@@ -616,11 +616,12 @@ namespace Elvidor.Phone.Internal
                     if (recvBuffer.Length > 0)
                     {
                         string ret = Encoding.ASCII.GetString(recvBuffer.GetBuffer(), 0, (int)readCount);
+                        string fullRet = ret;
                         int index = ret.IndexOf("\r\n");
                         if (index > 0)
                             ret = ret.Substring(0, index);
                         _logger.Info("Start service: Result: " + ret);
-                        if (ret.IndexOf("Error", StringComparison.Ordinal) >= 0)
+                        if (fullRet.IndexOf("Error", StringComparison.Ordinal) >= 0)
                         {
                             failMessage = "StartElfService failed. Return string is contain error.";
                             _logger.Error("StartElfService failed. Return string is contain error.");
