@@ -1084,9 +1084,17 @@ namespace Elvidor.Phone.Internal
                 && conn.FsPullFile(localFile, ScreenShotFileOnMobile, null, out errorMessage);
             if (ok)
             {
-                byte[] data = File.ReadAllBytes(localFile);
-                _screenData = data;
-                _screenThumbData = BuildThumbnail(data);
+                try
+                {
+                    byte[] data = File.ReadAllBytes(localFile);
+                    _screenData = data;
+                    _screenThumbData = BuildThumbnail(data);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warn("Screen shot failed. " + ex.Message);
+                    ok = false;
+                }
                 conn.FsRmFile(ScreenShotFileOnMobile, out errorMessage);
             }
             else
