@@ -166,7 +166,7 @@ namespace Elvidor.Phone.Internal
                 return false;
             }
 
-            uint totalSize = (uint)localFile.Length;
+            long totalSize = localFile.Length;
 
             //准备需要的一些变量
             int sendTimes = 0;
@@ -298,7 +298,7 @@ namespace Elvidor.Phone.Internal
                 return false;
             }
 
-            uint totalSent = 0;
+            long totalSent = 0;
             buf = new byte[8192];
             int n;
 
@@ -334,7 +334,7 @@ namespace Elvidor.Phone.Internal
                     return false;
                 }
 
-                totalSent += (uint)n;
+                totalSent += n;
 
                 if (progress != null && !progress(totalSize, totalSent, true))
                 {
