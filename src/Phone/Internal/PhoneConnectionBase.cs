@@ -586,10 +586,10 @@ namespace Elvidor.Phone.Internal
                     {
                         using (var destFile = new FileStream(local, FileMode.Create, FileAccess.Write))
                         {
-                            var total = (uint)fileLen;
-                            var sofar = (uint)0;
+                            var total = fileLen;
+                            var sofar = 0L;
                             byte[] chunk = new byte[65536];
-                            var count = Math.Min(65536, (int)total);
+                            var count = (int)Math.Min(65536L, total);
                             while (sofar < total)
                             {
                                 errCode = transaction.Receive2(chunk, 0, count, MiddleTimeout * 2, ref bytesReceived);
@@ -621,8 +621,8 @@ namespace Elvidor.Phone.Internal
                                     return false;
                                 }
 
-                                sofar += (uint)bytesReceived;
-                                count = Math.Min(65536, (int)(total - sofar));
+                                sofar += bytesReceived;
+                                count = (int)Math.Min(65536L, total - sofar);
 
                                 #region 传输进度获取
                                 if (cb != null && (!cb.Invoke((uint)total, (uint)sofar, false)))
