@@ -13,6 +13,7 @@ namespace Elvidor.Phone.Internal
         public int Port { get; private set; }
 
         private volatile CancellationTokenSource _connectionSource = null;
+        private readonly object _connectionSourceLock = new object();
 
         public override bool OpenConnection()
         {
@@ -185,8 +186,11 @@ namespace Elvidor.Phone.Internal
                 ModuleInterface.Action(23005, 1, pc, "OK", null);
                 ModuleInterface.Action(23006, 1, pc, Serial, phoneBrand);
             }
-            _connectionSource.Dispose();
-            _connectionSource = null;
+            lock (_connectionSourceLock)
+            {
+                _connectionSource.Dispose();
+                _connectionSource = null;
+            }
             DeviceManager.ConnectionManager.RaiseConnectingCompleted(this);
 
             return hr;
@@ -194,8 +198,11 @@ namespace Elvidor.Phone.Internal
 
         public override void CancelConnecting()
         {
-            if (null != _connectionSource)
-                _connectionSource.Cancel();
+            lock (_connectionSourceLock)
+            {
+                if (null != _connectionSource)
+                    _connectionSource.Cancel();
+            }
         }
 
         public WifiConnectionDevice(ConnectionDeviceManager dm, string serialnumber, string brand, string model, string ipAddress, int port)
