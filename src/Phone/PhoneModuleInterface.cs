@@ -98,7 +98,7 @@ namespace Elvidor.Phone
             int counter = -1;
             lock (_lockS_CurrentConnection)
             {
-                if (s_currentConnection != null)
+                if (s_currentConnection != null && s_viewModel != null)
                 {
                     counter = s_viewModel.UpdatableTabContext.UpdatableCounter;
                 }
