@@ -315,14 +315,17 @@ namespace Elvidor.Phone
                 try
                 {
 
-                    FileStream fileStream = new FileStream(imagePath,
-                                                    FileMode.Open, FileAccess.Read);
-                    var bitmapImage = new BitmapImage();
-                    bitmapImage.BeginInit();
-                    bitmapImage.StreamSource = fileStream;
-                    bitmapImage.EndInit();
+                    using (FileStream fileStream = new FileStream(imagePath,
+                                                    FileMode.Open, FileAccess.Read))
+                    {
+                        var bitmapImage = new BitmapImage();
+                        bitmapImage.BeginInit();
+                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                        bitmapImage.StreamSource = fileStream;
+                        bitmapImage.EndInit();
 
-                    return bitmapImage;
+                        return bitmapImage;
+                    }
                 }
                 catch
                 {
