@@ -210,6 +210,7 @@ namespace Elvidor.PhoneManagementCenter
                                  }
                              }
                              Elvidor.Statis.PerformanceCounter.Get1();
+                        }
                              foreach ( ContactItem item in tempList)
                              {
                                  Application.Current.Dispatcher.Invoke(new Action(() => {
@@ -222,7 +223,6 @@ namespace Elvidor.PhoneManagementCenter
                                  UpdateState();
                              })  
                              );
-                        }
                     }
                     catch (Exception _ex)
                     {
@@ -920,7 +920,7 @@ namespace Elvidor.PhoneManagementCenter
             Connected = false;
             lock (ContactList)
             {
-                Application.Current.Dispatcher.Invoke(new Action(() =>
+                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     ContactList.Clear();
                     CurSelectedContactItem = null;
@@ -1033,9 +1033,9 @@ namespace Elvidor.PhoneManagementCenter
                 itemName.NameFirstName = newConatactName;
                 CurSelectedContactItem.PhoneContactEntity.Names.Add(itemName);
 
+                CurSelectedContactItem.PhoneContactEntity.Phones.Clear();
                 if (!string.IsNullOrEmpty(newContactPhoneNum))
                 {
-                    CurSelectedContactItem.PhoneContactEntity.Phones.Clear();
                     itemName = new ContactDataItem(CurSelectedContactItem.PhoneContactEntity);
                     itemName.PhoneNumber = newContactPhoneNum;
                     CurSelectedContactItem.PhoneContactEntity.Phones.Add(itemName);
