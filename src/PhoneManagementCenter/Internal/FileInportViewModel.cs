@@ -145,8 +145,11 @@ namespace Elvidor.PhoneManagementCenter.Internal
             else
             {
                 showContent = _inportFailedResult;
-                _logger.Error("RunWorkerCompleted" + _inportFailedResult);
-                _isExecuteComplated = false;
+                _isExecuteComplated = !e.Cancelled && string.IsNullOrEmpty(_inportFailedResult);
+                if (!_isExecuteComplated)
+                {
+                    _logger.Error("RunWorkerCompleted" + _inportFailedResult);
+                }
             }
 
             RefreshUI(_isExecuteComplated, showContent);
@@ -686,7 +689,7 @@ namespace Elvidor.PhoneManagementCenter.Internal
                     }
                 }
                 IPhoneModel phoneModel = PhoneModuleInterface.PhoneModel;
-                if (phoneModel != null)
+                if (bPutFile && phoneModel != null)
                 {
                     phoneModel.ImportFileToDatabase(new List<BasePhoneFile> { basePhoneFile });
                     _importedCount++;
@@ -696,7 +699,7 @@ namespace Elvidor.PhoneManagementCenter.Internal
                     fileExtension = basePhoneFile.FileName;
                 }
                 ModuleInterface.Action(_eventId, 0, 0, bPutFile ? "OK" : errorMessageWhenPut, fileExtension);
-                if (_importSuceeedFilePathList != null)
+                if (bPutFile && _importSuceeedFilePathList != null)
                 {
                     _importSuceeedFilePathList.Add(remoteFile);
                 }
