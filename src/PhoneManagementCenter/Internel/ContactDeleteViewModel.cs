@@ -63,6 +63,11 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 List<Backup.Contact> tempList = new List<Backup.Contact>();
                 foreach (Backup.Contact contactItem in this._deleteContactList)
                 {
+                    if (this._executeBkgWorker.CancellationPending)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
                     tempList.Add(contactItem);
                     if (tempList.Count == 200)
                     {
