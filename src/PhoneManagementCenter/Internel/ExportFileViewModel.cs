@@ -116,7 +116,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 _totalSize = totalSize;
                 foreach (var file in filelistExp)
                 {
-                    var filename = file.FilePath.Substring(file.FilePath.LastIndexOf("/") + 1);
+                    var filename = file.FilePath.Substring(file.FilePath.LastIndexOfAny(new[] { '/', '\\' }) + 1);
                     if (!localpath.EndsWith("\\"))
                     {
                         localpath += "\\";
