@@ -66,6 +66,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
 
                     LoadSubContent(item, _treeNoteItem);
                 }
+                e.Cancel = this._prepareExecuteBkgWorker.CancellationPending;
             }
             catch (Exception ex)
             {
@@ -120,6 +121,10 @@ namespace Elvidor.PhoneManagementCenter.Internel
                     if (!e.Cancelled)
                     {
                         _executeBkgWorker.RunWorkerAsync();
+                    }
+                    else
+                    {
+                        this.RefreshUI(false, "");
                     }
                 }
                 catch (Exception ex)
@@ -285,26 +290,23 @@ namespace Elvidor.PhoneManagementCenter.Internel
                     return;
                 }
 
-                if (!_IsExecutSameOperation)
+                //文件夹是否存在                
+                if (tConnection.FsGetFileState(strRemoteFullName, out bExist, out fileSize))
                 {
-                    //文件夹是否存在                
-                    if (tConnection.FsGetFileState(strRemoteFullName, out bExist, out fileSize))
+                    if (bExist)
                     {
-                        if (bExist)
+                        if (_executeBkgWorker.CancellationPending)
                         {
-                            if (_executeBkgWorker.CancellationPending)
-                            {
-                                e.Cancel = true;
-                                return;
-                            }
-
-                            ShowFolderExistedDialog(file, this._treeNoteItem);
+                            e.Cancel = true;
+                            return;
                         }
+
+                        ShowFolderExistedDialog(file, this._treeNoteItem);
                     }
-                    else
-                    {
-                        Elvidor.Statis.ModuleInterface.Action(15006, 0, 0, "GetFileState failed.", null);
-                    }
+                }
+                else
+                {
+                    Elvidor.Statis.ModuleInterface.Action(15006, 0, 0, "GetFileState failed.", null);
                 }
                 if (_executeBkgWorker.CancellationPending)
                 {
@@ -313,7 +315,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 }
 
                 // 跳过
-                if (_existFolderOperation == Elvidor.View.FolderCopyOperation.CancelCopy)
+                if (bExist && _existFolderOperation == Elvidor.View.FolderCopyOperation.CancelCopy)
                 {
                     return;
                 }
