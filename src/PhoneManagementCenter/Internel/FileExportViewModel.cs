@@ -91,6 +91,10 @@ namespace Elvidor.PhoneManagementCenter.Internel
                         RefreshUI(false, "PC磁盘空间不足，请清理后在操作");
                     }
                 }
+                else
+                {
+                    RefreshUI(false, "");
+                }
             }
             catch (Exception ex)
             {
@@ -115,6 +119,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 {
                     if (_preExportBkgWorker.CancellationPending)
                     {
+                        e.Cancel = true;
                         break;
                     }
                     LoadSubContent(item, treeNoteItem);
@@ -153,6 +158,12 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 {
                     warningTip = "手机连接已断开，请重新连接后再操作。";
                     _logger.Error("RunWorkerCompleted , export file failed: 手机连接已断开，请重新连接后再操作。");
+                    this._isExecuteComplated = false;
+                }
+                else if (!string.IsNullOrEmpty(_exportFailedResult))
+                {
+                    warningTip = _exportFailedResult;
+                    _logger.Error("RunWorkerCompleted , export file failed: " + _exportFailedResult);
                     this._isExecuteComplated = false;
                 }
 
@@ -394,6 +405,14 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 {
                     _finishedSize = ProceedSize;
                     _exportSucceedFileFullNameList.Add(fullName);
+                }
+                else
+                {
+                    this._isExecuteComplated = false;
+                    if (string.IsNullOrEmpty(_exportFailedResult))
+                    {
+                        _exportFailedResult = "导出文件失败：" + errorString;
+                    }
                 }
 
                 try
