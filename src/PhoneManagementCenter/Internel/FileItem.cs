@@ -183,6 +183,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
             }
             string rwx = line.Substring(0, 10);
             bool isFile = rwx[0] == '-';//因为前10个字母与文件属性有关。
+            bool isDevice = rwx[0] == 'c' || rwx[0] == 'b';
 
             line = line.Substring(10).Trim();
             int spaceIndex = line.IndexOf(' ');
@@ -212,6 +213,18 @@ namespace Elvidor.PhoneManagementCenter.Internel
                 string sizeToken = line.Substring(0, spaceIndex);
                 size = Convert.ToInt64(sizeToken);
             }
+            else if (isDevice)
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    line = line.Substring(spaceIndex).Trim();
+                    spaceIndex = line.IndexOf(' ');
+                    if (spaceIndex == -1)
+                    {
+                        throw new InvalidOperationException("Invalide ls result line for device token: " + line);
+                    }
+                }
+            }
 
             line = line.Substring(spaceIndex).Trim();
             spaceIndex = line.IndexOf(' ');
@@ -237,7 +250,15 @@ namespace Elvidor.PhoneManagementCenter.Internel
             }
 
             String name = line;
-            if (isFile)
+            if (rwx[0] == 'l')
+            {
+                int arrowIndex = name.IndexOf(" -> ");
+                if (arrowIndex != -1)
+                {
+                    name = name.Substring(0, arrowIndex);
+                }
+            }
+            if (isFile || isDevice)
             {
                 return new FileItem(parent, false, owner, group, name, lastModified, size);
             }
