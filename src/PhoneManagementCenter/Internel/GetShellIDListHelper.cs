@@ -13,7 +13,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
         private string _parentPath;
         private List<string> _subPaths;
 
-        [DllImport("shell32.dll")]
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHGetPathFromIDList(IntPtr pidl, StringBuilder pszPath);
         [DllImport("shell32.dll")]
         private static extern IntPtr ILCombine(IntPtr pidl1, IntPtr pidl2);
