@@ -442,6 +442,10 @@ namespace Elvidor.PhoneManagementCenter
                         }
                     }
                     OtaModuleInterface.OtaSubject.DeleteJobs();
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                    {
+                        CurrentState = OtaState.HasUpdate;
+                    }));
                 }
             }
             else if (otaJob.RunningState == OtaJobRunningState.UploadCompleted)
@@ -637,35 +641,35 @@ namespace Elvidor.PhoneManagementCenter
                     {
                         otaModule.Mode = Mode;
                     }
-                    otaModel = otaModule.QueryOTAApi(imei, currentVersion, brand, model, appVersion);
-                    if (otaModel != null)
+                }
+                otaModel = otaModule.QueryOTAApi(imei, currentVersion, brand, model, appVersion);
+                if (otaModel != null)
+                {
+                    ModuleInterface.Action((int)StatFuncID.SendOtaRequestAndSucceed, 1, 0);
+
+                    _lastUpdatableVersion = otaModel.NewVersion;
+                    _otaModel = otaModel;
+
+                    if (IsDifferentOta)
                     {
-                        ModuleInterface.Action((int)StatFuncID.SendOtaRequestAndSucceed, 1, 0);
-
-                        _lastUpdatableVersion = otaModel.NewVersion;
-                        _otaModel = otaModel;
-
-                        if (IsDifferentOta)
+                        otaModule.DeleteJobs();
+                        Application.Current.Dispatcher.Invoke(new Action(delegate
                         {
-                            otaModule.DeleteJobs();
-                            Application.Current.Dispatcher.Invoke(new Action(delegate
-                            {
-                                TotalPercent = 0;
-                                Description = _otaModel.Description;
-                                NewVersion = _otaModel.NewVersion;
-                                long size;
-                                long.TryParse(_otaModel.Size, out size);
-                                TotalSize = size;
-                                CurrentState = OtaState.HasUpdate;
-                            }));
-                        }
-                        else if (CurrentState == OtaState.UploadSuceeed)
+                            TotalPercent = 0;
+                            Description = _otaModel.Description;
+                            NewVersion = _otaModel.NewVersion;
+                            long size;
+                            long.TryParse(_otaModel.Size, out size);
+                            TotalSize = size;
+                            CurrentState = OtaState.HasUpdate;
+                        }));
+                    }
+                    else if (CurrentState == OtaState.UploadSuceeed)
+                    {
+                        Application.Current.Dispatcher.Invoke(new Action(delegate
                         {
-                            Application.Current.Dispatcher.Invoke(new Action(delegate
-                            {
-                                CurrentState = OtaState.NoUpdate;
-                            }));
-                        }
+                            CurrentState = OtaState.NoUpdate;
+                        }));
                     }
                 }
 
