@@ -706,6 +706,10 @@ namespace Elvidor.PhotoManage
         {
             Photo p = (Photo)sender;
             p.PhotoFileDownloaded -= photo_PhotoFileDownloaded;
+            if (p != _currentPreviewPhoto)
+            {
+                return;
+            }
             if (p.IsFileDownloaded)
             {
                 IsLoadingPreviewPhoto = false;
