@@ -239,7 +239,7 @@ namespace Elvidor.SystemUpdate
             _downloadScheduler.Suspend(false);
             _uploadScheduler.Suspend(false);
 
-            _otaJobs.ForEach(j =>
+            new List<OtaJob>(_otaJobs).ForEach(j =>
             {
 
                 if (_downloadScheduler.AbortJob(j))

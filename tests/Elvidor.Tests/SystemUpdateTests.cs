@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using Elvidor.Local;
 using Elvidor.Local.Internal;
 using Elvidor.Phone;
@@ -67,6 +68,17 @@ namespace Elvidor.Tests
                 // the last patch uploaded: the phone is asked to flash the packages on its card
                 Assert.True(connection.SysFlashDevice(new List<string> { onPhone }));
                 Assert.Equal(new[] { onPhone }, phone.Data.FlashedPackages);
+
+                // OnekeyUpdate through the module: a download that fails stays its job until the page deletes the jobs
+                OtaModuleInterface.Initialize();
+                OtaModuleInterface.Setup();
+                IOtaModule module = OtaModuleInterface.OtaSubject;
+                var failed = new ManualResetEventSlim();
+                module.OtaJobCompleted += job => failed.Set();
+                module.ScheduleOtaJob(null, patch.Url + ".missing", "missing", patch.Size);
+                Assert.True(failed.Wait(30000));
+                Assert.Equal(1, module.DeleteJobs());
+                Assert.Empty(module.GetOtaJobSnapshot());
 
                 // a phone on the newest version: no package (the xml query; its json fallback needs the WPF App for its user agent)
                 object none = typeof(OtaModule).GetMethod("QueryOTAApiV1", BindingFlags.Instance | BindingFlags.NonPublic)
