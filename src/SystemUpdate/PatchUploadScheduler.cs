@@ -53,6 +53,7 @@ namespace Elvidor.SystemUpdate
             while (true)
             {
                 OtaJob currentJob = null;
+                _runningEvent.WaitOne();
                 lock (_jobList)
                 {
                     if (_jobList.Count > 0)
