@@ -161,6 +161,7 @@ namespace Elvidor.SystemUpdate
                 {
                     bool lockTaken = false;
                     OtaJob job = null;
+                    this._runningEvent.WaitOne();
                     try
                     {
                         Monitor.Enter(this._jobList, ref lockTaken);
@@ -308,7 +309,7 @@ namespace Elvidor.SystemUpdate
             }
             if (object.ReferenceEquals(job, this._runningJob))
             {
-                this._runningJob.CancelAsync();
+                job.CancelAsync();
                 return true;
             }
             bool lockTaken = false;
@@ -342,7 +343,7 @@ namespace Elvidor.SystemUpdate
             }
             if (this._runningJob == job)
             {
-                this._runningJob.PauseAsync();
+                job.PauseAsync();
                 return true;
             }
             bool lockTaken = false;

@@ -190,7 +190,7 @@ namespace Elvidor.SystemUpdate
             //当然任务, 允许中断
             if (job == this._runningJob)
             {
-                this._runningJob.CancelAsync();
+                job.CancelAsync();
                 return true;
             }
 

@@ -221,7 +221,7 @@ namespace Elvidor.JobCenter.Internal
 
             if (job == _runningJob)
             {
-                _runningJob.CancelAsync();
+                job.CancelAsync();
                 return true;
             }
 
@@ -248,7 +248,7 @@ namespace Elvidor.JobCenter.Internal
 
             if (_runningJob == job)
             {
-                _runningJob.PauseAsync();
+                job.PauseAsync();
                 return true;
             }
 
