@@ -11,6 +11,7 @@ namespace Elvidor.Phone.Internal
     public abstract class AdbConnectionDeviceBase : ConnectionDeviceAbstract
     {
         volatile CancellationTokenSource _connectionSource;
+        private readonly object _connectionSourceLock = new object();
 
         protected AdbConnectionDeviceBase(ConnectionDeviceManager dm)
             : base(dm)
@@ -612,8 +613,11 @@ End:
                     Elvidor.Statis.ModuleInterface.Action(10020, 1, duration, Serial, connType);
                 }
 
-                _connectionSource.Dispose();
-                _connectionSource = null;
+                lock (_connectionSourceLock)
+                {
+                    _connectionSource.Dispose();
+                    _connectionSource = null;
+                }
 
                 DeviceManager.ConnectionManager.RaiseConnectingCompleted(this);
 
@@ -625,9 +629,12 @@ End:
 
         public override void CancelConnecting()
         {
-            if (_connectionSource != null)
+            lock (_connectionSourceLock)
             {
-                _connectionSource.Cancel();
+                if (_connectionSource != null)
+                {
+                    _connectionSource.Cancel();
+                }
             }
         }
 
