@@ -117,21 +117,18 @@ namespace Elvidor.PhoneManagementCenter
                 List<ContactItem> tempList = new List<ContactItem>();
                 foreach (Contact c in e.Contacts)
                 {
-                    lock (ContactList)
-                    {                                                     
-                        ContactItem ct = new ContactItem(c);
-                        ct.Selected = true; 
-                        ct.PropertyChanged += this.OnContactItemPropertyChanged;
-                        tempList.Add(ct);
-                        System.Windows.Application.Current.Dispatcher.Invoke(new Action(()=>{
-                            int i = ContactList.IndexOf(CurSelectedContactItem);
-                            ContactList.Remove(CurSelectedContactItem);
-                            ContactList.Insert(i, ct);  
-                            CommonTipUI.ShowTip("联系人编辑完成");
-                        }));
-                        CurSelectedContactItem = ct;
+                    ContactItem ct = new ContactItem(c);
+                    ct.Selected = true; 
+                    ct.PropertyChanged += this.OnContactItemPropertyChanged;
+                    tempList.Add(ct);
+                    System.Windows.Application.Current.Dispatcher.Invoke(new Action(()=>{
+                        int i = ContactList.IndexOf(CurSelectedContactItem);
+                        ContactList.Remove(CurSelectedContactItem);
+                        ContactList.Insert(i, ct);  
+                        CommonTipUI.ShowTip("联系人编辑完成");
+                    }));
+                    CurSelectedContactItem = ct;
                        
-                    }
                 }
                 QueryPhoneNumberAttribution(tempList);
                
@@ -147,13 +144,10 @@ namespace Elvidor.PhoneManagementCenter
                     ContactItem ct = new ContactItem(c);
                     ct.Selected = true; 
                     ct.PropertyChanged += this.OnContactItemPropertyChanged;
-                    lock (ContactList)
+                    System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
-                        {
-                            ContactList.Insert(0, ct);
-                        }));
-                    }
+                        ContactList.Insert(0, ct);
+                    }));
                     List<ContactItem> tempList = new List<ContactItem>();
                     tempList.Add(ct);
                     QueryPhoneNumberAttribution(tempList);
@@ -822,31 +816,28 @@ namespace Elvidor.PhoneManagementCenter
                         )
                     );
 
-                        lock (ContactList)
+                        List<ContactItem> tempList = new List<ContactItem>();
+                        IList<Contact> data = e.Contacts;
+                        if (data.Count != 0)
                         {
-                            List<ContactItem> tempList = new List<ContactItem>();
-                            IList<Contact> data = e.Contacts;
-                            if (data.Count != 0)
+                            foreach (Contact contact in data)
                             {
-                                foreach (Contact contact in data)
-                                {
-                                    Application.Current.Dispatcher.Invoke(
-                                     new Action(() =>
-                                     {
-                                         ContactItem ct = new ContactItem(contact);
-                                         ct.PropertyChanged += this.OnContactItemPropertyChanged;
-                                         ContactList.Add(ct);
-                                         tempList.Add(ct);
-                                     }
-                                     )
-                                    );
+                                Application.Current.Dispatcher.Invoke(
+                                 new Action(() =>
+                                 {
+                                     ContactItem ct = new ContactItem(contact);
+                                     ct.PropertyChanged += this.OnContactItemPropertyChanged;
+                                     ContactList.Add(ct);
+                                     tempList.Add(ct);
+                                 }
+                                 )
+                                );
 
-                                    Thread.Sleep(1);
-                                }
-
-
-                                QueryPhoneNumberAttribution(tempList);
+                                Thread.Sleep(1);
                             }
+
+
+                            QueryPhoneNumberAttribution(tempList);
                         }
                     }
 
@@ -961,16 +952,13 @@ namespace Elvidor.PhoneManagementCenter
                         Contact tempContact = contact;
                         ContactItem temp = new ContactItem(tempContact);
                         temp.PropertyChanged += this.OnContactItemPropertyChanged;
-                        lock (ContactList)
-                        {
-                            Application.Current.Dispatcher.Invoke(
-                                  new Action(() =>
-                                      {
-                                          ContactList.Add(temp);
-                                      }
-                                  )
-                            );
-                        }
+                        Application.Current.Dispatcher.Invoke(
+                              new Action(() =>
+                                  {
+                                      ContactList.Add(temp);
+                                  }
+                              )
+                        );
                     }
                     QueryPhoneNumberAttribution(new List<ContactItem>(ContactList.ToList<ContactItem>()));
             }
