@@ -235,7 +235,7 @@ namespace Elvidor.SystemUpdate
             }
 
             var patch = local.FindPatch(this._patchName);
-            if (patch.Path != this.LocalFile)
+            if (patch != null && patch.Path != this.LocalFile)
             {
                 if (!local.UpdatePatchFile(patch, this.LocalFile))
                 {
