@@ -3,7 +3,7 @@
 // 已卸载应用留下的 Android/data/<包名>、正在运行的应用（PhoneApp.Running，占用内存 PhoneApp.Memory）、开机自启的应用（PhoneApp.Autorun）、
 // SD 卡上的安装包和大文件（不小于 100MB）。清理时删掉电脑选中的、确是这一类垃圾的路径（运行的应用则结束，自启的应用不再自启），
 // 每清理一项回复一条记录。
-// 回复的格式（PhoneConnectionBase.5.cs）：先 {int 类型, int 状态}，再每项一条记录（状态 ReturnResult），
+// 回复的格式（PhoneConnectionBase.GarbageClean.cs）：先 {int 类型, int 状态}，再每项一条记录（状态 ReturnResult），
 // 最后一条状态为 Finished 的空记录；清理时没有可清理的就只回 {类型, Finished}。
 using System;
 using System.Collections.Generic;
