@@ -205,18 +205,18 @@ namespace Elvidor.PhoneManagementCenter
                              }
                              Elvidor.Statis.PerformanceCounter.Get1();
                         }
-                             foreach ( ContactItem item in tempList)
-                             {
-                                 Application.Current.Dispatcher.Invoke(new Action(() => {
-                                     ContactList.Remove(item);
-                                     item.Dispose();
-                                 }));
-                                 Thread.Sleep(1);
-                             }
-                             Application.Current.Dispatcher.Invoke(new Action(() => {
-                                 UpdateState();
-                             })  
-                             );
+                        foreach ( ContactItem item in tempList)
+                        {
+                            Application.Current.Dispatcher.Invoke(new Action(() => {
+                                ContactList.Remove(item);
+                                item.Dispose();
+                            }));
+                            Thread.Sleep(1);
+                        }
+                        Application.Current.Dispatcher.Invoke(new Action(() => {
+                            UpdateState();
+                        })  
+                        );
                     }
                     catch (Exception _ex)
                     {
