@@ -7,7 +7,7 @@ namespace Elvidor.Backup.Internal
     {
         private string _directoryName;
         private int _count;
-        private int _totalSize;
+        private long _totalSize;
 
         private bool _disposed = false;
 
@@ -35,7 +35,7 @@ namespace Elvidor.Backup.Internal
             get { return _count; }
         }
 
-        public int TotalSize
+        public long TotalSize
         {
             get { return _totalSize; }
         }
