@@ -316,17 +316,14 @@ namespace Elvidor.Stubs
             }
         }
 
-        // 删除媒体记录和文件（音乐、视频），回被删记录的编号
+        // 删除媒体记录和文件（音乐、视频），回被删记录的编号，没有这条记录时回 0（同照片）
         private static void DeleteMedia(Request r, MediaKind kind)
         {
             long id = r.Payload.ReadLong();
             lock (r.Phone.Data)
             {
                 MediaRecord record = r.Phone.Unregister(id, kind);
-                if (record == null)
-                    r.Reply(0);
-                else
-                    r.Reply(1, ps => ps.WriteLong(record.Id));
+                r.Reply(1, ps => ps.WriteLong(record == null ? 0 : record.Id));
             }
         }
 

@@ -93,6 +93,8 @@ namespace Elvidor.Tests
             listed = Await<MusicListEventArgs>(h => _model.MusicSummaryLoaded += h, h => _model.MusicSummaryLoaded -= h, _model.RefershMusicsAsync)[0].Musics;
             Assert.DoesNotContain(listed, m => m.Id == imported[1].Id);
             Assert.Contains(listed, m => m.Id == imported[0].Id);
+            // the phone answers a music it no longer holds with id 0: a failed delete
+            Assert.False(_phone.Connection.MmDeleteMusic(imported[1], out error));
         }
 
         [Fact]
@@ -132,6 +134,8 @@ namespace Elvidor.Tests
             Assert.False(File.Exists(OnPhone("Movies/v1.mp4")));
             Assert.True(File.Exists(OnPhone("Movies/v2.3gp")));
             Assert.False(File.Exists(OnPhone("tencent/MicroMsg/a1b2/video/w.mp4")));
+            string error;
+            Assert.False(_phone.Connection.MmDeleteVedio(phoneVideo, out error));
         }
 
         private static long PngWord(byte[] png, int at)

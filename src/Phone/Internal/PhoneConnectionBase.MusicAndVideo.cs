@@ -399,6 +399,12 @@ namespace Elvidor.Phone.Internal
             using (ProtocalStream stmReceive = new ProtocalStream())
             {
                 stmReceive.WriteRaw(rbuf3, 0, rbuf3.Length);
+                // 手机回被删记录的编号，不是所删音乐的编号即删除失败
+                if (stmReceive.ReadLong() != music.Id)
+                {
+                    errorMessage = "(DeleteMusicOnMobile)Delete music failed. ";
+                    return false;
+                }
             }
             #endregion
 

@@ -112,6 +112,12 @@ namespace Elvidor.Phone.Internal
             using (ProtocalStream response = new ProtocalStream())
             {
                 response.WriteRaw(payloadBuffer, 0, payloadBuffer.Length);
+                // 手机回被删记录的编号，不是所删视频的编号即删除失败
+                if (response.ReadLong() != (Int64)vedio.Id)
+                {
+                    errorMessage = "(DeleteVideoOnMobile)Delete video failed. ";
+                    return false;
+                }
             }
             return true;
         }
