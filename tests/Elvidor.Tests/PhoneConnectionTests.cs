@@ -54,6 +54,11 @@ namespace Elvidor.Tests
                 var connection = (WifiConnection)Phones.Connect(phone);
                 Assert.Equal(new object[] { "127.0.0.1", servicePort, "860000000000001" }, new object[] { connection.IP, connection.LocalPort, connection.IMEI });
                 Assert.True(connection.SysQuerySdcardStorageInfo(new StorageInfo()));
+                // the service's install reply names pm's failure
+                InstallError code;
+                string error;
+                Assert.False(connection.PmInstallPackage("/sdcard/none.apk", InstallLocation.Auto, true, out code, out error));
+                Assert.Equal(InstallError.INSTALL_FAILED_INVALID_URI, code);
             }
             // the heartbeat finds the phone gone
             Assert.True(SpinWait.SpinUntil(() => Phones.Manager.GetConnectedDevice() == null, 10000));

@@ -145,8 +145,17 @@ namespace Elvidor.Phone.Internal
                 if (returnCode != 1)
                 {
                     _logger.ErrorFormat("(InstallPackage) failed desc is {0}.", returnDesc);
+                    // 说明是 pm 的结果行，方括号里是错误名，如 "Failure [INSTALL_FAILED_ALREADY_EXISTS]"
+                    int pos = returnDesc.IndexOf("[");
+                    int pos2 = returnDesc.IndexOf("]");
+                    if (pos >= 0 && pos2 > pos && Enum.IsDefined(typeof(InstallError), returnDesc.Substring(pos + 1, pos2 - pos - 1)))
+                    {
+                        errorCode = (InstallError)Enum.Parse(typeof(InstallError), returnDesc.Substring(pos + 1, pos2 - pos - 1));
+                    }
+                    failMessage = returnDesc;
                     return false;
                 }
+                errorCode = InstallError.INSTALL_SUCCEEDED;
                 return true;
             }
         }
