@@ -329,7 +329,7 @@ namespace Elvidor.PhoneManagementCenter.Internel
                     return;
                 }
 
-                if (!CheckNewNameLegitimacy(fileName))
+                if (!CheckNewNameLegitimacy(newName))
                 {
                     Elvidor.Statis.ModuleInterface.Action(15004, 0, 0, "illegal file name", null);
                     return;
@@ -461,13 +461,14 @@ namespace Elvidor.PhoneManagementCenter.Internel
             {
                 nameIsLegitimate = false;
             }
-            if (name.IndexOfAny(new Char[] { '?', '/', '\\', '<', '>', ':', '*', '"', '|', '\'', ';' }) >= 0
+            // Windows 不允许这些字符和以点结尾的名字；以点开头、含单引号或分号的名字是合法的
+            if (name.IndexOfAny(new Char[] { '?', '/', '\\', '<', '>', ':', '*', '"', '|' }) >= 0
                 || name == "")
             {
                 nameIsLegitimate = false;
             }
 
-            if (name.StartsWith(".") || name.EndsWith("."))
+            if (name.EndsWith("."))
             {
                 nameIsLegitimate = false;
             }
