@@ -148,9 +148,10 @@ namespace Elvidor.Phone.Internal
                     // 说明是 pm 的结果行，方括号里是错误名，如 "Failure [INSTALL_FAILED_ALREADY_EXISTS]"
                     int pos = returnDesc.IndexOf("[");
                     int pos2 = returnDesc.IndexOf("]");
-                    if (pos >= 0 && pos2 > pos && Enum.IsDefined(typeof(InstallError), returnDesc.Substring(pos + 1, pos2 - pos - 1)))
+                    string errorName = pos >= 0 && pos2 > pos ? returnDesc.Substring(pos + 1, pos2 - pos - 1) : string.Empty;
+                    if (Enum.IsDefined(typeof(InstallError), errorName))
                     {
-                        errorCode = (InstallError)Enum.Parse(typeof(InstallError), returnDesc.Substring(pos + 1, pos2 - pos - 1));
+                        errorCode = (InstallError)Enum.Parse(typeof(InstallError), errorName);
                     }
                     failMessage = returnDesc;
                     return false;
